@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Tasks;
+using EncryptDecrypt;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 

@@ -8,6 +8,8 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 
+[assembly: Xamarin.Forms.Dependency(typeof(WELRINEX.SoftwareLock.Droid.PlatformSpecificAndroid))]
+
 namespace WELRINEX.SoftwareLock.Droid
 {
     public class PlatformSpecificAndroid : IPlatformSpecific

@@ -9,7 +9,6 @@ namespace WELRINEX.SoftwareLock.Droid
 	///  from various Android resource files.
 	/// </para>
 	/// </summary>
-	[global::System.CodeDom.Compiler.GeneratedCodeAttribute ("Xamarin.Android.Build.Tasks", "12.1.0.11")]
 	public partial class Resource
 	{
 		public partial class Styleable

@@ -20,11 +20,20 @@ namespace Xamarin.Forms
 
         public static void Init(Android.App.Activity activity, Android.OS.Bundle bundle)
         {
-            // Android loads every assembly of the package; so does this, so that [assembly: Dependency] registrations are found.
-            Platform.Android.PlatformServices.LoadReferences((activity?.GetType() ?? typeof(Forms)).Assembly);
             if (IsInitialized)
             {
                 return;
+            }
+            // Android loads every assembly of the package; so does this, so that [assembly: Dependency] registrations are found.
+            foreach (string l_strFile in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
+            {
+                try
+                {
+                    Assembly.LoadFrom(l_strFile);
+                }
+                catch (BadImageFormatException)
+                {
+                }
             }
             Device.PlatformServices = new Platform.Android.PlatformServices();
             Device.Info = new Platform.Android.StandInDeviceInfo();
@@ -207,26 +216,6 @@ namespace Xamarin.Forms.Platform.Android
 
     public sealed class PlatformServices : IPlatformServices
     {
-        static readonly HashSet<string> s_loaded = new HashSet<string>();
-
-        internal static void LoadReferences(Assembly assembly)
-        {
-            if (!s_loaded.Add(assembly.FullName))
-            {
-                return;
-            }
-            foreach (AssemblyName l_name in assembly.GetReferencedAssemblies())
-            {
-                try
-                {
-                    LoadReferences(Assembly.Load(l_name));
-                }
-                catch (IOException)
-                {
-                }
-            }
-        }
-
         public bool IsInvokeRequired => SynchronizationContext.Current != global::Android.App.Application.SynchronizationContext;
 
         public string RuntimePlatform => Device.Android;

@@ -10,6 +10,13 @@ namespace BralaDex.Tests
     /// <summary>Runs test code on the app's main thread of the Android stand-in, as a user's touch would.</summary>
     public static class Ui
     {
+        /// <summary>The app's data folder (LocalApplicationData) is a fresh folder for each test run.</summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void UseFreshDataFolder()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "braladex-tests-" + Guid.NewGuid().ToString("N")));
+        }
+
         public static void Init()
         {
             Xamarin.Forms.Forms.Init(new Android.App.Activity(), null);
