@@ -10,6 +10,8 @@ using WELRINEX.Polux.Communication;
 using Java.Util;
 using Java.Lang;
 
+[assembly: Dependency(typeof(WELRINEX.Polux.Android.PlatformBluetoothSerialPort))]
+
 namespace WELRINEX.Polux.Android
 {
 	public class PlatformBluetoothSerialPort : IPlatformBluetoothSerialPort

@@ -74,6 +74,24 @@ namespace WELRINEX.Polux.Calculation
         /// <summary>
         /// Feuillu et Résineux mélangés.
         /// </summary>
-        HardAndSoftWood = 11
+        HardAndSoftWood = 11,
+
+
+        /// <summary>
+        /// UTE (three measurements a pole).
+        /// </summary>
+        UTE = 12,
+
+
+        /// <summary>
+        /// Additional damage found with the probe (cross-beam poles).
+        /// </summary>
+        AdditionalDamageWithProbe = 13,
+
+
+        /// <summary>
+        /// Weidmann (with the pole's structural type).
+        /// </summary>
+        Weidmann = 14
     }
 }

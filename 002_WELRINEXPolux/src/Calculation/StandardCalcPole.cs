@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using WELRINEX.Polux.Measurement;
-using WELRINEX.Polux.Services;
 
 namespace WELRINEX.Polux.Calculation
 {

@@ -71,7 +71,7 @@ namespace WELRINEX.Polux.Communication
                 sb.Append(CommandNumberString);
                 sb.Append(Code);
                 sb.Append(Content);
-                sb.Append(Checksum);
+                sb.Append(GetChecksum(0, CommandNumberString, Code, Content));
 
                 return sb.ToString();
             }

@@ -5,7 +5,6 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using WELRINEX.Polux.Conversions;
 using WELRINEX.Polux.Forms;
 using Xamarin.Forms;
 
@@ -429,9 +428,9 @@ namespace WELRINEX.Polux.Communication
             }
             await m_iSerialPort.WriteStringAsync(sbCommandString.ToString());
 
-            // The answer is read with the listen token, so this needs StartListen to have created
-            // it. It also runs alongside ReadAsync on the same port.
-            string l_strAnswer = await ReadLine(m_ctsReadCancellationTokenSource.Token);
+            // The answer is read with the listen token when listening has started (it then runs
+            // alongside ReadAsync on the same port), and without one before.
+            string l_strAnswer = await ReadLine(m_ctsReadCancellationTokenSource?.Token ?? CancellationToken.None);
             await AddLog(string.Format("Recieved\t[{0}]", l_strAnswer));
 
             if (l_strAnswer != p_strExpectedAnswer)

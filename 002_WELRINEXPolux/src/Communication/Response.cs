@@ -115,13 +115,14 @@ namespace WELRINEX.Polux.Communication
         {
             get
             {
-                // These three commands are polled live, so their replies are treated as real-time
+                // These commands are polled live, so their replies are treated as real-time
                 // rather than as long waits.
                 switch (this.Command)
                 {
                     case PoluxCommands.GetForceFactor:
                     case PoluxCommands.ReadForce:
                     case PoluxCommands.ReadMoisture:
+                    case PoluxCommands.ReadTemperature:
                         return true;
 
                     default:

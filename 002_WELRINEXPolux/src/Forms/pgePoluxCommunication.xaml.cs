@@ -105,7 +105,7 @@ namespace WELRINEX.Polux.Forms
             PoluxCode = p_strPoluxCode;
 
             if (p_pdDevice != null)
-                m_bIsPoluxV = p_pdDevice.DeviceType >= PoluxDeviceTypes.PoluxV;
+                m_bIsPoluxV = p_pdDevice.DeviceType >= DeviceTypes.PoluxV;
 
             SetCurrentTaskIcon("None");
             m_svgWarning.Source = GetimageSourceByConverter("Warning");
@@ -418,10 +418,10 @@ namespace WELRINEX.Polux.Forms
             {
                 // The PortClosed handler ends the page through Terminate, so it is detached while
                 // the port is closed after renaming and attached again before the port is
-                // reopened.
+                // reopened, once the closing has been reported on the main thread.
                 m_pcCommunicator.PortClosed -= m_ehPortClosed;
                 m_pcCommunicator.CloseSerialPort();
-                m_pcCommunicator.PortClosed += m_ehPortClosed;
+                Device.BeginInvokeOnMainThread(() => m_pcCommunicator.PortClosed += m_ehPortClosed);
             }
 
             await OpenSerialPort();
@@ -536,8 +536,8 @@ namespace WELRINEX.Polux.Forms
             if (m_prgProgress.Opacity == 1)
                 m_prgProgress.Opacity = 0;
 
-            // A response with the Empty command carries an error instead of a command code.
-            if (p_cargMessage.ResponseReceived.Command != PoluxCommands.Empty)
+            // A response with the Undefined command carries an error instead of a command code.
+            if (p_cargMessage.ResponseReceived.Command != PoluxCommands.Undefined)
                 m_lblStatus.Text = string.Format(LocalStrings.GetString("pgePoluxCommunication.ResponseReceived"), (int)p_cargMessage.ResponseReceived.Command);
             else
                 m_lblStatus.Text = LocalStrings.GetString("pgePoluxCommunication.ErrorReceived");

@@ -19,8 +19,8 @@ namespace WELRINEX.Polux.Localization
 			set
 			{
 				// Only the two-letter language code is kept, in upper case. Setting the same code
-				// again does not reload. The value needs at least two characters.
-				string strCulture = value.Substring(0, 2).ToUpper();
+				// again does not reload. The invariant culture, whose name is empty, reads as "IV".
+				string strCulture = (value.Length >= 2 ? value.Substring(0, 2) : CultureInfo.InvariantCulture.TwoLetterISOLanguageName).ToUpper();
 				if (m_strCultureName.CompareTo(strCulture) == 0)
 					return;
 

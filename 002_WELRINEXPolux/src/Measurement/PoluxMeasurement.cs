@@ -232,7 +232,7 @@ namespace WELRINEX.Polux.Measurement
 		/// The field order must match the '|' constructor. FirmwareVersion and the force factor are
 		/// written only when set, and the reader tells them apart by the field count: 13 fields
 		/// means both are present, 12 means firmware only. A record with a force factor but no
-		/// firmware gives 12 fields, and the reader then parses the factor as a date.
+		/// firmware writes an empty firmware field, so it still has 13 fields.
 		/// </summary>
 		public string XMLString
 		{
@@ -240,7 +240,7 @@ namespace WELRINEX.Polux.Measurement
 			{
 				StringBuilder sbLine = new StringBuilder();
 				sbLine.Append(m_strID);
-				if (FirmwareVersion != null)
+				if (FirmwareVersion != null || m_nForceFactor != null)
 				{
 					sbLine.Append(XMLSeparator);
 					sbLine.Append(Convert.ToString(FirmwareVersion, CultureInfo.InvariantCulture));
@@ -395,8 +395,8 @@ namespace WELRINEX.Polux.Measurement
 			int nIndex = 0;
 			m_strID = arstrSplit[nIndex++];
 
-			if (arstrSplit.Length >= 12)
-				FirmwareVersion = Convert.ToDateTime(arstrSplit[nIndex++], CultureInfo.InvariantCulture);
+			if (arstrSplit.Length >= 12 && arstrSplit[nIndex++].Length > 0)
+				FirmwareVersion = Convert.ToDateTime(arstrSplit[nIndex - 1], CultureInfo.InvariantCulture);
 
 			if (arstrSplit.Length >= 13)
 				m_nForceFactor = Convert.ToInt32(arstrSplit[nIndex++], CultureInfo.InvariantCulture);

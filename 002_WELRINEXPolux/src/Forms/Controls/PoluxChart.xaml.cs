@@ -146,9 +146,6 @@ namespace WELRINEX.Polux.Forms.Controls
         public PoluxChart(PoluxMeasurement p_pmMeasure)
         {
             BindingContext = this;
-            // Setting Measurement here runs MeasurementPropertyChanged, which calls UpdateChart
-            // before InitializeComponent has created m_scvChart.
-            this.Measurement = p_pmMeasure;
 
             foreach (ChartTypes mtMeasure in Enum.GetValues(typeof(ChartTypes)))
             {
@@ -156,6 +153,8 @@ namespace WELRINEX.Polux.Forms.Controls
             }
 
             this.InitializeComponent();
+            // Set after InitializeComponent, since MeasurementPropertyChanged redraws m_scvChart.
+            this.Measurement = p_pmMeasure;
         }
 
         #endregion
