@@ -93,9 +93,26 @@ namespace Xamarin.Forms.Platform.Android
             {
                 return;
             }
-            s_piPlatformEnabled.SetValue(page, true);
+            Enable(page);
+            page.DescendantAdded -= OnDescendantAdded;
+            page.DescendantAdded += OnDescendantAdded;
             page.Layout(new Rectangle(0, 0, Device.Info.ScaledScreenSize.Width, Device.Info.ScaledScreenSize.Height));
             page.SendAppearing();
+        }
+
+        static void OnDescendantAdded(object sender, ElementEventArgs e) => Enable(e.Element);
+
+        /// <summary>A view on screen has its renderer: it and the views in it are live, so they measure and lay out.</summary>
+        static void Enable(Element element)
+        {
+            if (element is VisualElement l_veElement)
+            {
+                s_piPlatformEnabled.SetValue(l_veElement, true);
+            }
+            foreach (Element l_elChild in element.LogicalChildren)
+            {
+                Enable(l_elChild);
+            }
         }
 
         public IReadOnlyList<Page> ModalStack => m_lstModal;

@@ -183,7 +183,6 @@ namespace BralaDex.Tests.Polux
                 await pgeMeasurementDetail.ShowModalDetailPageAsync(l_inNavigation, l_arpm[0], l_arpm[1], ChartTypes.PinsPower);
 
                 Page l_pgeDetail = l_inNavigation.ModalStack.Single();
-                Render(l_pgeDetail);
                 PoluxChart[] l_arpcCharts = l_pgeDetail.FindByName<Grid>("m_grdCharts").Children.OfType<PoluxChart>().ToArray();
                 Assert.Equal(l_arpm.Take(p_nCount), l_arpcCharts.Select(X => X.Measurement));
                 foreach (PoluxChart l_pcChart in l_arpcCharts)
@@ -205,24 +204,9 @@ namespace BralaDex.Tests.Polux
                 var l_pgePage = new ContentPage { Content = l_pcChart };
 
                 await PoluxHost.Start().PushModalAsync(l_pgePage);
-                Render(l_pgePage);
 
                 Assert.True(ForceCurveDrawn(l_pcChart));
             });
-        }
-
-        static readonly System.Reflection.PropertyInfo s_piPlatformEnabled = typeof(VisualElement).GetProperty("IsPlatformEnabled", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public);
-
-        /// <summary>What the renderers of a page on screen do: every element of the page is live, then laid out from the top.</summary>
-        static void Render(Page p_pgePage)
-        {
-            IEnumerable<Element> All(Element p_eElement) => new[] { p_eElement }.Concat(((IElementController)p_eElement).LogicalChildren.SelectMany(All));
-            foreach (VisualElement l_veElement in All(p_pgePage).OfType<VisualElement>()) s_piPlatformEnabled.SetValue(l_veElement, true);
-            foreach (Element l_eElement in All(p_pgePage))
-            {
-                (l_eElement as Page)?.ForceLayout();
-                (l_eElement as Layout)?.ForceLayout();
-            }
         }
 
         /// <summary>Redraws the chart and looks for the force curve's colour on its surface.</summary>
