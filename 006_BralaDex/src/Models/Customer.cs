@@ -92,7 +92,7 @@ namespace BralaDex.Models
         {
             get
             {
-                if (CalcParametersID == CalcParameterIDs.Maintenance)
+                if (CalcParametersID == CalcParameterIDs.FranceMaintenance)
                 {
                     return false;
                 }
@@ -185,7 +185,7 @@ namespace BralaDex.Models
                 UseSecurity = false;
             }
 
-            if (CalcParametersID == CalcParameterIDs.Maintenance)
+            if (CalcParametersID == CalcParameterIDs.FranceMaintenance)
             {
                 UseSecurity = true;
             }

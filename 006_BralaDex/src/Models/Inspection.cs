@@ -5,7 +5,6 @@ using System.ComponentModel;
 using WELRINEX.CurveAnalysis;
 using WELRINEX.Polux;
 using WELRINEX.Polux.Calculation;
-using WELRINEX.Polux.Concrete;
 using WELRINEX.Polux.Forms;
 using WELRINEX.Polux.Measurement;
 using FFImageLoading.Forms;
@@ -14,9 +13,6 @@ using Plugin.Geolocator.Abstractions;
 using SQLite;
 using Xamarin.Forms;
 using BralaDex.Services;
-using BralaDex.Resources;
-using BralaDex.Services.DocumentProcesses;
-using BralaDex.Units;
 
 
 
@@ -90,7 +86,7 @@ namespace BralaDex.Models
         private int? m_nMoisture1;
         private double? m_dSigma1;
         private string m_strAnalysis1;
-        private PoluxResults m_prResult1 = PoluxResults.None;
+        private PoluxResults m_prResult1 = PoluxResults.Undefined;
         private bool m_bIsMeasurement1Unique;
 
         private string m_strMeasurement2;
@@ -99,7 +95,7 @@ namespace BralaDex.Models
         private int? m_nMoisture2;
         private double? m_dSigma2;
         private string m_strAnalysis2;
-        private PoluxResults m_prResult2 = PoluxResults.None;
+        private PoluxResults m_prResult2 = PoluxResults.Undefined;
         private bool m_bIsMeasurement2Unique;
 
         private string m_strMeasurement3;
@@ -108,7 +104,7 @@ namespace BralaDex.Models
         private int? m_nMoisture3;
         private double? m_dSigma3;
         private string m_strAnalysis3;
-        private PoluxResults m_prResult3 = PoluxResults.None;
+        private PoluxResults m_prResult3 = PoluxResults.Undefined;
         private bool m_bIsMeasurement3Unique;
 
         private string m_strMeasurement4;
@@ -117,13 +113,13 @@ namespace BralaDex.Models
         private int? m_nMoisture4;
         private double? m_dSigma4;
         private string m_strAnalysis4;
-        private PoluxResults m_prResult4 = PoluxResults.None;
+        private PoluxResults m_prResult4 = PoluxResults.Undefined;
         private bool m_bIsMeasurement4Unique;
 
         private double? m_dSigmaAvg;
         private int? m_nSigmaNominalFactor;
-        private PoluxResults m_prResultAvg = PoluxResults.None;
-        private PoluxResults m_prResultCorrection = PoluxResults.None;
+        private PoluxResults m_prResultAvg = PoluxResults.Undefined;
+        private PoluxResults m_prResultCorrection = PoluxResults.Undefined;
         private double? m_dSigmaFR;
         private double? m_dSigmaFG;
         private double? m_dSigmaG;
@@ -1806,7 +1802,7 @@ namespace BralaDex.Models
             get
             {
                 // True for poles rated by manual correction alone, with no measured curves.
-                return (!HasMeasurement && m_prResultCorrection != PoluxResults.None);
+                return (!HasMeasurement && m_prResultCorrection != PoluxResults.Undefined);
             }
         }
 
@@ -1819,8 +1815,8 @@ namespace BralaDex.Models
         {
             get
             {
-                // A correction other than None always overrides the computed average result.
-                if (ResultCorrection != PoluxResults.None) return (ResultCorrection);
+                // A correction other than Undefined always overrides the computed average result.
+                if (ResultCorrection != PoluxResults.Undefined) return (ResultCorrection);
                 return (ResultAvg);
             }
         }
@@ -2371,11 +2367,11 @@ namespace BralaDex.Models
             // changes which poles are flagged, and a flagged PXP tag downgrades the rating.
             CurveDefect endSlope = curve.GetSignificantEndSlope(-0.35, 2, 6);
             CurveDefect probableDrillCavity = curve.GetSignificantMaxtoEndSlope(-0.5, 6);
-            CurveDefect rottenCavity = curve.GetRottenCavity();
-            bool rottenFromSlope = curve.GetRottenFromSlope();
+            CurveDefect rottenCavity = curve.GetRottenCavity(10, -10);
+            bool rottenFromSlope = curve.GetRottenFromSlope(10, 1);
             // The rotten cavity found above is passed in so cavity detection can take it into
             // account. Only a null list skips PXC; an empty list still adds it.
-            List<CurveDefect> cavities = curve.GetSignificantCavities(drillProbeCavity:rottenCavity);
+            List<CurveDefect> cavities = curve.GetSignificantCavities(0, -30, 5, 2, rottenCavity);
             List<string> result = new List<string>();
             if (probableDrillCavity != null)
             {
@@ -2420,8 +2416,8 @@ namespace BralaDex.Models
         /// <returns>PoluxResult for the curve</returns>
         private PoluxResults GetMultivariateResult(int p_nIndex, string p_strAnalysis, ref PoluxResults? p_prAnalysis, ref int p_nDowngradeCount)
         {
-            // A curve with no calculator result becomes None before the downgrade check.
-            PoluxResults result = m_mcpMultivariateCalculator.GetResult(p_nIndex) ?? PoluxResults.None;
+            // A curve with no calculator result becomes Undefined before the downgrade check.
+            PoluxResults result = m_mcpMultivariateCalculator.GetResult(p_nIndex) ?? PoluxResults.Undefined;
             if (MustDowngrade(p_strAnalysis))
             {
                 p_nDowngradeCount++;
@@ -2459,7 +2455,7 @@ namespace BralaDex.Models
         /// <returns>PoluxResult for the curve</returns>
         private PoluxResults GetStandardResult(int p_nIndex, string p_strAnalysis, ref PoluxResults? p_prAnalysis, ref int p_nDowngradeCount)
         {
-            PoluxResults result = PoluxResults.None;
+            PoluxResults result = PoluxResults.Undefined;
 
             // The per-curve result comes from the security or maintenance scale following the
             // customer setting, matching the scale chosen for ResultAvg.

@@ -493,6 +493,7 @@ namespace BralaDex.Services
                 lock (m_objLocker)
                 {
                     System.IO.File.Delete(DatabaseFilePath);
+                    m_bInitialized = false;
                 }
             });
         }
@@ -779,12 +780,9 @@ namespace BralaDex.Services
             }
             else if (Customer.Current.IsMultivariateCalculation)
             {
-                l_liColsToRemove.Add(ExcelColumns.CrossBeam);
                 l_liColsToRemove.Add(ExcelColumns.ImpregnationType);
                 l_liColsToRemove.Add(ExcelColumns.MechDamage);
             }
-            // This check is separate from the calculation branches above, so CrossBeam can be
-            // added by both.
             if ((CalcParameterIDs)Customer.Current.CalcParametersID != CalcParameterIDs.AdditionalDamageWithProbe)
             {
                 l_liColsToRemove.Add(ExcelColumns.CrossBeam);
@@ -1261,8 +1259,9 @@ namespace BralaDex.Services
 
             SQLiteConnection l_cResult = l_psPlatformSpecific.GetSQLiteConnection(DatabaseFilePath);
 
-            // Tables are created only on the first connection of this instance. Tables that
-            // already exist are kept, and this runs before any query that needs them.
+            // Tables are created on the first connection of this instance and again after the
+            // database file is deleted. Tables that already exist are kept, and this runs before
+            // any query that needs them.
             if (!m_bInitialized)
             {
                 m_bInitialized = true;

@@ -74,7 +74,7 @@ namespace BralaDex.ViewModels
             set
             {
                 if (Set(ref m_bIsScanPoleTagRunning, value))
-                    ((RelayCommand)ScanPoleTagCommand).RaiseCanExecuteChanged();
+                    ((RelayCommand)ScanPoleTagCommand)?.RaiseCanExecuteChanged();
             }
         }
 

@@ -104,7 +104,7 @@ namespace BralaDex.ViewModels
         void CurrentUnitsConverter_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             // Only a change of unit system alters the list values.
-            if (!e.PropertyName.Equals(nameof(UnitsConverter.SystemOfUnits)))
+            if (!e.PropertyName.Equals(nameof(UnitsConverter.DimensionsSystem)) && !e.PropertyName.Equals(nameof(UnitsConverter.StrengthSystem)))
                 return;
 
             UpdateLists();

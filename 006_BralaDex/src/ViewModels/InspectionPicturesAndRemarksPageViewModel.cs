@@ -92,6 +92,7 @@ namespace BralaDex.ViewModels
                 if (Set(ref m_bIsTakingPicture, value))
                 {
                     ((RelayCommand)TakePictureCommand).RaiseCanExecuteChanged();
+                    MessengerInstance.Send(new GalaSoft.MvvmLight.Messaging.NotificationMessage(this, value ? "TakePictureStarted" : "TakePictureTerminated"));
                 }
             }
         }
@@ -109,6 +110,7 @@ namespace BralaDex.ViewModels
                 if (Set(ref m_bIsDeletingPicture, value))
                 {
                     ((RelayCommand)DeletePictureCommand).RaiseCanExecuteChanged();
+                    MessengerInstance.Send(new GalaSoft.MvvmLight.Messaging.NotificationMessage(this, value ? "TakePictureStarted" : "TakePictureTerminated"));
                 }
             }
         }
@@ -139,7 +141,7 @@ namespace BralaDex.ViewModels
             DeletePictureCommand = new RelayCommand(async () => await DeletePictureAsync(), () => !string.IsNullOrEmpty(SelectedPicture) && !IsDeletingPicture);
 
             // Subscribe for inspection change events
-            var inspectionPageViewModel = App.Locator.EditInspectionPageViewModel;
+            var inspectionPageViewModel = (EditInspectionPageViewModel)App.Locator.EditInspectionPageViewModel;
 
             // Subscribed for the lifetime of this object and never removed in this class.
             inspectionPageViewModel.PropertyChanged += EditInspectionPageViewModel_PropertyChanged;
@@ -292,7 +294,7 @@ namespace BralaDex.ViewModels
                     {
                         // Tab index 4 is the one this view model reloads on; the reload happens
                         // only when that tab is opened, not when the inspection changes.
-                        if (App.Locator.EditInspectionPageViewModel.TabPageIndex == 4)
+                        if (((EditInspectionPageViewModel)App.Locator.EditInspectionPageViewModel).TabPageIndex == 4)
                         {
                             UpdatePicturesList();
                         }

@@ -192,8 +192,8 @@ namespace BralaDex.ViewModels
                 async () =>
                 {
                     List<CommandToSend> cmdsToPolux = new List<CommandToSend>();
-                    cmdsToPolux.Add(new CommandToSend(Resources.UpdatingPoluxDate, new PoluxCommand(PoluxCommands.UpdateCurrentDate, DateTime.Now)));
-                    cmdsToPolux.Add(new CommandToSend(Resources.UpdatingPoluxTime, new PoluxCommand(PoluxCommands.UpdateCurrentTime, DateTime.Now)));
+                    cmdsToPolux.Add(new CommandToSend(Resources.UpdatingPoluxDate, new PoluxCommand(PoluxCommands.SetDate, DateTime.Now)));
+                    cmdsToPolux.Add(new CommandToSend(Resources.UpdatingPoluxTime, new PoluxCommand(PoluxCommands.SetTime, DateTime.Now)));
                     await SendCommandsToPoluxAsync(cmdsToPolux.ToArray());
                     // Resets the extrapolation base so PoluxTime shows the phone time just sent,
                     // counting up from here.
@@ -203,7 +203,7 @@ namespace BralaDex.ViewModels
                 () => !IsCommunicatingWithPolux && AreSettingsLoaded);
 
             UpdateSwitchOffDelayCommand = new RelayCommand(
-                async () => await SendCommandsToPoluxAsync(new CommandToSend(Resources.UpdatingPoluxTimeout, new PoluxCommand(PoluxCommands.UpdateSwitchOffDelay, SelectedSwitchOffDelay.Value))),
+                async () => await SendCommandsToPoluxAsync(new CommandToSend(Resources.UpdatingPoluxTimeout, new PoluxCommand(PoluxCommands.SetAutoSwitchOffTime, SelectedSwitchOffDelay.Value))),
                 () => !IsCommunicatingWithPolux && AreSettingsLoaded && SelectedSwitchOffDelay != null);
 
             UpdateScreenOrientationCommand = new RelayCommand(
@@ -212,7 +212,7 @@ namespace BralaDex.ViewModels
                     // The device takes "G" for left-handed; any other selection, including
                     // right-handed, is sent as "D".
                     string strScreenOrientation = ((SelectedScreenOrientation == Resources.LeftHanded) ? "G" : "D");
-                    await SendCommandsToPoluxAsync(new CommandToSend(Resources.UpdatingPoluxScreenOrientation, new PoluxCommand(PoluxCommands.UpdatePoluxScreenOrientation, strScreenOrientation)));
+                    await SendCommandsToPoluxAsync(new CommandToSend(Resources.UpdatingPoluxScreenOrientation, new PoluxCommand(PoluxCommands.SetScreenOrientation, strScreenOrientation)));
                 },
                 () => !IsCommunicatingWithPolux && AreSettingsLoaded && !String.IsNullOrEmpty(SelectedScreenOrientation));
 
@@ -226,8 +226,8 @@ namespace BralaDex.ViewModels
                     int nFastScrewDelay = fixedPusher ? 30 : 50;
                     int nFastScrewTimeout = fixedPusher ? 40 : 0;
                     await SendCommandsToPoluxAsync(
-                        new CommandToSend(Resources.UpdatingFastScrewDelay, new PoluxCommand(PoluxCommands.UpdateFastScrewDelay, nFastScrewDelay)),
-                        new CommandToSend(Resources.UpdatingPoluxScrewInTimeout, new PoluxCommand(PoluxCommands.UpdateFastScrewTimeout, nFastScrewTimeout)));
+                        new CommandToSend(Resources.UpdatingFastScrewDelay, new PoluxCommand(PoluxCommands.SetFastScrewTime, nFastScrewDelay)),
+                        new CommandToSend(Resources.UpdatingPoluxScrewInTimeout, new PoluxCommand(PoluxCommands.SetAutoScrewInTrigger, nFastScrewTimeout)));
                 },
                 () => !IsCommunicatingWithPolux && AreSettingsLoaded && SelectedPusherType != null);
 
@@ -236,6 +236,7 @@ namespace BralaDex.ViewModels
                 // Clearing this disables the update commands, so they need a fresh load if the
                 // page is shown again.
                 AreSettingsLoaded = false;
+                m_bTimerStarted = false;
                 App.Locator.NavigationServiceWithModal.ModalDismiss();
             },
             () => !IsCommunicatingWithPolux);
@@ -262,12 +263,12 @@ namespace BralaDex.ViewModels
             // chosen by the PoluxCommand.
             ResponseCollection response = await SendCommandsToPoluxAsync(
                 new CommandToSend(Resources.UpdatingPoluxDate, new PoluxCommand(PoluxCommands.GetSerialNumber)),
-                new CommandToSend(Resources.UpdatingPoluxDate, new PoluxCommand(PoluxCommands.GetSoftwareVersion)),
-                new CommandToSend(Resources.UpdatingPoluxDate, new PoluxCommand(PoluxCommands.GetCurrentDate)),
-                new CommandToSend(Resources.UpdatingPoluxDate, new PoluxCommand(PoluxCommands.GetCurrentTime)),
-                new CommandToSend(Resources.UpdatingPoluxDate, new PoluxCommand(PoluxCommands.GetSwitchOffDelay)),
-                new CommandToSend(Resources.UpdatingPoluxDate, new PoluxCommand(PoluxCommands.GetPoluxScreenOrientation)),
-                new CommandToSend(Resources.UpdatingPoluxDate, new PoluxCommand(PoluxCommands.GetFastScrewTimeout))
+                new CommandToSend(Resources.UpdatingPoluxDate, new PoluxCommand(PoluxCommands.GetFirmwareVersion)),
+                new CommandToSend(Resources.UpdatingPoluxDate, new PoluxCommand(PoluxCommands.GetDate)),
+                new CommandToSend(Resources.UpdatingPoluxDate, new PoluxCommand(PoluxCommands.GetTime)),
+                new CommandToSend(Resources.UpdatingPoluxDate, new PoluxCommand(PoluxCommands.GetAutoSwitchOffTime)),
+                new CommandToSend(Resources.UpdatingPoluxDate, new PoluxCommand(PoluxCommands.GetScreenOrientation)),
+                new CommandToSend(Resources.UpdatingPoluxDate, new PoluxCommand(PoluxCommands.GetAutoScrewInTrigger))
                 );
 
             if (response.GetIsSucceed(PoluxCommands.GetSerialNumber))
@@ -276,8 +277,8 @@ namespace BralaDex.ViewModels
                 SerialNumber = null;
             RaisePropertyChanged("SerialNumber");
 
-            if (response.GetIsSucceed(PoluxCommands.GetSoftwareVersion))
-                FirmwareVersion = response.GetStringContent(PoluxCommands.GetSoftwareVersion);
+            if (response.GetIsSucceed(PoluxCommands.GetFirmwareVersion))
+                FirmwareVersion = response.GetStringContent(PoluxCommands.GetFirmwareVersion);
             else
                 FirmwareVersion = null;
             RaisePropertyChanged("FirmwareVersion");
@@ -285,12 +286,12 @@ namespace BralaDex.ViewModels
 
             // The clock is only replaced when both date and time were read. If either is missing,
             // the previously shown value is kept.
-            if (response.GetIsSucceed(PoluxCommands.GetCurrentDate) && response.GetIsSucceed(PoluxCommands.GetCurrentTime))
+            if (response.GetIsSucceed(PoluxCommands.GetDate) && response.GetIsSucceed(PoluxCommands.GetTime))
             {
                 m_lSecondsSinceLoadedPoluxTime = 0;
                 m_dtPoluxTime = null;
-                DateTime dtPoluxDate = response.GetDateContent(PoluxCommands.GetCurrentDate);
-                DateTime dtPoluxTime = response.GetTimeContent(PoluxCommands.GetCurrentTime);
+                DateTime dtPoluxDate = response.GetDateContent(PoluxCommands.GetDate);
+                DateTime dtPoluxTime = response.GetTimeContent(PoluxCommands.GetTime);
                 // A MinValue date or time is treated as unreadable and leaves PoluxTime null.
                 if (dtPoluxDate > DateTime.MinValue && dtPoluxTime > DateTime.MinValue)
                 {
@@ -301,7 +302,7 @@ namespace BralaDex.ViewModels
             }
             RaisePropertyChanged("PoluxTime");
 
-            int nSwitchOffDelay = response.GetIntContent(PoluxCommands.GetSwitchOffDelay);
+            int nSwitchOffDelay = response.GetIntContent(PoluxCommands.GetAutoSwitchOffTime);
             // The device value is rounded up to the next listed delay, for example 45 becomes 60.
             // A value above 9999 matches nothing and keeps the previous selection.
             foreach (int nSwitchOffDelayTmp in SwitchOffDelays)
@@ -313,21 +314,20 @@ namespace BralaDex.ViewModels
                 }
             }
 
-            string strScreenOrientation = response.GetStringContent(PoluxCommands.GetPoluxScreenOrientation);
+            string strScreenOrientation = response.GetStringContent(PoluxCommands.GetScreenOrientation);
             // Anything other than "G", including a failed read, shows as right-handed.
             if (strScreenOrientation == "G")
                 SelectedScreenOrientation = Resources.LeftHanded;
             else
                 SelectedScreenOrientation = Resources.RightHanded;
 
-            int fastScrewTimeout = response.GetIntContent(PoluxCommands.GetFastScrewTimeout);
+            int fastScrewTimeout = response.GetIntContent(PoluxCommands.GetAutoScrewInTrigger);
             SelectedPusherType = fastScrewTimeout != 0 ? Resources.Fixed : Resources.Movable;
 
             // The update commands stay disabled unless every read succeeded, even though single
             // values were applied above.
             AreSettingsLoaded = response.Succeed;
-            // Only one timer is started per view model. Returning true keeps it running for as
-            // long as the view model lives.
+            // Only one timer is started per view model. It keeps running until the page closes.
             if (!m_bTimerStarted)
             {
                 m_bTimerStarted = true;
@@ -338,7 +338,7 @@ namespace BralaDex.ViewModels
                         // clock is loaded or set.
                         m_lSecondsSinceLoadedPoluxTime++;
                         RaisePropertyChanged("PoluxTime");
-                        return true;
+                        return m_bTimerStarted;
                     });
             }
         }

@@ -383,6 +383,7 @@ namespace BralaDex.ViewModels
 
             try
             {
+                await App.Locator.PicturesManager.DeleteMarkedPicturesAsync();
                 string strLocalFolderPath = await App.Locator.DataProvider.PrepareDataToSendAsync();
                 m_diLocal = new DirectoryInfo(strLocalFolderPath);
             }

@@ -9,14 +9,8 @@ using BralaDex.Views.Converters;
 
 namespace BralaDex.Views
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class MainPage : ContentPage
 	{
-		public MainPage ()
-		{
-			InitializeComponent();
-		}
-
 		private void InitializeComponent()
 		{
 			var svgConverter = (IValueConverter)Application.Current.Resources["SVGToImageSourceConverter"];

@@ -2,7 +2,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 namespace BralaDex.Views
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class MainPage : ContentPage
 	{
 		/// <summary>

@@ -7,7 +7,6 @@ using System.Timers;
 
 namespace BralaDex.Views
 {
-	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class MainPage : ContentPage
 	{
 		private DataTemplate CreateItemTemplate()

@@ -7,18 +7,8 @@ using Xamarin.Forms.Xaml;
 
 namespace BralaDex.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class SettingsPage : ContentPage
     {
-        public SettingsPage()
-        {
-            InitializeComponent();
-
-            // The page draws its own title bar with a close button, so the navigation bar is
-            // hidden to avoid a second header.
-            NavigationPage.SetHasNavigationBar(this, false);
-        }
-
         private void InitializeComponent()
         {
             var content = new StackLayout { Padding = new Thickness(5) };

@@ -3,22 +3,9 @@ using Xamarin.Forms.Xaml;
 
 namespace BralaDex.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     [XamlFilePath("Views\\SettingsPage.xaml")]
     public partial class SettingsPage : ContentPage
     {
-        /// <summary>
-        /// Builds the settings controls in code. Every binding uses a string path, so each resolves
-        /// against the page's BindingContext whenever that context is assigned.
-        /// </summary>
-        public SettingsPage()
-        {
-            InitializeComponent();
-            // Runs after InitializeComponent because BuildLayout ends by replacing Content, which
-            // drops any content the XAML set.
-            BuildLayout();
-        }
-
         private void BuildLayout()
         {
             var closeItem = new ToolbarItem { Text = "Close" };

@@ -24,6 +24,9 @@ namespace BralaDex.Views {
             BindingContext = App.Locator.SettingsPageViewModel;
 
             InitializeComponent();
+            // The page draws its own title bar with a close button, so the navigation bar is
+            // hidden to avoid a second header.
+            NavigationPage.SetHasNavigationBar(this, false);
 
             if (m_scSVGConverter == null) { m_scSVGConverter = new Converters.SVGResourceNameToImageSourceConverter(); }
         }

@@ -15,10 +15,10 @@ namespace BralaDex.Views.Controls {
         /// source.
         /// </summary>
         public static readonly BindableProperty ResultValueProperty = BindableProperty.Create("ResultValue",
-            typeof(PoluxResults), typeof(SelectResult), PoluxResults.NoResult, BindingMode.TwoWay,
+            typeof(PoluxResults), typeof(SelectResult), PoluxResults.Undefined, BindingMode.TwoWay,
             propertyChanged: ResultValueChanged);
         public static readonly BindableProperty ResultTypeProperty = BindableProperty.Create("ResultType",
-            typeof(PoluxResults), typeof(SelectResult), PoluxResults.NoResult, BindingMode.OneWay,
+            typeof(PoluxResults), typeof(SelectResult), PoluxResults.Undefined, BindingMode.OneWay,
             propertyChanged: ResultTypeChanged);
 
         public PoluxResults ResultType {
@@ -55,9 +55,9 @@ namespace BralaDex.Views.Controls {
         }
 
         private void Image_Tapped(object p_objSender, EventArgs p_eaArgs) {
-            // A second tap clears the result to NoResult.
+            // A second tap clears the result to Undefined.
             if (m_bIsSelected) {
-                ResultValue = PoluxResults.NoResult;
+                ResultValue = PoluxResults.Undefined;
             } else {
                 ResultValue = ResultType;
             }
@@ -66,20 +66,20 @@ namespace BralaDex.Views.Controls {
         private static void ResultTypeChanged(BindableObject p_boBindable, object p_objOldValue, object p_objNewValue) {
             var image = p_boBindable as SelectResult;
             switch ((PoluxResults)p_objNewValue) {
-                case PoluxResults.NotWorking:
-                    image.BackgroundColor = pgePoluxCommunication.GetMaintenanceColor(PoluxResults.NotWorking);
+                case PoluxResults.Black:
+                    image.BackgroundColor = pgePoluxCommunication.GetMaintenanceColor(PoluxResults.Black);
                     break;
-                case PoluxResults.DifficultlyEmptying:
-                    image.BackgroundColor = pgePoluxCommunication.GetMaintenanceColor(PoluxResults.DifficultlyEmptying);
+                case PoluxResults.Red:
+                    image.BackgroundColor = pgePoluxCommunication.GetMaintenanceColor(PoluxResults.Red);
                     break;
-                case PoluxResults.AdjustedSetting:
-                    image.BackgroundColor = pgePoluxCommunication.GetMaintenanceColor(PoluxResults.AdjustedSetting);
+                case PoluxResults.Orange:
+                    image.BackgroundColor = pgePoluxCommunication.GetMaintenanceColor(PoluxResults.Orange);
                     break;
-                case PoluxResults.Investigate:
-                    image.BackgroundColor = pgePoluxCommunication.GetMaintenanceColor(PoluxResults.Investigate);
+                case PoluxResults.LightGreen:
+                    image.BackgroundColor = pgePoluxCommunication.GetMaintenanceColor(PoluxResults.LightGreen);
                     break;
-                case PoluxResults.Good:
-                    image.BackgroundColor = pgePoluxCommunication.GetMaintenanceColor(PoluxResults.Good);
+                case PoluxResults.Green:
+                    image.BackgroundColor = pgePoluxCommunication.GetMaintenanceColor(PoluxResults.Green);
                     break;
                 default:
                     image.BackgroundColor = Color.Transparent;
