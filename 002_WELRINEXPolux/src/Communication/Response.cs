@@ -183,9 +183,10 @@ namespace WELRINEX.Polux.Communication
                     break;
             }
 
-            // This runs after the content errors are set, so a malformed serial, code, counter or
-            // measurement replaces an earlier error with PoluxNeedsReset.
-            this.UpdatePoluxNeedsResetError();
+            // Only a value reply is checked for a malformed serial, code, counter or measurement;
+            // a status word keeps its own error, so the user sees WRONG CODE or FAILED.
+            if (m_reError == ResponseErrors.None)
+                this.UpdatePoluxNeedsResetError();
         }
 
         /// <summary>
