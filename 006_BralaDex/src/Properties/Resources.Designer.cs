@@ -71,6 +71,12 @@ namespace BralaDex.Properties {
             }
         }
         
+        internal static string BackupRestoreDownloadDatabaseFailed {
+            get {
+                return ResourceManager.GetString("BackupRestoreDownloadDatabaseFailed", resourceCulture);
+            }
+        }
+        
         internal static string BackupRestoreUploadDatabase {
             get {
                 return ResourceManager.GetString("BackupRestoreUploadDatabase", resourceCulture);

@@ -203,6 +203,18 @@ namespace BralaDex.Services
 			set => AppSettings.AddOrUpdateValue("SMBSubFolderName", GetStringValue(value));
 		}
 
+		public static string CustomersFileURL
+		{
+			get => GetStringOrNullValue(AppSettings.GetValueOrDefault("CustomersFileURL", "https://www.belmenia-files.example/Software/BralaDex/Customers.xlsx"));
+			set => AppSettings.AddOrUpdateValue("CustomersFileURL", GetStringValue(value));
+		}
+		public static string BackupServerAddress
+		{
+			// The backup server is reached on the default SFTP port.
+			get => GetStringOrNullValue(AppSettings.GetValueOrDefault("BackupServerAddress", "inspections.backup-server.example"));
+			set => AppSettings.AddOrUpdateValue("BackupServerAddress", GetStringValue(value));
+		}
+
 		public static int GPSTimeout
 		{
 			get => AppSettings.GetValueOrDefault("GPSTimeout", 30);

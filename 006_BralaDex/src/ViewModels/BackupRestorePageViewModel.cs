@@ -415,7 +415,7 @@ namespace BralaDex.ViewModels
             {
                 // Show fail message 
                 ReceiveDatabaseStateSvg = SVG_FAILED;
-                ShowError(Resources.SendDataDataFilesUploadFailed, l_eException);
+                ShowError(Resources.BackupRestoreDownloadDatabaseFailed, l_eException);
 
                 // Disconnect
                 try

@@ -226,7 +226,7 @@ namespace BralaDex.ViewModels
                 {
                     // ResponseHeadersRead lets the body be streamed to disk without buffering the
                     // whole file in memory.
-                    using (HttpResponseMessage l_hrmResponse = await l_hcClient.GetAsync("https://www.belmenia-files.example/Software/BralaDex/Customers.xlsx", HttpCompletionOption.ResponseHeadersRead))
+                    using (HttpResponseMessage l_hrmResponse = await l_hcClient.GetAsync(ApplicationSettings.CustomersFileURL, HttpCompletionOption.ResponseHeadersRead))
                     {
                         using (System.IO.Stream l_sReader = await l_hrmResponse.Content.ReadAsStreamAsync())
                         {

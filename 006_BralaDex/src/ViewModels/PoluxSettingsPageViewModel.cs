@@ -249,8 +249,10 @@ namespace BralaDex.ViewModels
         private async Task<ResponseCollection> SendCommandsToPoluxAsync(params CommandToSend[] p_arctsCommands)
         {
             IsCommunicatingWithPolux = true;
-            // The device is found by the selected device ID; pdPolux is null when no entry
-            // matches.
+            // The device is found by the selected device ID among the paired devices, listed
+            // first when this run has not listed them yet; pdPolux is null when no entry matches.
+            if (PoluxDevice.Items.Count == 0)
+                await PoluxDevice.UpdateDevicesList();
             PoluxDevice pdPolux = PoluxDevice.Items.Find(X => X.ID == ApplicationSettings.SelectedDeviceID);
             ResponseCollection response = await PoluxCommunicator.ShowModalPoluxCommunicationPage(App.Locator.NavigationServiceWithModal.NavigationContext, Resources.UpdatingPoluxSettings, ApplicationSettings.PoluxCode, pdPolux, p_arctsCommands);
             IsCommunicatingWithPolux = false;

@@ -142,56 +142,52 @@ namespace BralaDex.ViewModels
                     if (HasCleanStarted && !IsCleanTerminated) return false;
                     return true;
                 });
-
-            // This registers a second handler for the same message next to the base one, so on
-            // reset both run and the SFTP connection is disconnected twice.
-            MessengerInstance.Register<NotificationMessage>(
-                this,
-                async (p_nmMessage) =>
-                {
-                    if (p_nmMessage.Notification == "ResetSFTPPages")
-                    {
-                        IsPrepareDataVisible = false;
-                        PrepareDataStateSvg = SVG_WORKING;
-
-                        IsConnectVisible = false;
-                        ConnectStateSvg = SVG_WORKING;
-
-                        IsLoginVisible = false;
-                        LoginStateSvg = SVG_WORKING;
-
-                        IsSendDataFilesVisible = false;
-                        SendDataFilesProgress = 0.0;
-                        SendDataFilesStateSvg = SVG_WORKING;
-
-                        IsSendPicturesVisible = false;
-                        SendPicturesProgress = 0.0;
-                        SendPicturesStateSvg = SVG_WORKING;
-
-                        IsDisconnectVisible = false;
-                        DisconnectStateSvg = SVG_WORKING;
-
-                        IsStartCleanVisible = false;
-                        IsCleanVisible = false;
-                        CleanStateSvg = SVG_WORKING;
-
-                        IsErrorVisible = false;
-                        // Awaited before the started and terminated flags are reset, so the send
-                        // and clean commands are re-enabled only after the disconnect completes or
-                        // throws.
-                        await m_sftpConnection.DisconnectAsync();
-                        
-                        IsGlobalProgressVisible = false;
-
-                        HasSendStarted = false;
-                        IsSendTerminated = false;
-
-                        HasCleanStarted = false;
-                        IsCleanTerminated = false;
-                    }
-                });
         }
-        
+
+        /// <summary>
+        /// The page opens again: every step returns to its initial state.
+        /// </summary>
+        protected override async Task ResetMessageReceivedAsync()
+        {
+            IsPrepareDataVisible = false;
+            PrepareDataStateSvg = SVG_WORKING;
+
+            IsConnectVisible = false;
+            ConnectStateSvg = SVG_WORKING;
+
+            IsLoginVisible = false;
+            LoginStateSvg = SVG_WORKING;
+
+            IsSendDataFilesVisible = false;
+            SendDataFilesProgress = 0.0;
+            SendDataFilesStateSvg = SVG_WORKING;
+
+            IsSendPicturesVisible = false;
+            SendPicturesProgress = 0.0;
+            SendPicturesStateSvg = SVG_WORKING;
+
+            IsDisconnectVisible = false;
+            DisconnectStateSvg = SVG_WORKING;
+
+            IsStartCleanVisible = false;
+            IsCleanVisible = false;
+            CleanStateSvg = SVG_WORKING;
+
+            IsErrorVisible = false;
+            // Awaited before the started and terminated flags are reset, so the send
+            // and clean commands are re-enabled only after the disconnect completes or
+            // throws.
+            await m_sftpConnection.DisconnectAsync();
+            
+            IsGlobalProgressVisible = false;
+
+            HasSendStarted = false;
+            IsSendTerminated = false;
+
+            HasCleanStarted = false;
+            IsCleanTerminated = false;
+        }
+
 
         #region Properties
 

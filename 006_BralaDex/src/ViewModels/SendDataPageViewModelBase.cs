@@ -186,7 +186,7 @@ namespace BralaDex.ViewModels
         private async Task SFTPConnectAsync(bool p_bIsBackup = false)
         {
             if (p_bIsBackup)
-                await m_sftpConnection.ConnectAsync("inspections.backup-server.example");
+                await m_sftpConnection.ConnectAsync(ApplicationSettings.BackupServerAddress);
             else
             {
                 // An unparsable or empty port falls back to the library's default SFTP port; it is

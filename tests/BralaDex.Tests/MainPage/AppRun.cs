@@ -48,6 +48,8 @@ namespace BralaDex.Tests.MainPage
             {
                 l_sCustomers.CopyTo(l_fsFile);
             }
+            // No customers file server here: the download (the menu's reload) is refused on this machine.
+            ApplicationSettings.CustomersFileURL = "http://127.0.0.1:9/Customers.xlsx";
             // A fresh install: the app's store forgets any database of an earlier start in this process.
             Ui.Run(() => new GlobalLocator().DataProvider.DeleteDatabaseAsync());
             var l_arRun = new AppRun(l_strFolder);
