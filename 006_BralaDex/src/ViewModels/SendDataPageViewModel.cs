@@ -149,14 +149,13 @@ namespace BralaDex.ViewModels
         /// </summary>
         protected override async Task ResetMessageReceivedAsync()
         {
+            // Connection, login, disconnection and error steps, and the disconnect; awaited before
+            // the started and terminated flags are reset, so the send and clean commands are
+            // re-enabled only after the disconnect completes or throws.
+            await base.ResetMessageReceivedAsync();
+
             IsPrepareDataVisible = false;
             PrepareDataStateSvg = SVG_WORKING;
-
-            IsConnectVisible = false;
-            ConnectStateSvg = SVG_WORKING;
-
-            IsLoginVisible = false;
-            LoginStateSvg = SVG_WORKING;
 
             IsSendDataFilesVisible = false;
             SendDataFilesProgress = 0.0;
@@ -166,20 +165,9 @@ namespace BralaDex.ViewModels
             SendPicturesProgress = 0.0;
             SendPicturesStateSvg = SVG_WORKING;
 
-            IsDisconnectVisible = false;
-            DisconnectStateSvg = SVG_WORKING;
-
             IsStartCleanVisible = false;
             IsCleanVisible = false;
             CleanStateSvg = SVG_WORKING;
-
-            IsErrorVisible = false;
-            // Awaited before the started and terminated flags are reset, so the send
-            // and clean commands are re-enabled only after the disconnect completes or
-            // throws.
-            await m_sftpConnection.DisconnectAsync();
-            
-            IsGlobalProgressVisible = false;
 
             HasSendStarted = false;
             IsSendTerminated = false;
