@@ -231,7 +231,7 @@ namespace BralaDex.Tests.MainPage
 
             l_arRun.Do(m => Messenger.Default.Send(new NotificationMessage("CleanDataTerminated")), m => m.SelectedZone == null && Zone.Items.Count == 0);
             Assert.Null(ApplicationSettings.SelectedZoneID);
-            l_arRun.Do(m => Messenger.Default.Send(new NotificationMessage("ReloadDataRequired")), m => Zone.Items.Count == 1);
+            l_arRun.Do(m => Messenger.Default.Send(new NotificationMessage("ReloadDataRequired")), m => Zone.Items.Count == 1 && Zone.Items[0].Lines != null);
             Assert.Equal("L", Zone.Items[0].Lines.Single().Name);
         }
     }
