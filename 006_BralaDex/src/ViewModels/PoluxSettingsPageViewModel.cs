@@ -250,9 +250,18 @@ namespace BralaDex.ViewModels
         {
             IsCommunicatingWithPolux = true;
             // The device is found by the selected device ID among the paired devices, listed
-            // first when this run has not listed them yet; pdPolux is null when no entry matches.
+            // first when this run has not listed them yet; pdPolux is null when no entry matches,
+            // as when the listing fails.
             if (PoluxDevice.Items.Count == 0)
-                await PoluxDevice.UpdateDevicesList();
+            {
+                try
+                {
+                    await PoluxDevice.UpdateDevicesList();
+                }
+                catch (Exception)
+                {
+                }
+            }
             PoluxDevice pdPolux = PoluxDevice.Items.Find(X => X.ID == ApplicationSettings.SelectedDeviceID);
             ResponseCollection response = await PoluxCommunicator.ShowModalPoluxCommunicationPage(App.Locator.NavigationServiceWithModal.NavigationContext, Resources.UpdatingPoluxSettings, ApplicationSettings.PoluxCode, pdPolux, p_arctsCommands);
             IsCommunicatingWithPolux = false;

@@ -16,8 +16,8 @@ namespace BralaDex.ViewModels
 	public class SettingsPageViewModel : ViewModelBase
 	{
 		/// <summary>
-		/// Starting values match the defaults in ApplicationSettings. The constructor then
-		/// overwrites the GPS values with the stored ones.
+		/// Starting values; the constructor overwrites them, like every other setting field,
+		/// with the stored ones.
 		/// </summary>
 		int m_nGPSTimeout = 30;
 		int m_nGPSDesiredAccuray = 50;
@@ -353,6 +353,8 @@ namespace BralaDex.ViewModels
 
 			m_nGPSTimeout = ApplicationSettings.GPSTimeout;
 			m_nGPSDesiredAccuray = ApplicationSettings.GPSDesiredAccuracy;
+			m_bExtendedVisual = ApplicationSettings.ExtendedVisual;
+			m_nExcelCommentPictureHeight = ApplicationSettings.ExcelCommentPictureHeight;
 			
 			// This is a static event, so the handler keeps this instance reachable for as long as
 			// it stays subscribed.

@@ -26,6 +26,8 @@ namespace Android.App
         /// <summary>What Android does at launch: the activity's OnCreate runs on the main thread.</summary>
         public void PerformCreate(Android.OS.Bundle savedInstanceState)
         {
+            // The app's files folder always exists on Android.
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
             Application.SynchronizationContext.Send(_ => OnCreate(savedInstanceState), null);
         }
 

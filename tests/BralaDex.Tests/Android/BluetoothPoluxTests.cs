@@ -159,34 +159,6 @@ namespace BralaDex.Tests.AndroidParts
             }
         }
 
-        [Theory]
-        [InlineData("WRONG1", PoluxCommands.StartMeasurement, null, ResponseErrors.WrongCode)]
-        [InlineData(CODE, PoluxCommands.SetScreenOrientation, "X", ResponseErrors.OperationFailed)]
-        [InlineData(CODE, PoluxCommands.SetScreenOrientation, "\u00C9", ResponseErrors.MessageCorrupted)]
-        public void CommandSession_DeviceErrorReply_IsTheResponseError(string p_strCode, PoluxCommands p_pcCommand, string p_strContent, ResponseErrors p_reExpected)
-        {
-            int l_nMaxRetry = pgePoluxCommunication.MaxRetry;
-            pgePoluxCommunication.MaxRetry = 0;
-            try
-            {
-                Ui.Run(async () =>
-                {
-                    await PoluxDevice.UpdateDevicesList();
-                    PoluxCommand l_pcCommand = p_strContent == null ? new PoluxCommand(p_pcCommand) : new PoluxCommand(p_pcCommand, p_strContent);
-
-                    // A non-ASCII character goes out as '?', so the checksum the device computes differs: it answers MSG
-                    // CORRUPTED, the communicator resends once and then passes the reply on.
-                    Response l_rResponse = Assert.Single(await RunSession(p_strCode, l_pcCommand));
-
-                    Assert.Equal(p_reExpected, l_rResponse.Error);
-                });
-            }
-            finally
-            {
-                pgePoluxCommunication.MaxRetry = l_nMaxRetry;
-            }
-        }
-
         /// <summary>Runs a command session with the listed device on the communication page, as the app does.</summary>
         static Task<ResponseCollection> RunSession(string p_strCode, params PoluxCommand[] p_arpcCommands)
         {

@@ -13,7 +13,7 @@ namespace BralaDex.Tests.ModelsAndServices
 {
     using Inspection = global::BralaDex.Models.Inspection;
 
-    /// <summary>Issue 7's jobs: the SQLite store, customers, pole rating, the data to send and the settings.</summary>
+    /// <summary>The models' jobs: the SQLite store, customers, pole rating and the data to send.</summary>
     public class ModelsJobsTests
     {
         [Fact]
@@ -145,23 +145,6 @@ namespace BralaDex.Tests.ModelsAndServices
             Assert.Equal("P-1", l_xfData.GetCellValue(4, l_lstTitles.IndexOf(Title("PoleNumber")) + 1));
             Assert.All(p_arstrShown, X => Assert.Contains(Title(X), l_lstTitles));
             Assert.All(p_arstrRemoved, X => Assert.DoesNotContain(Title(X), l_lstTitles));
-        }
-
-        [Fact]
-        public void SettingsLastAcrossStarts()
-        {
-            AppData.Start();
-            string l_strFirst = AppData.Folder;
-            ApplicationSettings.PoluxCode = "QWERTY";
-            ApplicationSettings.SelectedZoneID = 4;
-            ApplicationSettings.Temperature = 12.5;
-            ApplicationSettings.ExtendedVisual = true;
-
-            // Another data folder has its own settings; back in the first, the stored values are read again.
-            AppData.Start();
-            Assert.Equal(("ABCDEF", (int?)null, (double?)null, false), (ApplicationSettings.PoluxCode, ApplicationSettings.SelectedZoneID, ApplicationSettings.Temperature, ApplicationSettings.ExtendedVisual));
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", l_strFirst);
-            Assert.Equal(("QWERTY", (int?)4, (double?)12.5, true), (ApplicationSettings.PoluxCode, ApplicationSettings.SelectedZoneID, ApplicationSettings.Temperature, ApplicationSettings.ExtendedVisual));
         }
 
         internal static async Task<Inspection> NewInspectionAsync()

@@ -2,6 +2,8 @@ using System;
 using System.Linq;
 using BralaDex.ViewModels;
 using BralaDex.Views;
+using WELRINEX.Polux.Forms;
+using Xamarin.Forms;
 using Xunit;
 
 namespace BralaDex.Tests.InspectionTabs
@@ -18,6 +20,12 @@ namespace BralaDex.Tests.InspectionTabs
             Environment.SetEnvironmentVariable("BRALADEX_POLUX_CLOCK", p_strClock);
             EditRun l_erRun = EditRun.Start("GENERIC");
             PoluxRun.ChooseDevice(l_erRun);
+            return OpenSettings(l_erRun);
+        }
+
+        /// <summary>Closes the edit page and opens the settings page from the main menu.</summary>
+        private static PoluxSettingsPageViewModel OpenSettings(EditRun l_erRun)
+        {
             l_erRun.Close();
             l_erRun.App.Do(m => m.DisplayMainMenuCommand.Execute(null), m => m.IsMainMenuVisible);
             l_erRun.App.Do(m => m.MainMenuItems[5].Command.Execute(null), m => l_erRun.App.Modals.LastOrDefault() is PoluxSettingsPage);
@@ -46,6 +54,23 @@ namespace BralaDex.Tests.InspectionTabs
                          new object[] { l_pspvmPage.SerialNumber, l_pspvmPage.FirmwareVersion, l_pspvmPage.SelectedSwitchOffDelay, l_pspvmPage.SelectedScreenOrientation, l_pspvmPage.SelectedPusherType, l_pspvmPage.CanHandleFixedPusher });
             Assert.InRange(l_pspvmPage.PoluxTime.Value, new DateTime(2021, 3, 4, 5, 6, 7), new DateTime(2021, 3, 4, 5, 6, 17));
             Ui.Run(() => l_pspvmPage.ClosePageCommand.Execute(null));
+        }
+
+        [Fact]
+        public void WithBluetoothOffReadingCannotOpenTheConnectionAndCancelReturns()
+        {
+            Environment.SetEnvironmentVariable("BRALADEX_BLUETOOTH", "off");
+            EditRun l_erRun = EditRun.Start("GENERIC");
+            InspectionPoluxMeasurementPage l_pgePolux = l_erRun.Tab<InspectionPoluxMeasurementPage>();
+            l_erRun.Do(() => { }, () => EditRun.Bound<bool>(l_pgePolux, "IsUpdateDevicesListFailed"));
+            PoluxSettingsPageViewModel l_pspvmPage = OpenSettings(l_erRun);
+
+            l_erRun.Do(() => l_pspvmPage.LoadSettingsFromPoluxCommand.Execute(null), () => l_erRun.App.Modals.LastOrDefault() is pgePoluxCommunication l_pgeTop
+                && EditRun.Views<Label>(l_pgeTop).Any(X => X.Text == "Unable to open the connection" && ((View)X.Parent).Opacity > 0));
+            l_erRun.Do(() => EditRun.Views<Button>(l_erRun.App.Modals.Last()).Single(X => X.Text == "Cancel").SendClicked(), () => !l_pspvmPage.IsCommunicatingWithPolux);
+
+            Assert.False(l_pspvmPage.AreSettingsLoaded);
+            Assert.True(l_pspvmPage.ClosePageCommand.CanExecute(null));
         }
 
         [Fact]

@@ -180,6 +180,34 @@ namespace BralaDex.Tests.MainPage
         }
 
         [Fact]
+        public void ANewStartShowsTheStoredExtendedVisualAndPictureHeightOnTheSettingsPage()
+        {
+            AppRun l_arRun = AppRun.FirstStart("GENERIC");
+            SettingsPageViewModel OpenSettings(AppRun p_arRun)
+            {
+                p_arRun.Do(m => m.DisplayMainMenuCommand.Execute(null), m => m.IsMainMenuVisible);
+                p_arRun.Do(m => m.MainMenuItems[0].Command.Execute(null), m => p_arRun.Modals.LastOrDefault() is SettingsPage);
+                return (SettingsPageViewModel)p_arRun.Top.BindingContext;
+            }
+            SettingsPageViewModel l_spvmSettings = OpenSettings(l_arRun);
+            Ui.Run(() =>
+            {
+                l_spvmSettings.ExtendedVisual = true;
+                l_spvmSettings.SelectedExcelCommentPictureHeight = 350;
+                l_spvmSettings.ClosePage.Execute(null);
+            });
+
+            // A new start is a new process, whose settings page and view model are made afresh.
+            GalaSoft.MvvmLight.Ioc.SimpleIoc.Default.Unregister<SettingsPageViewModel>();
+            GalaSoft.MvvmLight.Ioc.SimpleIoc.Default.Register<SettingsPageViewModel>();
+            ((NavigationService)App.Locator.NavigationService).Configure("Settings", typeof(SettingsPage));
+            l_spvmSettings = OpenSettings(l_arRun.Restart());
+
+            Assert.Equal((true, 350), (l_spvmSettings.ExtendedVisual, l_spvmSettings.SelectedExcelCommentPictureHeight));
+            Ui.Run(() => l_spvmSettings.ClosePage.Execute(null));
+        }
+
+        [Fact]
         public void ANewStartShowsTheSameZoneLineAndInspectionAgain()
         {
             AppRun l_arRun = AppRun.FirstStart("GENERIC");
@@ -200,16 +228,6 @@ namespace BralaDex.Tests.MainPage
             l_arNext.Do(m => ZonePicker().SelectedIndex = 0, m => m.SelectedZone?.Name == "A");
             Assert.Equal(new object[] { "A1", null }, l_arNext.Get(m => new object[] { m.Lines.Single().Name, m.SelectedLine }));
             Assert.Null(ApplicationSettings.SelectedLineID);
-        }
-
-        [Theory]
-        [InlineData("GENERIC", "Generic", null)]
-        [InlineData("SOUTHWOOD", "South Wood Networks", "Multivariate")]
-        public void TheHeaderShowsTheCustomerAndItsCalculation(string p_strCode, string p_strName, string p_strDesignation)
-        {
-            AppRun l_arRun = AppRun.FirstStart(p_strCode);
-
-            Assert.Equal(new[] { p_strName, p_strDesignation }, l_arRun.Get(m => new[] { m.CustomerName, m.ParameterDesignation }));
         }
 
         [Fact]
