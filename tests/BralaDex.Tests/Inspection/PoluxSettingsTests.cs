@@ -24,12 +24,12 @@ namespace BralaDex.Tests.InspectionTabs
         }
 
         /// <summary>Closes the edit page and opens the settings page from the main menu.</summary>
-        private static PoluxSettingsPageViewModel OpenSettings(EditRun l_erRun)
+        private static PoluxSettingsPageViewModel OpenSettings(EditRun p_erRun)
         {
-            l_erRun.Close();
-            l_erRun.App.Do(m => m.DisplayMainMenuCommand.Execute(null), m => m.IsMainMenuVisible);
-            l_erRun.App.Do(m => m.MainMenuItems[5].Command.Execute(null), m => l_erRun.App.Modals.LastOrDefault() is PoluxSettingsPage);
-            return (PoluxSettingsPageViewModel)l_erRun.App.Top.BindingContext;
+            p_erRun.Close();
+            p_erRun.App.Do(m => m.DisplayMainMenuCommand.Execute(null), m => m.IsMainMenuVisible);
+            p_erRun.App.Do(m => m.MainMenuItems[5].Command.Execute(null), m => p_erRun.App.Modals.LastOrDefault() is PoluxSettingsPage);
+            return (PoluxSettingsPageViewModel)p_erRun.App.Top.BindingContext;
         }
 
         /// <summary>Taps a command of the page, which talks with the device, and waits until it is done.</summary>

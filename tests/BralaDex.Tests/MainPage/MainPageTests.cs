@@ -29,6 +29,14 @@ namespace BralaDex.Tests.MainPage
             p_arRun.Do(m => m.AddLineCommand.Execute(null), m => m.SelectedLine?.Name == p_strLine && m.Inspections != null);
         }
 
+        /// <summary>Opens the settings page from the main menu.</summary>
+        private static SettingsPageViewModel OpenSettings(AppRun p_arRun)
+        {
+            p_arRun.Do(m => m.DisplayMainMenuCommand.Execute(null), m => m.IsMainMenuVisible);
+            p_arRun.Do(m => m.MainMenuItems[0].Command.Execute(null), m => p_arRun.Modals.LastOrDefault() is SettingsPage);
+            return (SettingsPageViewModel)p_arRun.Top.BindingContext;
+        }
+
         private static BindablePicker ZonePicker() => ((ContentPage)Application.Current.MainPage).Content.Descendants().OfType<BindablePicker>().First();
 
         private static List<string> ZoneNamesInDatabase() => Ui.Run(async () => (await App.Locator.DataProvider.GetZonesAsync()).Select(X => X.Name).ToList());
@@ -150,9 +158,7 @@ namespace BralaDex.Tests.MainPage
         public void SettingsChangedOnTheSettingsPageAreStoredAndTakeEffect()
         {
             AppRun l_arRun = AppRun.FirstStart("GENERIC");
-            l_arRun.Do(m => m.DisplayMainMenuCommand.Execute(null), m => m.IsMainMenuVisible);
-            l_arRun.Do(m => m.MainMenuItems[0].Command.Execute(null), m => l_arRun.Modals.LastOrDefault() is SettingsPage);
-            var l_spvmSettings = (SettingsPageViewModel)l_arRun.Top.BindingContext;
+            SettingsPageViewModel l_spvmSettings = OpenSettings(l_arRun);
 
             Ui.Run(() =>
             {
@@ -183,12 +189,6 @@ namespace BralaDex.Tests.MainPage
         public void ANewStartShowsTheStoredExtendedVisualAndPictureHeightOnTheSettingsPage()
         {
             AppRun l_arRun = AppRun.FirstStart("GENERIC");
-            SettingsPageViewModel OpenSettings(AppRun p_arRun)
-            {
-                p_arRun.Do(m => m.DisplayMainMenuCommand.Execute(null), m => m.IsMainMenuVisible);
-                p_arRun.Do(m => m.MainMenuItems[0].Command.Execute(null), m => p_arRun.Modals.LastOrDefault() is SettingsPage);
-                return (SettingsPageViewModel)p_arRun.Top.BindingContext;
-            }
             SettingsPageViewModel l_spvmSettings = OpenSettings(l_arRun);
             Ui.Run(() =>
             {
