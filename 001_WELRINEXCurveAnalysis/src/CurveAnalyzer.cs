@@ -43,7 +43,8 @@ namespace WELRINEX.CurveAnalysis
             /* END_SLOPE0 */
             int nPos = m_arnSmoothForceCurve.Count - 1;
 
-            if (GetDiff(nPos) <= 0)
+            // A curve of one point or none has no end slope.
+            if (nPos > 0 && GetDiff(nPos) <= 0)
             {
                 // go down the slope if values are falling until start.
                 for (;
@@ -52,12 +53,12 @@ namespace WELRINEX.CurveAnalysis
                     nPos--)
                 {
                 }
-                // The loop stops one index past the last falling step (or at -1), so this moves
-                // back to the first point of the falling run.
-                nPos++;
+                // The loop stops at the top the falling run starts from, or at -1 when the whole
+                // curve falls, so the slope then starts at the first point.
+                nPos = Math.Max(nPos, 0);
 
-                // A flat tail ends the backward walk at the curve end; this walks forward over
-                // equal values so the slope starts where the plateau begins.
+                // A curve that never rises ends the backward walk at its start; this walks forward
+                // over equal values so the slope starts where the fall begins.
                 if (GetDiff(nPos) == 0)
                 {
                     // go up the slope if values are equal until end.

@@ -43,11 +43,13 @@ namespace WELRINEX.Polux.Android
 		{
 			if (m_bdDevice == null || m_bdDevice.Address != p_strDeviceID)
 			{
-				m_bdDevice = FindDevice(p_strDeviceID);
+				// The link to the previous device is closed, so the socket is made for this one.
+				CloseSerialPort();
+				m_bdDevice = FindDevice(p_strDeviceID) ?? throw new InvalidOperationException("No paired Bluetooth device has the address " + p_strDeviceID);
 			}
 
-			// The socket is reused across calls and only rebuilt after CloseSerialPort sets it to
-			// null; switching to another address without closing keeps the old socket.
+			// The socket is reused across calls to the same device and only rebuilt after
+			// CloseSerialPort sets it to null.
 			if (m_bsSerial == null)
 			{
 				// The UUID is the standard Serial Port Profile id, so the socket talks to the

@@ -118,7 +118,7 @@ namespace BralaDex.Tests.AndroidParts
                 // Addresses are compared case-sensitively, so the lower-case address is not the paired device's.
                 var l_pcCommunicator = new PoluxCommunicator { Device = new PoluxDevice(ADDRESS.ToLowerInvariant(), "PX05-0042") };
 
-                await Assert.ThrowsAnyAsync<Exception>(l_pcCommunicator.OpenSerialPort);
+                await Assert.ThrowsAsync<InvalidOperationException>(l_pcCommunicator.OpenSerialPort);
                 Assert.False(l_pcCommunicator.IsPortOpened);
 
                 // The failed open is not counted, so opening the right address really opens the port.
@@ -152,6 +152,34 @@ namespace BralaDex.Tests.AndroidParts
 
                 Assert.StartsWith("\x02" + "101PX05-02-0077", l_sbReply.ToString(), StringComparison.Ordinal);
                 Assert.Equal((l_sbReply.Length + 7) / 8, l_nPieces);
+            }
+            finally
+            {
+                l_iPort.CloseSerialPort();
+            }
+        }
+
+        [Fact]
+        public async Task OpenSerialPortAsync_AnotherAddressWhileOpen_TalksToThatDevice()
+        {
+            IPlatformBluetoothSerialPort l_iPort = DependencyService.Get<IPlatformBluetoothSerialPort>(DependencyFetchTarget.NewInstance);
+            await l_iPort.OpenSerialPortAsync(ADDRESS);
+            try
+            {
+                // The Polux V is unpaired and a Polux III, which ends its replies with CR LF, is paired instead.
+                Environment.SetEnvironmentVariable("BRALADEX_POLUX_NAME", "POLUX_3A");
+                Environment.SetEnvironmentVariable("BRALADEX_POLUX_ADDRESS", "00:06:66:C3:00:03");
+                await l_iPort.OpenSerialPortAsync("00:06:66:C3:00:03");
+
+                string l_strFrame = "101123A56";
+                await l_iPort.WriteStringAsync("\x02" + l_strFrame + (l_strFrame.Sum(c => (int)c) & 0xFF).ToString("X2") + "\x03");
+                string l_strReply = "";
+                while (!l_strReply.EndsWith('\x03') && !l_strReply.EndsWith('\n'))
+                {
+                    l_strReply += await l_iPort.ReadStringAsync(CancellationToken.None);
+                }
+
+                Assert.EndsWith("\r\n", l_strReply, StringComparison.Ordinal);
             }
             finally
             {

@@ -35,6 +35,8 @@ namespace BralaDex.Tests.CurveAnalysis
         [InlineData(new[] { 0, 0, 1, 1, 2, 2, 3, 3, 4, 4, 40, 80 }, "PXO")]
         // A gentle fall over the last 6 dots is an end slope, too gentle and short for a drill mark.
         [InlineData(new[] { 0, 20, 40, 60, 80, 100, 120, 140, 160, 180, 200, 200, 199, 199, 198, 198, 197, 197 }, "PXF")]
+        // A steep fall over the last 3 dots is an end slope measured from the top, too short for a drill mark.
+        [InlineData(new[] { 0, 20, 40, 60, 80, 100, 120, 140, 160, 180, 200, 150, 100, 50 }, "PXF")]
         // A deep, wide dip after dot 10 is a cavity.
         [InlineData(new[] { 0, 20, 40, 60, 80, 100, 120, 140, 160, 180, 200, 180, 150, 120, 110, 130, 160, 210, 230 }, "PXC")]
         public void DefectsWithoutDrillMarks_AreReportedWithoutDowngrade(int[] p_arnCurve, string p_strDefects)
