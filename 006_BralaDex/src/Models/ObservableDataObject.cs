@@ -113,8 +113,8 @@ namespace BralaDex.Models
             {
                 IsSaved = false;
                 // The save is started without waiting, so its exceptions are not seen by whoever
-                // set the property.
-                Task.Run( async () => { await SaveAsync(); } );
+                // set the property. It is started here, so the suspend flags are read at once.
+                SaveAsync();
             }
         }
 

@@ -380,8 +380,8 @@ namespace BralaDex.ViewModels
             IsReceiveDatabaseVisible = true;
 
             // The order matters. The current database is backed up locally, then deleted, and only
-            // then downloaded. A download failure after the deletion leaves only that local
-            // backup.
+            // then downloaded. A failure after the backup puts that local backup back.
+            string l_strLocalBackupFilePath = null;
             try
             {
                 // Go To Inspection Directory
@@ -397,7 +397,7 @@ namespace BralaDex.ViewModels
                 await SFTPGoToDirectoryAsync(BACKUP_FOLDER_NAME);
 
                 // Do a backup of current database
-                await App.Locator.DataProvider.BackupDatabaseAsync();
+                l_strLocalBackupFilePath = await App.Locator.DataProvider.BackupDatabaseAsync();
 
                 // Delete current database
                 await App.Locator.DataProvider.DeleteDatabaseAsync();
@@ -416,6 +416,13 @@ namespace BralaDex.ViewModels
                 // Show fail message 
                 ReceiveDatabaseStateSvg = SVG_FAILED;
                 ShowError(Resources.BackupRestoreDownloadDatabaseFailed, l_eException);
+
+                // Put the current database back from its local backup, and reload it
+                if (l_strLocalBackupFilePath != null)
+                {
+                    System.IO.File.Copy(l_strLocalBackupFilePath, App.Locator.DataProvider.DatabaseFilePath, true);
+                    MessengerInstance.Send(new NotificationMessage(this, "ReloadDataRequired"));
+                }
 
                 // Disconnect
                 try

@@ -228,6 +228,10 @@ namespace BralaDex.ViewModels
                     // whole file in memory.
                     using (HttpResponseMessage l_hrmResponse = await l_hcClient.GetAsync(ApplicationSettings.CustomersFileURL, HttpCompletionOption.ResponseHeadersRead))
                     {
+                        // An error status (not found, server error) is a failed download: its page
+                        // is not saved as the customers file.
+                        l_hrmResponse.EnsureSuccessStatusCode();
+
                         using (System.IO.Stream l_sReader = await l_hrmResponse.Content.ReadAsStreamAsync())
                         {
                             // File.OpenWrite does not truncate an existing file. The previous file
@@ -243,8 +247,8 @@ namespace BralaDex.ViewModels
             }
             catch (Exception l_eException)
             {
-                // Any network, stream or file error ends up here and is shown as the download
-                // failure.
+                // Any network, status, stream or file error ends up here and is shown as the
+                // download failure.
                 DownloadFailedMessage = l_eException.Message;
                 IsDownloadFailed = true;
                 l_bOperationSucceed = false;
@@ -265,17 +269,25 @@ namespace BralaDex.ViewModels
 
             // The resource name is the namespace-qualified path of the embedded file, so renaming
             // or moving that file changes it.
-            using (System.IO.Stream l_sReader = l_asmBelmeniaLib.GetManifestResourceStream("BralaDex.Models.Customers.xlsx"))
+            try
             {
-                // File.OpenWrite does not truncate, which relies on the earlier deletion of the
-                // saved file.
-                using (System.IO.FileStream l_sToWrite = System.IO.File.OpenWrite(ApplicationSettings.CustomersFilePath))
+                using (System.IO.Stream l_sReader = l_asmBelmeniaLib.GetManifestResourceStream("BralaDex.Models.Customers.xlsx"))
                 {
-                    await l_sReader.CopyToAsync(l_sToWrite);
+                    // File.OpenWrite does not truncate, which relies on the earlier deletion of the
+                    // saved file.
+                    using (System.IO.FileStream l_sToWrite = System.IO.File.OpenWrite(ApplicationSettings.CustomersFilePath))
+                    {
+                        await l_sReader.CopyToAsync(l_sToWrite);
+                    }
                 }
             }
-            // Exceptions are not caught in this method, so a failure propagates to the caller
-            // instead of returning false.
+            catch (Exception l_eException)
+            {
+                // A missing resource or a file that cannot be written is shown as the failure.
+                DownloadFailedMessage = l_eException.Message;
+                IsDownloadFailed = true;
+                return false;
+            }
             return true;
         }
     }

@@ -151,7 +151,7 @@ namespace BralaDex.ViewModels
         {
             // Connection, login, disconnection and error steps, and the disconnect; awaited before
             // the started and terminated flags are reset, so the send and clean commands are
-            // re-enabled only after the disconnect completes or throws.
+            // re-enabled only after the disconnect completes or fails.
             await base.ResetMessageReceivedAsync();
 
             IsPrepareDataVisible = false;
@@ -334,9 +334,8 @@ namespace BralaDex.ViewModels
 
             var diToSend = new DirectoryInfo(App.Locator.DataProvider.ToSendFolderPath);
 
-            // The loop body deletes the whole to-send folder, not the subfolder being iterated, so
-            // the first pass removes everything; an empty folder with no subfolders is left as is.
-            // Later passes fail and are swallowed.
+            // Each subfolder left by an earlier run is deleted; loose files in the to-send folder
+            // are kept, they are not sent. Deletion errors are swallowed.
             foreach (var diFolder in diToSend.GetDirectories())
             {
                 // Need to run this synchronuously because it freezes on Windows
@@ -344,7 +343,7 @@ namespace BralaDex.ViewModels
                 {
                     try
                     {
-                        diToSend.Delete(true);
+                        diFolder.Delete(true);
                     }
                     catch { }
                 });
@@ -555,8 +554,9 @@ namespace BralaDex.ViewModels
                 CleanStateSvg = SVG_FAILED;
 
                 ShowError(Properties.Resources.SendDataDataCleaningFailed, exError);
-                // On failure IsCleanTerminated stays false, so closing stays disabled and the
-                // clean command too, because HasCleanStarted is already set.
+                // On failure the clean command stays disabled, because HasCleanStarted is already
+                // set, but the page can be closed.
+                IsCleanTerminated = true;
                 return;
             }
 

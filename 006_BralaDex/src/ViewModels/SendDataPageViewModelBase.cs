@@ -443,7 +443,10 @@ namespace BralaDex.ViewModels
             DisconnectStateSvg = SVG_WORKING;
 
             IsErrorVisible = false;
-            await m_sftpConnection.DisconnectAsync();
+            // The session may not be connected (SMB, or already disconnected): its exception is
+            // ignored so the page is reset all the same.
+            try { await m_sftpConnection.DisconnectAsync(); }
+            catch { }
 
             IsGlobalProgressVisible = false;
         }

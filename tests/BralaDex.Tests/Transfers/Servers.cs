@@ -130,14 +130,15 @@ namespace BralaDex.Tests.Transfers
         }
     }
 
-    /// <summary>A file served over HTTP on 127.0.0.1 at any path, until disposed (then the server is down).</summary>
+    /// <summary>A file served over HTTP on 127.0.0.1 at any path, with the given status, until disposed (then the server
+    /// is down).</summary>
     internal sealed class WebFile : IDisposable
     {
         private readonly HttpListener m_hlListener = new HttpListener();
 
         public string Url { get; }
 
-        public WebFile(byte[] p_arbyContent)
+        public WebFile(byte[] p_arbyContent, int p_nStatus = 200)
         {
             TcpListener l_tlFree = new TcpListener(IPAddress.Loopback, 0);
             l_tlFree.Start();
@@ -160,6 +161,7 @@ namespace BralaDex.Tests.Transfers
                     {
                         return;
                     }
+                    l_hlcRequest.Response.StatusCode = p_nStatus;
                     await l_hlcRequest.Response.OutputStream.WriteAsync(p_arbyContent);
                     l_hlcRequest.Response.Close();
                 }

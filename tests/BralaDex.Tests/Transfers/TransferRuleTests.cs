@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using BralaDex.Models;
 using BralaDex.Services;
 using BralaDex.Tests.MainPage;
 using BralaDex.ViewModels;
@@ -7,8 +8,8 @@ using Xunit;
 
 namespace BralaDex.Tests.Transfers
 {
-    /// <summary>The rules the transfers rest on: where the customers file comes from at a start, which step a failed
-    /// send stops at, and how a failed restore is told.</summary>
+    /// <summary>The rules the transfers rest on: where the customers file comes from at a start, what a refused download
+    /// leaves, which step a failed send stops at, and how a failed restore is told.</summary>
     public class TransferRuleTests
     {
         [Fact]
@@ -23,6 +24,22 @@ namespace BralaDex.Tests.Transfers
 
                 Assert.Empty(l_arNext.Asked);
                 Assert.Equal("Generic (server)", l_arNext.Get(m => m.CustomerName));
+            }
+        }
+
+        [Fact]
+        public void ADownloadAnsweredWithAnErrorStatusFailsAndSavesNothing()
+        {
+            AppRun l_arRun = Servers.Start("GENERIC");
+            using (WebFile l_wfServer = new WebFile(System.Text.Encoding.UTF8.GetBytes("Not found"), 404))
+            {
+                ApplicationSettings.CustomersFileURL = l_wfServer.Url;
+                var l_csdvmDownload = Servers.Open<CustomerSettingsDownloadPageViewModel>(l_arRun, 3);
+                l_arRun.Do(m => { }, m => l_csdvmDownload.IsDownloadFailed);
+
+                Assert.Contains("404", l_csdvmDownload.DownloadFailedMessage);
+                Assert.False(ApplicationSettings.CustomersFileExists);
+                l_arRun.Do(m => l_csdvmDownload.GetCustomersFromResourcesCommand.Execute(null), m => l_arRun.Modals.Count == 0);
             }
         }
 
@@ -59,12 +76,17 @@ namespace BralaDex.Tests.Transfers
             ApplicationSettings.BackupServerAddress = Servers.HOST;
             ApplicationSettings.SFTPSubfolderName = Servers.NewFolder();
 
+            l_arRun.Answer("Kept");
+            l_arRun.Do(m => m.AddZoneCommand.Execute(null), m => m.SelectedZone != null);
+
             var l_brvmRestore = Servers.Open<BackupRestorePageViewModel>(l_arRun, 2);
             l_arRun.Answer("OK");
             l_arRun.Do(m => l_brvmRestore.StartRestore.Execute(null), m => l_brvmRestore.IsErrorVisible);
 
             Assert.Equal(new[] { "Failed", "Downloading the database failed" }, new[] { l_brvmRestore.ReceiveDatabaseStateSvg, l_brvmRestore.ErrorTitle });
             Assert.Single(Directory.GetFiles(Path.Combine(l_arRun.DataFolder, "Backup"), "*.db3", SearchOption.AllDirectories));
+            // The database is put back from that local copy.
+            l_arRun.Do(m => { }, m => Zone.Items.Select(X => X.Name).SequenceEqual(new[] { "Kept" }));
             Servers.Close(l_arRun, l_brvmRestore);
         }
     }
