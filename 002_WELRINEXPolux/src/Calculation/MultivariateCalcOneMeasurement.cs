@@ -109,10 +109,12 @@ namespace WELRINEX.Polux.Calculation
         #region Méthodes privées
         /// <summary>
         /// Temperature is clamped to [-20, 10] before scaling, so the factor ranges 0.7 to 1.0; for
-        /// example 0 degrees gives 0.9, and a force of 100 becomes 90. The cast truncates.
+        /// example 0 degrees gives 0.9, and a force of 100 becomes 90. The cast truncates. It starts
+        /// again from the device reading, so a second Compute does not correct twice.
         /// </summary>
         public void CorrectForce(double? p_dTemperature)
         {
+            Force = Measurement.FinalForce;
             if (!p_dTemperature.HasValue)
             {
                 return;
@@ -142,6 +144,7 @@ namespace WELRINEX.Polux.Calculation
         /// </summary>
         public void CorrectMoisture(Species p_sSpecies, int? p_nPoleAge)
         {
+            Moisture = Measurement.Moisture;
             if (!Force.HasValue)
             {
                 return;

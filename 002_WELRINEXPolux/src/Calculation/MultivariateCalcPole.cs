@@ -336,7 +336,8 @@ namespace WELRINEX.Polux.Calculation
             dYbar = 4 * dR * System.Math.Pow(System.Math.Sin(dTeta), 3) / (3 * (2 * dTeta - System.Math.Sin(2 * dTeta)));
             // Neutral-axis distance of the remaining section, measured from the far edge.
             dInew = (dAr*dR - dY * (dYbar + dR)) / (dAr - dY);
-            dIXX = (System.Math.Pow(dR, 4) / 28 * (2 * dTeta - System.Math.Sin(2 * dTeta) + 4 * System.Math.Cos(dTeta) * System.Math.Pow(System.Math.Sin(dTeta), 3)));
+            // Segment's own inertia: the one about the circle's centre less the shift to its centroid.
+            dIXX = (System.Math.Pow(dR, 4) / 8 * (2 * dTeta - System.Math.Sin(2 * dTeta) + 4 * System.Math.Cos(dTeta) * System.Math.Pow(System.Math.Sin(dTeta), 3))) - dY * dYbar * dYbar;
             dIXXCircle = System.Math.PI * System.Math.Pow(dR, 4) / 4;
             // Parallel-axis theorem: whole-circle inertia moved to the new axis minus the
             // segment's.

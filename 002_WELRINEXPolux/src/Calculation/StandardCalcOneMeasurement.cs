@@ -116,7 +116,7 @@ namespace WELRINEX.Polux.Calculation
 			// With YouthFactorYears 5, YouthFactor 3 and age 2, the offset is (5-2)*3 = 9, so
 			// force 50 becomes 59. The 1.3 rule below only applies when there is no offset, for
 			// example 50 becomes 65.
-			int nYouthOffset=StandardCalcParameters.GetYouthForceOffset((int)this.PoleAge);
+			int nYouthOffset=this.PoleAge!=null ? StandardCalcParameters.GetYouthForceOffset((int)this.PoleAge) : 0;
 			if(nYouthOffset>0)
 				this.m_nForceCorrected+=nYouthOffset;
 			else

@@ -592,8 +592,15 @@ namespace WELRINEX.Polux.Calculation
 
             if (Insects && MechDamage)
             {
-                m_prFinalSecurity = PoluxResults.Red;
-                m_prFinalMaintenance = PoluxResults.Red;
+                if (m_prFinalSecurity > PoluxResults.Red)
+                {
+                    m_prFinalSecurity = PoluxResults.Red;
+                }
+
+                if (m_prFinalMaintenance > PoluxResults.Red)
+                {
+                    m_prFinalMaintenance = PoluxResults.Red;
+                }
             }
 
 
@@ -654,6 +661,13 @@ namespace WELRINEX.Polux.Calculation
             m_dMaintSigmaAvgFG = null;
 
             m_dMaintSigmaAvgG = null;
+
+            m_dSecSigmaFR = null;
+            m_dSecSigmaFG = null;
+            m_dSecSigmaG = null;
+            m_dSecSigmaAvgFR = null;
+            m_dSecSigmaAvgFG = null;
+            m_dSecSigmaAvgG = null;
 
 
             m_dSigmaAvg = 0;

@@ -232,6 +232,7 @@ namespace WELRINEX.Polux.Communication
                 m_cCommand = PoluxCommands.WaitPoluxIVMeasurement;
             }
             if (p_strResponse.StartsWith("02 ")
+                && p_strResponse.Length >= 37
                 && p_strResponse[6] == ' '
                 && p_strResponse[13] == ' '
                 && p_strResponse[15] == ' '
@@ -261,7 +262,9 @@ namespace WELRINEX.Polux.Communication
                 m_bChecksumValid = strChecksum.CompareTo(m_strChecksum) == 0;
             }
 
-            m_bChecksumValid = true;
+            // The non-standard POLUX-IV replies above carry no checksum of their own.
+            if (IsPoluxIVCommand)
+                m_bChecksumValid = true;
         }
 
         protected void Initialize(PoluxCommands p_cCommand, string p_strCode, string p_strContent)

@@ -246,15 +246,24 @@ namespace WELRINEX.Polux.Communication
         /// </summary>
         public void StartListen()
         {
-            // A new token source is made for each listen. The background loop disposes of it and
-            // clears it when ReadAsync returns, so StopListen must not be relied on after
-            // ListenEnded.
-            m_ctsReadCancellationTokenSource = new CancellationTokenSource();
+            // A new token source is made for each listen. The background loop disposes of it when
+            // ReadAsync returns, and clears the field only while it still holds this listen's
+            // source, so StopListen must not be relied on after ListenEnded.
+            CancellationTokenSource l_ctsCancel = new CancellationTokenSource();
+            m_ctsReadCancellationTokenSource = l_ctsCancel;
             Task.Run(async () =>
             {
-                await ReadAsync(m_ctsReadCancellationTokenSource.Token);
-                m_ctsReadCancellationTokenSource.Dispose();
-                m_ctsReadCancellationTokenSource = null;
+                try
+                {
+                    await ReadAsync(l_ctsCancel.Token);
+                }
+                catch (Exception)
+                {
+                    // A failed read, e.g. on a port closed while listening, ends the listen.
+                    m_bIsListening = false;
+                }
+                Interlocked.CompareExchange(ref m_ctsReadCancellationTokenSource, null, l_ctsCancel);
+                l_ctsCancel.Dispose();
 
                 Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
                 {
@@ -355,10 +364,9 @@ namespace WELRINEX.Polux.Communication
         public void CloseSerialPort()
         {
             // The count is always decremented, even when the port is not open. The physical link
-            // is closed on the first call that finds it open, not only when the count reaches
-            // zero.
+            // is closed only when the count comes back to zero, so nested opens keep it.
             m_nOpenCloseCounter--;
-            if (!m_bIsPortOpened) return;
+            if (m_nOpenCloseCounter > 0 || !m_bIsPortOpened) return;
 
             if (m_iSerialPort != null)
             {

@@ -469,13 +469,11 @@ namespace WELRINEX.Polux.Communication
                 case PoluxCommands.ClearMeasurementsMemory:
                     return ResponseResultTypes.OKFailed;
 
-                // FactoryReset is typed as Integer, unlike the other reset commands, which are
-                // typed as OK/Failed.
                 case PoluxCommands.FactoryReset:
-                    return ResponseResultTypes.Integer;
+                    return ResponseResultTypes.OKFailed;
 
                 case PoluxCommands.GetAutoSwitchOffTime:
-                    return ResponseResultTypes.OKFailed;
+                    return ResponseResultTypes.Integer;
 
                 case PoluxCommands.GetCalibrationDate:
                     return ResponseResultTypes.DateTime;

@@ -134,9 +134,9 @@ namespace WELRINEX.Polux.Measurement
 				int nShortStarted = 14;
 
 				// The spread is measured only over values from index 14 on. It needs at least 16
-				// values to avoid dividing by zero when Count - 14 - 1 is 0. With exactly 15
-				// values the divisor is 0, which gives NaN or Infinity.
-				if (SmoothForceValues.Count > nShortStarted)
+				// values, since with exactly 15 the divisor Count - 14 - 1 is 0; with fewer the
+				// weight stays 1.
+				if (SmoothForceValues.Count > nShortStarted + 1)
 				{
 					double dSum = 0;
 					for (int i = nShortStarted; i < SmoothForceValues.Count; i++)
@@ -413,7 +413,8 @@ namespace WELRINEX.Polux.Measurement
 			}
 
 			m_nTemperature = Convert.ToInt32(arstrSplit[nIndex++], CultureInfo.InvariantCulture);
-			m_nTilt = Convert.ToInt32(arstrSplit[nIndex++], CultureInfo.InvariantCulture);
+			// A tilt that the device gave as no number is stored as an empty field.
+			m_nTilt = BaseMessage.GetIntValue(arstrSplit[nIndex++]);
 			m_nScrewPower = Convert.ToInt32(arstrSplit[nIndex++], CultureInfo.InvariantCulture);
 
 			m_mvScrewPower = new MeasValues(arstrSplit[nIndex++], MeasValues.MeasTypes.ScrewPower);
@@ -531,8 +532,8 @@ namespace WELRINEX.Polux.Measurement
 		/// <summary>
 		/// Returns a warning for IDs at or below the last index stored for this serial in the
 		/// application properties, or null when there are none. When asked, it stores the highest
-		/// index checked, even if that is lower than the stored one, and saves it in the background
-		/// without waiting.
+		/// index checked when it is above the stored one, and saves it in the background without
+		/// waiting.
 		/// </summary>
 		public static string GetAldreadyDownloadedMeasurementsMessage(string p_strSerial, bool p_bUpdateLastIndex, params PoluxMeasurement[] p_arpmToCheck)
 		{
@@ -552,7 +553,7 @@ namespace WELRINEX.Polux.Measurement
 				nIndexStart = (int)Application.Current.Properties[p_strSerial];
 				if (p_bUpdateLastIndex)
 				{
-					Application.Current.Properties[p_strSerial] = lstIndices.Max();
+					Application.Current.Properties[p_strSerial] = Math.Max(nIndexStart, lstIndices.Max());
 					bForceSaving = true;
 				}
 			}

@@ -46,7 +46,7 @@ namespace BralaDex.Tests.Polux
         [Fact]
         public void MultivariateCalculationUsesTheSpeciesWorkbook()
         {
-            var l_mcpPole = new MultivariateCalcPole { SpeciesID = "SouthernPine", PoleAge = 20, PoleLength = 12, Circumference = 110, Temperature = 10 };
+            var l_mcpPole = new MultivariateCalcPole { SpeciesID = "SouthernPine", PoleAge = 20, PoleLength = 12, Circumference = 110, Temperature = 0 };
             l_mcpPole.AddMeasurement(new PoluxMeasurement(150, 30));
             l_mcpPole.AddMeasurement(new PoluxMeasurement(150, 30));
 
@@ -62,6 +62,9 @@ namespace BralaDex.Tests.Polux
             Assert.InRange(l_dSound, 36.8, 55.2);
             Assert.Equal(l_dSound, l_mcpPole.SigmaAvgWithoutDCalc.Value, 6);
             Assert.True(l_mcpPole.SigmaAvg < l_dSound);
+            // A 5 cm notch on 110 cm leaves 79.7 % of the section modulus: 4000.46 psi (26.2 MPa) times 0.203 is lost.
+            Assert.Equal(5.32, l_dSound - l_mcpPole.SigmaAvg.Value, 2);
+            Assert.Equal(135, l_mcpPole.GetCorrectedForce(0));
             Assert.Equal(l_mcpPole.SigmaAvg >= 36.8 ? PoluxResults.Green : PoluxResults.Orange, l_mcpPole.MaintenanceAvg);
             Assert.Equal(l_mcpPole.MaintenanceAvg, l_mcpPole.GetResult(0));
         }

@@ -38,6 +38,9 @@ namespace BralaDex.Tests.Polux
             public async Task<string> ReadStringAsync(CancellationToken p_ctToken) => await s_chReplies.Reader.ReadAsync(p_ctToken);
             public void CloseSerialPort() { }
 
+            /// <summary>Reads fail from now on, as on a link that broke.</summary>
+            public static void Fail() => s_chReplies.Writer.TryComplete(new System.IO.IOException("Connection reset"));
+
             public Task WriteStringAsync(string p_strValue)
             {
                 lock (Sent) Sent.Add(p_strValue);
@@ -265,9 +268,11 @@ namespace BralaDex.Tests.Polux
         [InlineData(PoluxCommands.GetSerialNumber, "XX05-01-0042")]
         [InlineData(PoluxCommands.GetCode, "??????")]
         [InlineData(PoluxCommands.GetTotalMeasurementCount, "12A")]
+        [InlineData(PoluxCommands.GetSerialNumber, "02 001 000123 1 01")]
         public void NeedsResetReplyStopsTheSessionUntilCancelled(PoluxCommands p_pcCommand, string p_strReply)
         {
-            WithDevice(p_strSent => Reply(p_strSent, p_strReply), async p_inNavigation =>
+            // A reply that begins "02 " is taken as is, as a Polux IV code reply cut short.
+            WithDevice(p_strSent => p_strReply.StartsWith("02 ") ? Frame(p_strReply) : Reply(p_strSent, p_strReply), async p_inNavigation =>
             {
                 Task<ResponseCollection> l_tSession = PoluxCommunicator.ShowModalPoluxCommunicationPage(p_inNavigation, "Session", "ABC123", s_pdDevice,
                     Commands(p_pcCommand, PoluxCommands.GetSerialNumber));
@@ -281,6 +286,64 @@ namespace BralaDex.Tests.Polux
 
                 Assert.Equal(ResponseErrors.PoluxNeedsReset, l_rcResponses.Single().Error);
                 Assert.Single(ScriptedPort.Sent);
+            });
+        }
+
+        [Fact]
+        public void ReplyWithAWrongChecksumIsRetriedThenKeptAsFailed()
+        {
+            // The checksum of 101PX05-01-0042 is 20.
+            WithDevice(p_strSent => "\x02" + "101PX05-01-0042" + "21" + "\x03", async p_inNavigation =>
+            {
+                ResponseCollection l_rcResponses = await PoluxCommunicator.ShowModalPoluxCommunicationPage(p_inNavigation, "Session", "ABC123", s_pdDevice,
+                    Commands(PoluxCommands.GetSerialNumber));
+
+                Assert.False(l_rcResponses.Succeed);
+                Assert.Equal(pgePoluxCommunication.MaxRetry + 1, ScriptedPort.Sent.Count);
+            });
+        }
+
+        [Theory]
+        [InlineData(PoluxCommands.GetAutoSwitchOffTime, "9999", ResponseErrors.WrongResult)]
+        [InlineData(PoluxCommands.FactoryReset, "OK", ResponseErrors.None)]
+        public void OnlyNumberRepliesAreCheckedAgainstTheLimits(PoluxCommands p_pcCommand, string p_strReply, ResponseErrors p_reError)
+        {
+            WithDevice(p_strSent => Reply(p_strSent, p_strReply), async p_inNavigation =>
+            {
+                Task<ResponseCollection> l_tSession = PoluxCommunicator.ShowModalPoluxCommunicationPage(p_inNavigation, "Session", "ABC123", s_pdDevice,
+                    new CommandToSend("Limits", new PoluxCommand(p_pcCommand), false, 0, 600));
+
+                await Ui.Until(() => l_tSession.IsCompleted);
+                Assert.Equal(p_reError, l_tSession.Result.Single().Error);
+            });
+        }
+
+        [Fact]
+        public void FailedReadEndsTheSession()
+        {
+            WithDevice(p_strSent => { ScriptedPort.Fail(); return null; }, async p_inNavigation =>
+            {
+                Task<ResponseCollection> l_tSession = PoluxCommunicator.ShowModalPoluxCommunicationPage(p_inNavigation, "Session", "ABC123", s_pdDevice,
+                    Commands(PoluxCommands.GetSerialNumber));
+
+                await Ui.Until(() => l_tSession.IsCompleted);
+                Assert.Empty(l_tSession.Result);
+            });
+        }
+
+        [Fact]
+        public void NestedOpeningsKeepThePortOpenUntilTheLastClosing()
+        {
+            WithDevice(DeviceAnswer, async p_inNavigation =>
+            {
+                var l_pcCommunicator = new PoluxCommunicator { Device = s_pdDevice };
+
+                await l_pcCommunicator.OpenSerialPort();
+                await l_pcCommunicator.OpenSerialPort();
+                l_pcCommunicator.CloseSerialPort();
+                Assert.True(l_pcCommunicator.IsPortOpened);
+                l_pcCommunicator.CloseSerialPort();
+                Assert.False(l_pcCommunicator.IsPortOpened);
             });
         }
 

@@ -13,12 +13,12 @@ namespace BralaDex.Tests.Polux
     {
         /// <summary>A GetMeasurement content: ID, time, date, [error, fixation step,] temperature, tilt, screw power,
         /// then 100 screw power, 60 moisture, 50 force and 50 pins power values of 3 digits.</summary>
-        internal static string Content(bool p_bWithErrorAndStep, int p_nForce = 100, int p_nRoughMoisture = 99)
+        internal static string Content(bool p_bWithErrorAndStep, int p_nForce = 100, int p_nRoughMoisture = 99, int p_nForceZeros = 0)
         {
             string Values(int p_nCount, int p_nValue, int p_nZeros = 0) =>
                 string.Concat(Enumerable.Repeat($"{p_nValue:000}", p_nCount - p_nZeros).Concat(Enumerable.Repeat("000", p_nZeros)));
             return "PX000042" + "101530" + "24062022" + (p_bWithErrorAndStep ? "0302" : "") + "018" + "004" + "055"
-                + Values(100, 40, 20) + Values(60, p_nRoughMoisture, 20) + Values(50, p_nForce) + Values(50, 150, 10);
+                + Values(100, 40, 20) + Values(60, p_nRoughMoisture, 20) + Values(50, p_nForce, p_nForceZeros) + Values(50, 150, 10);
         }
 
         [Theory]
@@ -66,6 +66,12 @@ namespace BralaDex.Tests.Polux
             Assert.Equal(p_dForceFactor, l_pmReloaded.ForceFactor);
             Assert.Equal(l_pmMeasurement.FirmwareVersion, l_pmReloaded.FirmwareVersion);
             Assert.Equal(l_pmMeasurement.FinalForce, l_pmReloaded.FinalForce);
+        }
+
+        [Fact]
+        public void ForceOfAReadingStoppedAfterFifteenValuesIsItsLevel()
+        {
+            Assert.Equal(100, new PoluxMeasurement(Content(true, 100, 99, 35), null, null).FinalForce);
         }
 
         [Fact]
