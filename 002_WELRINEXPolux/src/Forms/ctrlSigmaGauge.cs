@@ -11,7 +11,7 @@ namespace WELRINEX.Polux.Forms
     {
         #region Variables
         /// <summary>
-        /// Values above this pin the marker to the right edge of the gauge.
+        /// Values above this and GreenSigma pin the marker to the right edge of the gauge.
         /// </summary>
         private const double MAX_VALUE = 60.0;
 
@@ -69,7 +69,9 @@ namespace WELRINEX.Polux.Forms
         /// </summary>
         private readonly BoxView m_bvMarker = new BoxView()
         {
-            BackgroundColor = Color.Black
+            BackgroundColor = Color.Black,
+            // Hidden until a value is set, as for a null value.
+            IsVisible = false
         };
 
         #endregion
@@ -393,19 +395,26 @@ namespace WELRINEX.Polux.Forms
             {
                 // With defaults, 22.5 gives 0.25 + 7.5 * (0.25 / 15) = 0.375. The marker only
                 // moves rightwards as the value grows while 0 < OrangeSigma < LightGreenSigma <
-                // MAX_VALUE holds.
+                // GreenSigma holds.
                 double dTransformFactor = 0.250 / (dLightGreenSigma - dOrangeSigma);
                 double dTempValue = (double)m_dValue - dOrangeSigma;
                 dPosition = 0.250 + dTempValue * dTransformFactor;
             }
-            else if (m_dValue <= MAX_VALUE)
+            else if (m_dValue <= dGreenSigma)
             {
-                // The span from LightGreenSigma up to MAX_VALUE fills the right half, across both
-                // the light green and green bands. With defaults, 45 gives 0.5 + 15 * (0.5 / 30) =
-                // 0.75.
-                double dTransformFactor = 0.500 / (MAX_VALUE - dLightGreenSigma);
+                // The light green band spans LightGreenSigma to GreenSigma. With defaults, 37.5
+                // gives 0.5 + 7.5 * (0.25 / 15) = 0.625, and 45 gives 0.75.
+                double dTransformFactor = 0.250 / (dGreenSigma - dLightGreenSigma);
                 double dTempValue = (double)m_dValue - dLightGreenSigma;
                 dPosition = 0.500 + dTempValue * dTransformFactor;
+            }
+            else if (m_dValue <= MAX_VALUE)
+            {
+                // The green band spans GreenSigma to MAX_VALUE. With defaults, 52.5 gives 0.75 +
+                // 7.5 * (0.25 / 15) = 0.875.
+                double dTransformFactor = 0.250 / (MAX_VALUE - dGreenSigma);
+                double dTempValue = (double)m_dValue - dGreenSigma;
+                dPosition = 0.750 + dTempValue * dTransformFactor;
             }
             else
             {

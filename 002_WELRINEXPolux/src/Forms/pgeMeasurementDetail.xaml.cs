@@ -91,9 +91,8 @@ namespace WELRINEX.Polux.Forms
 
 			m_cmdClose.Source = SVGResourceNameToImageSourceConverter.GetImageSource("Close");
 
-			LocalStrings.CultureChanged += LocalStrings_CultureChanged;
 			// Called once by hand so the captions are filled in the current language before the
-			// page first appears. Later culture changes come through the event.
+			// page first appears. Later culture changes come through the event while it is shown.
 			LocalStrings_CultureChanged(this, EventArgs.Empty);
 
 			// Charts stack in rows of m_grdCharts. Each gets 300 when there are two and 400 when
@@ -189,6 +188,19 @@ namespace WELRINEX.Polux.Forms
 			}
 
 			return false;
+		}
+
+		protected override void OnAppearing()
+		{
+			base.OnAppearing();
+			// Released when the page disappears, so the static event does not keep a closed page.
+			LocalStrings.CultureChanged += LocalStrings_CultureChanged;
+		}
+
+		protected override void OnDisappearing()
+		{
+			base.OnDisappearing();
+			LocalStrings.CultureChanged -= LocalStrings_CultureChanged;
 		}
 
 		private void LocalStrings_CultureChanged(object sender, EventArgs e)

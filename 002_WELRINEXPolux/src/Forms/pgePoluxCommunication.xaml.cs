@@ -90,15 +90,14 @@ namespace WELRINEX.Polux.Forms
         #region Constructor
 
         /// <summary>
-        /// Culture handler is subscribed and then called once by hand, so the labels get their
-        /// texts before any culture change happens. The completion source is optional; when given,
-        /// it receives the response collection once the page has been popped.
+        /// Culture handler is called once by hand, so the labels get their texts before any culture
+        /// change happens; it is subscribed while the page is shown. The completion source is
+        /// optional; when given, it receives the response collection once the page has been popped.
         /// </summary>
         public pgePoluxCommunication(string p_strTitle, string p_strPoluxCode, PoluxDevice p_pdDevice, TaskCompletionSource<ResponseCollection> p_tcsTerminated = null)
         {
             InitializeComponent();
 
-            LocalStrings.CultureChanged += Localization_CultureChanged;
             Localization_CultureChanged(this, EventArgs.Empty);
 
             Title = p_strTitle;
@@ -361,11 +360,12 @@ namespace WELRINEX.Polux.Forms
         /// </summary>
         /// <param name="p_lblToUpdate">Label to update</param>
         /// <param name="p_rValue">Response received</param>
-        private void UpdateRealTimeValue(Label p_lblToUpdate, Response p_rValue)
+        /// <param name="p_dFactor">Factor applied to the value, e.g. the force factor</param>
+        private void UpdateRealTimeValue(Label p_lblToUpdate, Response p_rValue, double p_dFactor = 1)
         {
             // Invalid readings show "--" and never the last value received.
             if (p_rValue.IsValid)
-                p_lblToUpdate.Text = p_rValue.IntContent.ToString();
+                p_lblToUpdate.Text = ((int)(p_rValue.IntContent * p_dFactor)).ToString();
             else
                 p_lblToUpdate.Text = "--";
         }
@@ -402,13 +402,13 @@ namespace WELRINEX.Polux.Forms
         private async Task SetBluetoothName()
         {
             m_lblCurrentTask.Text = m_arcCommandsToSend[m_nCurrentCommand].Caption;
-            // The index moves past the SetBluetoothName entry, so the name is read from the
-            // content of the command that follows it in the list.
+            // The name is the content of the SetBluetoothName entry; the index then moves past it.
+            string l_strName = m_arcCommandsToSend[m_nCurrentCommand].Command.Content;
             m_nCurrentCommand++;
 
             try
             {
-                await m_pcCommunicator.SetBluetoothName(m_arcCommandsToSend[m_nCurrentCommand].Command.Content);
+                await m_pcCommunicator.SetBluetoothName(l_strName);
             }
             catch (Exception ex)
             {
@@ -424,7 +424,11 @@ namespace WELRINEX.Polux.Forms
                 Device.BeginInvokeOnMainThread(() => m_pcCommunicator.PortClosed += m_ehPortClosed);
             }
 
-            await OpenSerialPort();
+            // With no command left after the renaming, the page ends here.
+            if (m_nCurrentCommand < m_arcCommandsToSend.Count)
+                await OpenSerialPort();
+            else
+                Terminate();
         }
         private void SetCurrentTaskIcon(string p_strSvg)
         {
@@ -437,6 +441,9 @@ namespace WELRINEX.Polux.Forms
         protected override void OnAppearing()
         {
             base.OnAppearing();
+
+            // Released when the page disappears, so the static event does not keep a closed page.
+            LocalStrings.CultureChanged += Localization_CultureChanged;
 
             // In real-time mode the firmware and force-factor queries are put in front of the
             // queue so the force factor is known before reading. Two inserts at index 0 leave
@@ -455,6 +462,11 @@ namespace WELRINEX.Polux.Forms
             // Not awaited; open errors are caught inside OpenSerialPort and shown as a retry
             // warning.
             OpenSerialPort();
+        }
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            LocalStrings.CultureChanged -= Localization_CultureChanged;
         }
         #endregion
 
@@ -564,7 +576,8 @@ namespace WELRINEX.Polux.Forms
                 // validated or stored in the response collection.
                 if (m_bShowRealTime)
                 {
-                    if (p_cargMessage.ResponseReceived.IsRealTime)
+                    // The force factor reply is real-time too, but it sets the factor below.
+                    if (p_cargMessage.ResponseReceived.IsRealTime && p_cargMessage.ResponseReceived.Command != PoluxCommands.GetForceFactor)
                     {
                         if (m_grdRealTime.Opacity == 0)
                             m_grdRealTime.Opacity = 1;
@@ -572,7 +585,7 @@ namespace WELRINEX.Polux.Forms
                         switch (p_cargMessage.ResponseReceived.Command)
                         {
                             case PoluxCommands.ReadForce:
-                                UpdateRealTimeValue(m_lblRealTimeForceValue, p_cargMessage.ResponseReceived);
+                                UpdateRealTimeValue(m_lblRealTimeForceValue, p_cargMessage.ResponseReceived, m_dForceFactor);
                                 break;
                             case PoluxCommands.ReadMoisture:
                                 UpdateRealTimeValue(m_lblRealTimeMoistureValue, p_cargMessage.ResponseReceived);
@@ -620,10 +633,10 @@ namespace WELRINEX.Polux.Forms
                                 // Stays on screen with no automatic continuation; the session goes
                                 // no further unless the user cancels.
                                 StartWarning(LocalStrings.GetString("pgePoluxCommunication.PoluxNeedsResetTitle"), LocalStrings.GetString("pgePoluxCommunication.PoluxNeedsResetMessage"), null, StopListen, 0, false);
+                                bDoNextAction = false;
                             }
-                            // Processing also stops when the reset warning is ignored, since no
-                            // next action is started.
-                            bDoNextAction = false;
+                            // When the reset warning is ignored, the session goes on with the
+                            // next command.
                             break;
                         default:
                             break;

@@ -150,10 +150,12 @@ namespace BralaDex.Tests.Polux
             });
         }
 
-        [Fact]
-        public void LivePageShowsForceMoistureAndTemperature()
+        [Theory]
+        [InlineData("700", "280")]
+        [InlineData("350", "140")]
+        public void LivePageShowsForceMoistureAndTemperature(string p_strForceFactor, string p_strForce)
         {
-            WithDevice(DeviceAnswer, async p_inNavigation =>
+            WithDevice(p_strSent => CommandOf(p_strSent) == (int)PoluxCommands.GetForceFactor ? Reply(p_strSent, p_strForceFactor) : DeviceAnswer(p_strSent), async p_inNavigation =>
             {
                 var l_pgePage = new pgePoluxCommunication("Live", "ABC123", s_pdDevice) { ShowRealTime = true, LoopInterval = 50 };
                 l_pgePage.AddCommand("Force", PoluxCommands.ReadForce);
@@ -162,7 +164,7 @@ namespace BralaDex.Tests.Polux
 
                 await p_inNavigation.PushModalAsync(l_pgePage);
                 string[] Values() => new[] { "Force", "Moisture", "Temperature" }.Select(X => l_pgePage.FindByName<Label>($"m_lblRealTime{X}Value").Text).ToArray();
-                await Ui.Until(() => Values().SequenceEqual(new[] { "140", "45", "21" }));
+                await Ui.Until(() => Values().SequenceEqual(new[] { p_strForce, "45", "21" }));
                 Assert.Equal(1, l_pgePage.FindByName<Grid>("m_grdRealTime").Opacity, 6);
                 int l_nSent = ScriptedPort.Sent.Count;
                 await Ui.Until(() => ScriptedPort.Sent.Count > l_nSent + 3);
@@ -198,17 +200,34 @@ namespace BralaDex.Tests.Polux
             });
         }
 
-        [Fact]
-        public void ChartMadeWithItsMeasurementDrawsIt()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ChartMadeWithItsMeasurementDrawsIt(bool p_bNoPinsPowerRead)
         {
             Ui.Run(async () =>
             {
-                var l_pcChart = new PoluxChart(new PoluxMeasurement(150, 30)) { HeightRequest = 300 };
+                // A device record whose pins power values are unreadable gives no pins power samples.
+                string l_strContent = MeasurementTests.Content(true);
+                var l_pmMeasurement = p_bNoPinsPowerRead ? new PoluxMeasurement(l_strContent.Substring(0, l_strContent.Length - 150) + new string('?', 150), null, null) : new PoluxMeasurement(150, 30);
+                var l_pcChart = new PoluxChart(l_pmMeasurement) { HeightRequest = 300 };
                 var l_pgePage = new ContentPage { Content = l_pcChart };
 
                 await PoluxHost.Start().PushModalAsync(l_pgePage);
 
                 Assert.True(ForceCurveDrawn(l_pcChart));
+            });
+        }
+
+        [Fact]
+        public void GaugeMarksAValueAtGreenSigmaAtTheGreenBandsEdgeAndNoneWithoutValue()
+        {
+            Ui.Run(() =>
+            {
+                var l_csgGauge = new ctrlSigmaGauge { OrangeSigma = 15, LightGreenSigma = 30, GreenSigma = 50, Value = 50 };
+
+                Assert.Equal(0.75, AbsoluteLayout.GetLayoutBounds(l_csgGauge.Children.Last()).X, 6);
+                Assert.False(new ctrlSigmaGauge().Children.Last().IsVisible);
             });
         }
 
@@ -303,6 +322,23 @@ namespace BralaDex.Tests.Polux
             });
         }
 
+        [Fact]
+        public void IgnoredNeedsResetReplyLetsTheSessionGoOn()
+        {
+            WithDevice(p_strSent => CommandOf(p_strSent) == (int)PoluxCommands.GetCode ? Reply(p_strSent, "??????") : DeviceAnswer(p_strSent), async p_inNavigation =>
+            {
+                var l_tcsSession = new TaskCompletionSource<ResponseCollection>();
+                var l_pgePage = new pgePoluxCommunication("Session", "ABC123", s_pdDevice, l_tcsSession) { IgnorePoluxNeedsReset = true };
+                l_pgePage.AddCommand("Code", PoluxCommands.GetCode);
+                l_pgePage.AddCommand("Serial number", PoluxCommands.GetSerialNumber);
+
+                await p_inNavigation.PushModalAsync(l_pgePage);
+                await Ui.Until(() => l_tcsSession.Task.IsCompleted);
+
+                Assert.Equal(new[] { ResponseErrors.PoluxNeedsReset, ResponseErrors.None }, l_tcsSession.Task.Result.Select(X => X.Error));
+            });
+        }
+
         [Theory]
         [InlineData(PoluxCommands.GetAutoSwitchOffTime, "9999", ResponseErrors.WrongResult)]
         [InlineData(PoluxCommands.FactoryReset, "OK", ResponseErrors.None)]
@@ -347,8 +383,9 @@ namespace BralaDex.Tests.Polux
             });
         }
 
-        [Fact]
-        public void BluetoothNameIsSetBeforeListeningThenTheSessionGoesOn()
+        [InlineData(true)]
+        [InlineData(false)]
+        public void BluetoothNameIsSetBeforeListeningThenTheSessionGoesOn(bool p_bThenSerialNumber)
         {
             WithDevice(p_strSent =>
             {
@@ -361,12 +398,13 @@ namespace BralaDex.Tests.Polux
                 }
             }, async p_inNavigation =>
             {
+                CommandToSend[] l_arctsCommands = { new CommandToSend("Bluetooth name", new PoluxCommand(PoluxCommands.SetBluetoothName, "PX05-Pole tester"), false),
+                    new CommandToSend("Serial number", new PoluxCommand(PoluxCommands.GetSerialNumber), false) };
                 ResponseCollection l_rcResponses = await PoluxCommunicator.ShowModalPoluxCommunicationPage(p_inNavigation, "Rename", "ABC123", s_pdDevice,
-                    new CommandToSend("Bluetooth name", new PoluxCommand(PoluxCommands.SetBluetoothName), false),
-                    new CommandToSend("Serial number", new PoluxCommand(PoluxCommands.GetSerialNumber, "PX05-Pole tester"), false));
+                    l_arctsCommands.Take(p_bThenSerialNumber ? 2 : 1).ToArray());
 
                 Assert.Equal(new[] { "$$$", "SN,PX05-Pole tester\r\n", "---\r\n" }, ScriptedPort.Sent.Take(3));
-                Assert.Equal("PX05-01-0042", l_rcResponses.Single().Content);
+                Assert.Equal(p_bThenSerialNumber ? new[] { "PX05-01-0042" } : new string[0], l_rcResponses.Select(X => X.Content));
             });
         }
 

@@ -499,11 +499,11 @@ namespace WELRINEX.Polux.Forms.Controls
                     if (p_mtMeasureToDraw != ChartTypes.PinsPower)
                         p_scCanvas.DrawPath(measurePath, paint);
 
-                    if (p_mtMeasureToDraw == ChartTypes.PinsPower)
+                    if (p_mtMeasureToDraw == ChartTypes.PinsPower && iRange > 0)
                     {
                         // The fill path copies the curve, goes along the bottom to the left axis
                         // and back up to the first sample, giving a closed area under the pins
-                        // power curve; an empty list leaves no point 0 to return to.
+                        // power curve; an empty list has no point 0 to return to, so nothing is filled.
                         using (SKPath fillPath = new SKPath(measurePath))
                         {
                             fillPath.LineTo(m_skpGraphBottomLeft);

@@ -72,7 +72,7 @@ namespace WELRINEX.Polux.Forms.Converters{
                     }
                     return;
                 }
-                else if (p_objParameters is int || p_objParameters is double){
+                else if (p_objParameters is int || p_objParameters is double || p_objParameters is OnPlatform<double>){
                     var l_pOnPlatform = p_objParameters as OnPlatform<double>;
                     if (l_pOnPlatform != null){
                         Height = System.Convert.ToInt32(l_pOnPlatform.Default, CultureInfo.InvariantCulture);
@@ -126,6 +126,10 @@ namespace WELRINEX.Polux.Forms.Converters{
 
             SKSvg l_pSVG = new SKSvg();
             using (var l_pStream = l_pAssembly.GetManifestResourceStream(l_strResourceName)){
+                // A name that matches no embedded image gives no image.
+                if (l_pStream == null){
+                    return null;
+                }
                 // Mappings are plain text replacements over the whole SVG source, applied in
                 // dictionary order, so one replacement's output can be matched by a later one.
                 if (l_pOptions.ColorMapping.Count > 0){
@@ -160,12 +164,16 @@ namespace WELRINEX.Polux.Forms.Converters{
             // the right or bottom edge.
             var l_pBitmap = new SKBitmap((int)l_nWidth2, (int)l_nHeight, false);
 
-            var l_pCanvas = new SKCanvas(l_pBitmap);
-            // Cleared to transparent so areas the picture does not cover stay see-through.
-            l_pCanvas.Clear(SKColors.Transparent);
-            var l_pPaint = new SKPaint();
-            l_pPaint.ColorFilter = l_pFilter;
-            l_pCanvas.DrawPicture(l_pSVG.Picture, ref l_pMatrix, l_pPaint);
+            // Only the bitmap is handed out; the other Skia objects are released once drawn.
+            using (var l_pCanvas = new SKCanvas(l_pBitmap))
+            using (var l_pPaint = new SKPaint()){
+                // Cleared to transparent so areas the picture does not cover stay see-through.
+                l_pCanvas.Clear(SKColors.Transparent);
+                l_pPaint.ColorFilter = l_pFilter;
+                l_pCanvas.DrawPicture(l_pSVG.Picture, ref l_pMatrix, l_pPaint);
+            }
+            l_pFilter?.Dispose();
+            l_pSVG.Picture.Dispose();
 
             return (SKBitmapImageSource)l_pBitmap;
         }

@@ -164,13 +164,18 @@ namespace WELRINEX.SoftwareLock.Forms.Converters
 			}
 			// Sizes are truncated to whole pixels, so a 99.7 pixel width becomes 99.
 			SKBitmap larrSKBitmap = new SKBitmap((int)lfNewWidth, (int)lfHeight);
-			SKCanvas lckcvs = new SKCanvas(larrSKBitmap);
-			lckcvs.Clear(SKColors.Transparent);
-			var lSKPaint = new SKPaint
+			// Only the bitmap is handed out; the other Skia objects are released once drawn.
+			using (SKCanvas lckcvs = new SKCanvas(larrSKBitmap))
+			using (var lSKPaint = new SKPaint
 			{
 				ColorFilter = lsckcfInvert
-			};
-			lckcvs.DrawPicture(lcoDrawing.Picture, ref lmatScalingMatrix, lSKPaint);
+			})
+			{
+				lckcvs.Clear(SKColors.Transparent);
+				lckcvs.DrawPicture(lcoDrawing.Picture, ref lmatScalingMatrix, lSKPaint);
+			}
+			lsckcfInvert?.Dispose();
+			lcoDrawing.Picture.Dispose();
 			return (SKBitmapImageSource)larrSKBitmap;
 		}
 
