@@ -53,12 +53,12 @@ namespace WELRINEX.CurveAnalysis
                     nPos--)
                 {
                 }
-                // The loop stops at the top the falling run starts from, or at -1 when the whole
-                // curve falls, so the slope then starts at the first point.
-                nPos = Math.Max(nPos, 0);
+                // The loop stops at the top (or at -1 when the curve never rises), so this moves
+                // to the first point after it.
+                nPos++;
 
-                // A curve that never rises ends the backward walk at its start; this walks forward
-                // over equal values so the slope starts where the fall begins.
+                // A flat part after the top is walked over, so the slope starts where the
+                // plateau ends.
                 if (GetDiff(nPos) == 0)
                 {
                     // go up the slope if values are equal until end.
@@ -68,8 +68,9 @@ namespace WELRINEX.CurveAnalysis
                         nPos++)
                     {
                     }
-                    nPos--;
                 }
+                // One step back from the first falling point: the slope starts at the top.
+                nPos--;
 
                 m_cdEndSlope = new CurveDefect(
                     nPos, 
