@@ -2327,7 +2327,7 @@ namespace BralaDex.Models
         /// Equivalent to the Euclidean distance in the sense it does nor consider the Earth curvature.
         /// </summary>
         /// <param name="p_iToCheck">Inspection to check for neighbouring</param>
-        /// <returns>True if the GPS positions of “this” and “other” are inferior to 5e-6</returns>
+        /// <returns>True if the GPS positions of “this” and “other” are inferior to 5e-5</returns>
         private bool IsTooClose(Inspection p_iToCheck)
         {
             // Skips comparing the inspection with itself. Items are matched by ID, so any two
@@ -2337,12 +2337,12 @@ namespace BralaDex.Models
             if (p_iToCheck.HasNoGPSCoordinates) return (false);
             // The coordinates are compared per axis in raw degrees, not as a distance. Two poles
             // count as too close only if both latitude and longitude differ by less than
-            // 0.000005°. At the equator that is roughly 0.55 m per axis, and the longitude span
+            // 0.00005°. At the equator that is roughly 5.5 m per axis, and the longitude span
             // shrinks further toward the poles.
             double lat = Math.Abs(p_iToCheck.Latitude.Value - this.Latitude.Value);
             double lon = Math.Abs(p_iToCheck.Longitude.Value - this.Longitude.Value);
-            if (lat >= 0.000005) return (false);
-            if (lon >= 0.000005) return (false);
+            if (lat >= 0.00005) return (false);
+            if (lon >= 0.00005) return (false);
             return (true);
         }
         /// <summary>

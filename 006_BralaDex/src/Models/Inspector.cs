@@ -32,8 +32,9 @@ namespace BralaDex.Models
             var l_ariInspectorsList = await App.Locator.DataProvider.GetInspectorsAsync();
             foreach( var l_iInspector in l_ariInspectorsList )
             {
-                // Items loaded from the database keep IsLoaded false, so edits to them do not
-                // trigger the automatic save.
+                // Items loaded from the database are flagged as loaded, like added ones, so edits
+                // to them trigger the automatic save.
+                l_iInspector.IsLoaded = true;
                 m_ariItems.Add( l_iInspector );
             }
         }

@@ -413,8 +413,10 @@ namespace BralaDex.Models
             var l_nModulo = l_nValue % p_nStep;
 
             l_nValue -= l_nModulo;
-            // Integer division: with step 5 the threshold is 2, so a remainder of 3 rounds up.
+            // Integer division: with step 5 the threshold is 2, so a remainder of 3 rounds up, and
+            // a negative remainder of -3 rounds down (-3 gives -5).
             if( l_nModulo > p_nStep / 2 ) l_nValue += p_nStep;
+            if( l_nModulo < -( p_nStep / 2 ) ) l_nValue -= p_nStep;
 
             return l_nValue;
         }

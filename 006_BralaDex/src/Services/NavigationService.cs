@@ -124,7 +124,7 @@ namespace BralaDex.Services
         {
             Page inPage = this.getPage(pageKey, parameter);
             if (null != inPage)
-                this.m_inNavigation?.PushAsync(inPage);
+                this.m_inNavigation?.PushAsync(inPage, animate);
         }
 
         /// <summary>

@@ -243,7 +243,8 @@ namespace BralaDex.Services
                 }
             }
 
-            // Don't forget to dispose the bitmaps
+            // Don't forget to dispose the surface and the bitmaps
+            l_skSurface.Dispose();
             l_armrMosaic.ForEach((X) =>
             {
                 X.Pictures.ForEach((Y) =>

@@ -194,11 +194,14 @@ namespace BralaDex.ViewModels
                     List<CommandToSend> cmdsToPolux = new List<CommandToSend>();
                     cmdsToPolux.Add(new CommandToSend(Resources.UpdatingPoluxDate, new PoluxCommand(PoluxCommands.SetDate, DateTime.Now)));
                     cmdsToPolux.Add(new CommandToSend(Resources.UpdatingPoluxTime, new PoluxCommand(PoluxCommands.SetTime, DateTime.Now)));
-                    await SendCommandsToPoluxAsync(cmdsToPolux.ToArray());
-                    // Resets the extrapolation base so PoluxTime shows the phone time just sent,
-                    // counting up from here.
-                    m_lSecondsSinceLoadedPoluxTime = 0;
-                    m_dtPoluxTime = DateTime.Now;
+                    ResponseCollection response = await SendCommandsToPoluxAsync(cmdsToPolux.ToArray());
+                    // When the device took both, resets the extrapolation base so PoluxTime shows
+                    // the phone time just sent, counting up from here.
+                    if (response.GetIsSucceed(PoluxCommands.SetDate) && response.GetIsSucceed(PoluxCommands.SetTime))
+                    {
+                        m_lSecondsSinceLoadedPoluxTime = 0;
+                        m_dtPoluxTime = DateTime.Now;
+                    }
                 },
                 () => !IsCommunicatingWithPolux && AreSettingsLoaded);
 

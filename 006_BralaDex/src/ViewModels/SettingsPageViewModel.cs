@@ -24,8 +24,7 @@ namespace BralaDex.ViewModels
 		int m_nExcelCommentPictureHeight = 680;
 
 		/// <summary>
-		/// The customer is read once at construction. CustomerChanged only refreshes the protocol
-		/// flags, not this field.
+		/// The customer is read at construction and again on each CustomerChanged.
 		/// </summary>
 		Customer m_cSelected;
 		IDName m_inDimensionsSystemOfUnits;
@@ -375,7 +374,9 @@ namespace BralaDex.ViewModels
 
 		private void Customer_CustomerChanged(object sender, EventArgs e)
 		{
+			m_cSelected = Customer.Current;
 			// The names must match the property names exactly, or the bindings will not refresh.
+			RaisePropertyChanged("SelectedCustomer");
 			RaisePropertyChanged("SFTPFileExchange");
 			RaisePropertyChanged("SMBFileExchange");
 		}

@@ -49,6 +49,11 @@ namespace BralaDex.Tests.ModelsAndServices
                 Assert.Equal("North 2", l_zReloaded.Name);
                 Assert.Equal("L1 bis", l_lReloaded.Name);
                 Assert.Equal(new[] { "Anna" }, (await l_dpRestarted.GetInspectorsAsync()).Select(X => X.Name));
+                // After a start's load, a renamed inspector is kept too.
+                await Inspector.LoadInspectorsAsync();
+                Inspector.Items.Single().Name = "Anne";
+                await AppData.SavedAsync(Inspector.Items.Single());
+                Assert.Equal(new[] { "Anne" }, (await l_dpRestarted.GetInspectorsAsync()).Select(X => X.Name));
                 Assert.Equal(("17", l_iAnn.ID), (l_iReloaded.PoleNumber, l_iReloaded.InspectorID));
                 Assert.Equal(1, await l_dpRestarted.GetInspectorInspectionsCountAsync(l_iAnn.ID));
 

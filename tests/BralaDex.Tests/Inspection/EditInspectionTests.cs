@@ -63,8 +63,10 @@ namespace BralaDex.Tests.InspectionTabs
             Assert.Equal("15", l_erRun.Get(() => Field("Temperature").SelectedItem?.ToString()));
         }
 
-        [Fact]
-        public void TheGPSPositionIsStoredAndASecondInspectionThereIsWarned()
+        [Theory]
+        [InlineData("46.2044,6.1432,4.5")]
+        [InlineData("46.20443,6.14324,4.5")]
+        public void TheGPSPositionIsStoredAndASecondInspectionThereIsWarned(string p_strSecondPosition)
         {
             Environment.SetEnvironmentVariable("BRALADEX_GPS_POSITION", "46.2044,6.1432,4.5");
             EditRun l_erRun = EditRun.Start("GENERIC");
@@ -78,6 +80,8 @@ namespace BralaDex.Tests.InspectionTabs
             AppRun.Eventually(() => Stored(l_erRun).Single().Accuracy == 4.5);
             l_erRun.Close();
 
+            // The same pole, or a pole about 3 m away, is warned.
+            Environment.SetEnvironmentVariable("BRALADEX_GPS_POSITION", p_strSecondPosition);
             l_erRun.AddInspection();
             l_erRun.Do(() => EditRun.Command(l_pgeLocation, "GetLocationCommand").Execute(null), () => l_erRun.Inspection.HasGPSCoordinates);
             Assert.True(l_erRun.Inspection.HasTooCloseNeighbour);
@@ -112,6 +116,9 @@ namespace BralaDex.Tests.InspectionTabs
             Models.Inspection l_iGraded = l_erRun.Inspection;
             Assert.Equal(new object[] { 2, 10d, 3d }, new object[] { l_iGraded.WetGround, l_iGraded.MechanicalDamageNumeric, l_iGraded.SurfaceDecay });
             Assert.True(l_iGraded.SigmaAvg < l_dSoundSigma);
+            // The cross-section drawing shows the surface decay as a ring along the trunk's edge.
+            SkiaSharp.SKBitmap l_sbDrawing = l_erRun.Get(() => ((SkiaSharp.Views.Forms.SKBitmapImageSource)((ImageButton)EditRun.Views<DCalcDrawing>(l_pgeVisual).Single().Children.Single()).Source).Bitmap);
+            Assert.Equal(SkiaSharp.SKColor.Parse("#5c4033"), l_sbDrawing.GetPixel(15, 100));
             AppRun.Eventually(() => Stored(l_erRun).Single() is Models.Inspection X && X.WetGround == 2 && X.MechanicalDamageNumeric == 10 && X.SurfaceDecay == 3 && X.SigmaAvg == l_iGraded.SigmaAvg && X.ResultAvg == l_iGraded.ResultAvg);
         }
 

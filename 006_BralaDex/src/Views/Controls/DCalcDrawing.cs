@@ -3,10 +3,16 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Xml.Linq;
 
 using BralaDex.Views.Converters;
 
+using SkiaSharp;
+using SkiaSharp.Extended.Svg;
+using SkiaSharp.Views.Forms;
+
+using Xamarin.Essentials;
 using Xamarin.Forms;
 
 namespace BralaDex.Views.Controls
@@ -126,13 +132,34 @@ namespace BralaDex.Views.Controls
 					l_xeSurfaceDecay.Attribute("stroke-width").Value = Convert.ToString(l_dStrokeWidth, CultureInfo.InvariantCulture);
 				}
 
-				// The edited SVG text is handed to ImageSourceConverter as a string.
-				this.m_ibDrawing.Source = (ImageSource)new ImageSourceConverter().ConvertFromInvariantString(l_xdSVG.ToString());
+				this.m_ibDrawing.Source = GetImageSource(l_xdSVG);
 			}
 			else
 			{
-				this.m_ibDrawing.Source = (ImageSource)new ImageSourceConverter().ConvertFromInvariantString(this.m_xdSVGBase.ToString());
+				this.m_ibDrawing.Source = GetImageSource(this.m_xdSVGBase);
 			}
+		}
+
+		/// <summary>
+		/// Renders the SVG into a bitmap at the display density, as SVGResourceNameToImageSourceConverter
+		/// does for the embedded images.
+		/// </summary>
+		private static ImageSource GetImageSource(XDocument p_xdSVG)
+		{
+			SKSvg l_svgSkSvg = new SKSvg();
+			using (MemoryStream l_memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(p_xdSVG.ToString())))
+			{
+				l_svgSkSvg.Load(l_memoryStream);
+			}
+			float l_fScaleFactor = (float)DeviceDisplay.MainDisplayInfo.Density;
+			SKMatrix l_MatrixZoom = SKMatrix.CreateScale(l_fScaleFactor, l_fScaleFactor);
+			SKBitmap l_bitBitmap = new SKBitmap((int)(l_svgSkSvg.Picture.CullRect.Width * l_fScaleFactor), (int)(l_svgSkSvg.Picture.CullRect.Height * l_fScaleFactor));
+			using (SKCanvas l_skCanvas = new SKCanvas(l_bitBitmap))
+			{
+				l_skCanvas.Clear(SKColors.Transparent);
+				l_skCanvas.DrawPicture(l_svgSkSvg.Picture, ref l_MatrixZoom);
+			}
+			return (SKBitmapImageSource)l_bitBitmap;
 		}
 
 		/// <summary>

@@ -85,7 +85,9 @@ namespace BralaDex.Views.Controls {
                     image.BackgroundColor = Color.Transparent;
                     break;
             }
-            // A new tint can change the inverted/normal choice, so the icon is reloaded.
+            // The checked state follows the new type, and a new tint can change the
+            // inverted/normal choice, so the icon is reloaded.
+            image.m_bIsSelected = image.ResultValue == (PoluxResults)p_objNewValue;
             image.UpdateAppearance();
         }
 

@@ -41,7 +41,7 @@ namespace BralaDex.Views.Controls
             // handler.
             if (p_iteaArgs.Item != null)
             {
-                if ((ItemTappedCommand != null) && ItemTappedCommand.CanExecute(p_iteaArgs))
+                if ((ItemTappedCommand != null) && ItemTappedCommand.CanExecute(p_iteaArgs.Item))
                 {
                     this.ItemTappedCommand.Execute(p_iteaArgs.Item);
                 }

@@ -131,11 +131,14 @@ namespace BralaDex.Views.Converters
 
 			// The float sizes are truncated to ints, so fractional pixels are dropped.
 			SKBitmap l_bitBitmap = new SKBitmap((int)l_fHeight, (int)l_fWidth, false);
-			SKCanvas l_skCanvas = new SKCanvas(l_bitBitmap);
-			l_skCanvas.Clear(SKColors.Transparent);
-			SKPaint l_skPaint = new SKPaint();
-			l_skPaint.ColorFilter = l_colFilInverted;
-			l_skCanvas.DrawPicture(l_svgSkSvg.Picture, ref l_MatrixZoom, l_skPaint);
+			using (l_colFilInverted)
+			using (SKCanvas l_skCanvas = new SKCanvas(l_bitBitmap))
+			using (SKPaint l_skPaint = new SKPaint())
+			{
+				l_skCanvas.Clear(SKColors.Transparent);
+				l_skPaint.ColorFilter = l_colFilInverted;
+				l_skCanvas.DrawPicture(l_svgSkSvg.Picture, ref l_MatrixZoom, l_skPaint);
+			}
 
 			// Rendering happens on every Convert call; no bitmap is cached between calls.
 			return (SKBitmapImageSource)l_bitBitmap;
@@ -158,9 +161,9 @@ namespace BralaDex.Views.Converters
 			public System.Collections.Generic.Dictionary<string, string> ColorMapping { get; private set; } = new System.Collections.Generic.Dictionary<string, string>();
 
 			/// <summary>
-			/// Parses either a string such as "Height:32;Invert;Mapping:#000=#fff,#111=#eee" or a
-			/// number used as the height. Any other parameter type keeps the defaults of 50 with no
-			/// inversion.
+			/// Parses either a string such as "Height:32;Invert;Mapping:#000=#fff,#111=#eee", a
+			/// number or a platform-specific double used as the height. Any other parameter type
+			/// keeps the defaults of 50 with no inversion.
 			/// </summary>
 			public Options(object p_objParameters)
 			{
@@ -200,7 +203,7 @@ namespace BralaDex.Views.Converters
 						}
 					}
 				}
-				else if (p_objParameters is int || p_objParameters is double)
+				else if (p_objParameters is int || p_objParameters is double || p_objParameters is OnPlatform<double>)
 				{
 					OnPlatform<double> l_op = p_objParameters as OnPlatform<double>;
 					if (l_op != null)
