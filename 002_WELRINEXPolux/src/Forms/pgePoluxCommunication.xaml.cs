@@ -438,6 +438,13 @@ namespace WELRINEX.Polux.Forms
         #endregion
 
         #region Overriden methods
+        /// <summary>
+        /// Back never leaves the page: the session would go on without it. Cancel ends it.
+        /// </summary>
+        protected override bool OnBackButtonPressed()
+        {
+            return true;
+        }
         protected override void OnAppearing()
         {
             base.OnAppearing();

@@ -300,6 +300,10 @@ namespace BralaDex.Tests.Polux
                 await Ui.Until(() => l_pgePage.FindByName<StackLayout>("m_slWarning").Opacity == 1);
                 await Task.Delay(300);
                 Assert.False(l_tSession.IsCompleted);
+                // Back does not leave the session without its page.
+                l_pgePage.SendBackButtonPressed();
+                await Task.Delay(100);
+                Assert.Same(l_pgePage, p_inNavigation.ModalStack.Single());
                 l_pgePage.FindByName<Button>("m_cmdCancel").SendClicked();
                 ResponseCollection l_rcResponses = await l_tSession;
 
