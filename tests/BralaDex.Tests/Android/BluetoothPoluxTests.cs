@@ -138,8 +138,7 @@ namespace BralaDex.Tests.AndroidParts
             {
                 Assert.Null(await l_iPort.ReadStringAsync(CancellationToken.None));
 
-                string l_strFrame = "101123A56";
-                await l_iPort.WriteStringAsync("\x02" + l_strFrame + (l_strFrame.Sum(c => (int)c) & 0xFF).ToString("X2") + "\x03");
+                await l_iPort.WriteStringAsync(Polux.CommunicationTests.Frame("101123A56"));
                 var l_sbReply = new StringBuilder();
                 int l_nPieces = 0;
                 while (!l_sbReply.ToString().EndsWith('\x03'))
@@ -171,8 +170,7 @@ namespace BralaDex.Tests.AndroidParts
                 Environment.SetEnvironmentVariable("BRALADEX_POLUX_ADDRESS", "00:06:66:C3:00:03");
                 await l_iPort.OpenSerialPortAsync("00:06:66:C3:00:03");
 
-                string l_strFrame = "101123A56";
-                await l_iPort.WriteStringAsync("\x02" + l_strFrame + (l_strFrame.Sum(c => (int)c) & 0xFF).ToString("X2") + "\x03");
+                await l_iPort.WriteStringAsync(Polux.CommunicationTests.Frame("101123A56"));
                 string l_strReply = "";
                 while (!l_strReply.EndsWith('\x03') && !l_strReply.EndsWith('\n'))
                 {

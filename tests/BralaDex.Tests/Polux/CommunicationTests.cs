@@ -68,7 +68,7 @@ namespace BralaDex.Tests.Polux
             return l_strSum.Substring(l_strSum.Length - 2);
         }
 
-        static string Frame(string p_strBody) => "\x02" + p_strBody + Checksum(p_strBody) + "\x03";
+        internal static string Frame(string p_strBody) => "\x02" + p_strBody + Checksum(p_strBody) + "\x03";
 
         static string Reply(string p_strSent, string p_strContent) => Frame(p_strSent.Substring(1, 3) + p_strContent);
 
