@@ -58,7 +58,7 @@ namespace WELRINEX.Polux.Communication
             Response l_respResponse = GetResponse(p_pcCommand, p_nIndex);
             // A missing response reports false instead of throwing, whereas the content getters
             // below dereference without a null check.
-            return ((l_respResponse != null) && l_respResponse.IsSucceed);
+            return (l_respResponse != null) && l_respResponse.IsSucceed;
         }
 
         /// <summary>
@@ -69,7 +69,7 @@ namespace WELRINEX.Polux.Communication
         public String GetStringContent(PoluxCommands p_pcCommand)
         {
             // This overload returns null when no response for the command exists.
-            return (this.GetResponse(p_pcCommand)?.Content);
+            return this.GetResponse(p_pcCommand)?.Content;
         }
 
         /// <summary>
