@@ -18,7 +18,7 @@ namespace WELRINEX.Polux.Communication
     /// <list type="bullet">
     /// <item>set a specific Polux device from one of the platform specific Bluetooth classes
     /// (they must set an access to all paired Bluetooth devices for the current app) </item>
-    /// <item>send a command by simply calling a single method named SendSynchroneCommand</item>
+    /// <item>send a command by simply calling a single method named SendCommand</item>
     /// <item>drop a Poluxlog file to see all request and responses to and from the Polux device</item>
     /// </list>
     /// Beside sending a command, and without subscribing to any of the available events in this object,
@@ -40,7 +40,7 @@ namespace WELRINEX.Polux.Communication
         private CancellationTokenSource m_ctsReadCancellationTokenSource;
 
         /// <summary>
-        /// Sets to true by method Open upon active socket. Set to false in method Close when active socket is close.
+        /// Sets to true by method OpenSerialPort upon active socket. Set to false in method CloseSerialPort when active socket is close.
         /// </summary>
         private volatile bool m_bIsPortOpened;
 
@@ -78,7 +78,7 @@ namespace WELRINEX.Polux.Communication
 
         #region Events
         /// <summary>
-        /// Event fired when a response to a command issued from this PoluxYellowCap object is successfully received from Polux device.
+        /// Event fired when a response to a command issued from this PoluxCommunicator object is successfully received from Polux device.
         /// Code source simply reads:
         /// <code>
         /// parceivedCommunicator.ResponseReceived += OnResponseReceived;
@@ -87,7 +87,7 @@ namespace WELRINEX.Polux.Communication
         public event ResponseReceivedEventHandler ResponseReceived;
 
         /// <summary>
-        /// Event fired when a response to a command issued from this PoluxYellowCap object is successfully received from Polux device.
+        /// Event fired when a response to a command issued from this PoluxCommunicator object is successfully received from Polux device.
         /// Code source simply reads:
         /// <code>
         /// parceivedCommunicator.ReceiveProgress += OnReceiveProgress;
@@ -138,7 +138,7 @@ namespace WELRINEX.Polux.Communication
         /// <summary>
         /// Sets the full file path to a text file in which communication events will be reported.
         /// <para>
-        /// Strings will not be saved anymore if LogFile is set to null or empty.
+        /// Strings will not be saved anymore if LogFilePath is set to null or empty.
         /// </para>
         /// </summary>
         public static string LogFilePath { get; set; }
@@ -174,7 +174,7 @@ namespace WELRINEX.Polux.Communication
         /// </summary>
         /// <param name="p_inContext">In app context</param>
         /// <param name="p_strPageTitle">Title of the page</param>
-        /// <param name="p_strPoluxCode">Path to Polux code file</param>
+        /// <param name="p_strPoluxCode">Polux code</param>
         /// <param name="p_pdDevice">Polux device to communicate with</param>
         /// <param name="p_arCommands">List of commands to communicate</param>
         public static Task<ResponseCollection> ShowModalPoluxCommunicationPage(INavigation p_inContext, string p_strPageTitle, string p_strPoluxCode, PoluxDevice p_pdDevice, params CommandToSend[] p_arCommands)
@@ -242,7 +242,7 @@ namespace WELRINEX.Polux.Communication
         }
 
         /// <summary>
-        /// Calls the ReadAsync method that received cancellation tocken to allow to stop the method ReadAsync when CancelPendingOperations is called.
+        /// Calls the ReadAsync method that received cancellation tocken to allow to stop the method ReadAsync when StopListen is called.
         /// </summary>
         public void StartListen()
         {
@@ -800,7 +800,7 @@ namespace WELRINEX.Polux.Communication
     }
 
     /// <summary>
-    /// Argument for ReceiveProgress event of PoluxYellowCap class
+    /// Argument for ReceiveProgress event of PoluxCommunicator class
     /// </summary>
     public class ProgressEventHandlerArgs : EventArgs
     {
@@ -810,7 +810,7 @@ namespace WELRINEX.Polux.Communication
 
         #region Properties
         /// <summary>
-        /// Progress value in percent of bytes received, when a PoluxYellowCap object sends a command
+        /// Progress value in percent of bytes received, when a PoluxCommunicator object sends a command
         /// </summary>
         public int ProgressPercent { get { return m_nProgressPercent; } }
         #endregion
