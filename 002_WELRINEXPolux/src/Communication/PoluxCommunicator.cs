@@ -633,9 +633,9 @@ namespace WELRINEX.Polux.Communication
                     // check if file size is less than 1M
                     l_bAppend = l_fiLogFile.Length < 1000000;
                 }
-                using (StreamWriter l_sTest = new StreamWriter(LogFilePath, l_bAppend))
+                using (StreamWriter l_swLog = new StreamWriter(LogFilePath, l_bAppend))
                 {
-                    await l_sTest.WriteLineAsync(l_sbLog.ToString());
+                    await l_swLog.WriteLineAsync(l_sbLog.ToString());
                 }
             }
             catch (Exception)
@@ -744,10 +744,10 @@ namespace WELRINEX.Polux.Communication
             // the platform lookup runs.
             m_arpdItems.Clear();
 
-            List<PoluxDevice> l_arpdTemp = await DependencyService.Get<IPlatformBluetoothSerialPort>().GetPoluxDevicesListAsync();
-            l_arpdTemp.Sort();
+            List<PoluxDevice> l_arpdPaired = await DependencyService.Get<IPlatformBluetoothSerialPort>().GetPoluxDevicesListAsync();
+            l_arpdPaired.Sort();
 
-            foreach (PoluxDevice pdCurrent in l_arpdTemp)
+            foreach (PoluxDevice pdCurrent in l_arpdPaired)
             {
                 m_arpdItems.Add(pdCurrent);
             }
