@@ -762,21 +762,21 @@ namespace WELRINEX.Polux.Communication
         {
             // The character at index 6 is read without a length check, so a name of exactly
             // "POLUX_" would throw. Any other character after the prefix maps to PoluxIV.
-            if (p_strName.ToUpper().StartsWith("POLUX_"))
+            if (p_strName.ToUpper().StartsWith(Constants.PoluxIVNamePrefix))
             {
                 if (p_strName[6] == '2') return DeviceTypes.PoluxII;
                 if (p_strName[6] == '3') return DeviceTypes.PoluxIII;
                 return DeviceTypes.PoluxIV;
             }
-            else if (p_strName.ToUpper().StartsWith("PX05-"))
+            else if (p_strName.ToUpper().StartsWith(Constants.PoluxVNamePrefix))
             {
                 return DeviceTypes.PoluxV;
             }
-            else if (p_strName.ToUpper().StartsWith("RNBT-"))
+            else if (p_strName.ToUpper().StartsWith(Constants.OriginalBTNamePrefix))
             {
                 return DeviceTypes.PoluxV;
             }
-            else if (p_strName.ToUpper().StartsWith("CB05-"))
+            else if (p_strName.ToUpper().StartsWith(Constants.CalibrationBenchVPrefix))
             {
                 return DeviceTypes.CalibrationBench;
             }
