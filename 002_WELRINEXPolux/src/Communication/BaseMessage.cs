@@ -136,7 +136,7 @@ namespace WELRINEX.Polux.Communication
         {
             get
             {
-                if (Command == 0)
+                if (Command == PoluxCommands.Undefined)
                     return false;
                 if (string.IsNullOrEmpty(Content))
                     return false;
