@@ -48,11 +48,11 @@ namespace WELRINEX.Polux.Calculation
 			this.ResetResults();
 		}
 		/// <summary>
-		/// Grades a sigma against three rising limits (below R is red, below FR orange, below FG
+		/// Grades a sigma against three rising limits (below FR is red, below FG orange, below G
 		/// light green, otherwise green). A force floor and moisture limits can then lower the
 		/// grade. The comparisons on PoluxResults treat a better grade as a larger enum value.
 		/// </summary>
-		static internal PoluxResults GetLight(double p_dSigmaR, double p_dSigmaFR, double p_dSigmaFG, int? p_nForceR, int? p_nMoistureG, int? p_nMoistureR, int p_nForce, double p_dSigma, int p_nMoisture)
+		static internal PoluxResults GetLight(double p_dSigmaFR, double p_dSigmaFG, double p_dSigmaG, int? p_nForceR, int? p_nMoistureG, int? p_nMoistureR, int p_nForce, double p_dSigma, int p_nMoisture)
 		{
 		PoluxResults	pr;
 
@@ -69,11 +69,11 @@ namespace WELRINEX.Polux.Calculation
 						return PoluxResults.Red;
 
 				pr=PoluxResults.Undefined;
-				if(p_dSigma<p_dSigmaR)
+				if(p_dSigma<p_dSigmaFR)
 					pr=PoluxResults.Red;
-				else if(p_dSigma<p_dSigmaFR)
-					pr=PoluxResults.Orange;
 				else if(p_dSigma<p_dSigmaFG)
+					pr=PoluxResults.Orange;
+				else if(p_dSigma<p_dSigmaG)
 					pr=PoluxResults.LightGreen;
 				else
 					pr=PoluxResults.Green;
