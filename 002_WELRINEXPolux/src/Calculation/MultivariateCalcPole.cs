@@ -173,18 +173,18 @@ namespace WELRINEX.Polux.Calculation
                 return;
             }
 
-            foreach (MultivariateCalcOneMeasurement p_armmm in m_armmMeasurements)
+            foreach (MultivariateCalcOneMeasurement l_mmMeasurement in m_armmMeasurements)
             {
-                if (p_armmm == null)
+                if (l_mmMeasurement == null)
                 {
                     return;
                 }
-                if (p_armmm.Measurement == null)
+                if (l_mmMeasurement.Measurement == null)
                 {
                     return;
                 }
 
-                if (!p_armmm.Measurement.IsValid)
+                if (!l_mmMeasurement.Measurement.IsValid)
                 {
                     return;
                 }                
@@ -263,8 +263,8 @@ namespace WELRINEX.Polux.Calculation
                 dKnotsSumDiameter = System.Math.Min(8, dKnotsSumDiameter.Value);
             }
                        
-            double dDCalcMechanicalDamage = GetDCalcMechanicalDamage(new double?(dCirc), dMechanicalDamage);
-            double dDCalcSurfaceDecay = GetDCalcSurfaceDecay(new double?(dCirc), dSurfaceDecay);
+            double dDCalcMechanicalDamage = GetDCalcMechanicalDamage(dCirc, dMechanicalDamage);
+            double dDCalcSurfaceDecay = GetDCalcSurfaceDecay(dCirc, dSurfaceDecay);
 
             // The smaller of the two damage factors wins, never above 1.
             dDCalc = System.Math.Min(System.Math.Min(dDCalcMechanicalDamage, dDCalcSurfaceDecay), 1);
@@ -326,7 +326,7 @@ namespace WELRINEX.Polux.Calculation
             dR = p_dCircumference.Value / (System.Math.PI * 2);
             if (p_dMechanicalDamage > dR)
             {
-                return 0.001;
+                return SMALL_DECAY_FACTOR;
             }
                 dAr = System.Math.PI * dR * dR;
             // Half-angle of the removed segment; depth 0 gives 0, depth equal to the radius gives
@@ -346,7 +346,7 @@ namespace WELRINEX.Polux.Calculation
 
             if (dDCalc < 0)
             {
-                return 0.001;
+                return SMALL_DECAY_FACTOR;
             }
             return dDCalc;
         }
@@ -371,7 +371,7 @@ namespace WELRINEX.Polux.Calculation
             dDCalc = System.Math.Pow(1 - dDa/dR, 3);
             if (dDCalc < 0)
             {
-                return 0.001;
+                return SMALL_DECAY_FACTOR;
             }
             return dDCalc;
         }
