@@ -807,8 +807,7 @@ namespace WELRINEX.Polux.Calculation
 
 
 
-            double dResult = dSum / dSumWeigth;
-            return dResult;
+            return dSum / dSumWeigth;
         }
 
 
