@@ -25,7 +25,7 @@ namespace WELRINEX.CurveAnalysis
         public double DepthPercent
         {
             // Top of 0 gives infinity or NaN. Example: Top 200, Bottom 100 gives -50.
-            get { return ((double)this.Depth / this.Top * 100); }
+            get { return (double)this.Depth / this.Top * 100; }
         }
 
         public int Width

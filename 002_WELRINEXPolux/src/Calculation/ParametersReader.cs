@@ -154,7 +154,7 @@ namespace WELRINEX.Polux.Calculation
                 return false;
             }
             // Case-sensitive: only an uppercase "X" counts as true.
-            return (strCell.Equals("X"));
+            return strCell.Equals("X");
         }
     }
 }
