@@ -62,7 +62,7 @@ namespace WELRINEX.Polux.Measurement
 			{
 				// check if final force value is already defined
 				if (m_nFinalForce != null)
-					return new int? (m_nFinalForce.Value);
+					return m_nFinalForce;
 
 				// calculate the last smooth value (strongest smoothing)
 				int nForce = SmoothForceValues.Max();
@@ -75,37 +75,35 @@ namespace WELRINEX.Polux.Measurement
 				// 0.5, indices 10-19 get 2 and indices 20-29 get 1.
 				int nIndexStart = SmoothForceValues.Count / 3;
 				int nIndexSteady = (SmoothForceValues.Count * 2) / 3;
-				double dSmoothMin;
-				int nSmoothForce1;
-				int nSmoothForce0;
+				double dPartWeight;
+				int nSmoothForce;
 				double dSmoothForceWeight;
-				double dDirectionWeight;
+				double dSpreadWeight;
 				int nValueChange;
 				double dValueChangeWeight;
-				double dForceSpeed;
 				for (int i = 0; i < SmoothForceValues.Count; i++)
 				{
-					nSmoothForce1 = SmoothForceValues[i];
-					dSmoothMin = double.NaN;
+					nSmoothForce = SmoothForceValues[i];
+					dPartWeight = double.NaN;
 
 					if (i < nIndexStart)
 						// start part: maximum weighing reduced to half
-						dSmoothMin = 0.5;
+						dPartWeight = 0.5;
 					else if (i < nIndexSteady)
 						// tail part: full weighing
-						dSmoothMin = 2;
+						dPartWeight = 2;
 					else
 						// top part: minimum weighing
-						dSmoothMin = 1;
+						dPartWeight = 1;
 
 					// Scales the penalty by force level. A value of 150 gives 1.0 and a value of
 					// 75 gives 0.5.
-					dSmoothForceWeight = ((double)nSmoothForce1 / 150d);
+					dSmoothForceWeight = nSmoothForce / 150d;
 
 					// checks if current weight is lower (or higher) than the last weighting
 					nValueChange = 0;
 					if (i > 0)
-						nValueChange = nSmoothForce1 - SmoothForceValues[i - 1];
+						nValueChange = nSmoothForce - SmoothForceValues[i - 1];
 
 					// weight reduction depending on valuechange
 					dValueChangeWeight = double.NaN;
@@ -122,15 +120,14 @@ namespace WELRINEX.Polux.Measurement
 
 					// Example: a drop of 6 in the middle third at value 150 adds -2.5 * 2 * 1.0 =
 					// -5 to the correction.
-					dForceSpeed = dValueChangeWeight * dSmoothMin * dSmoothForceWeight;
-					dCorrection += dForceSpeed;
+					dCorrection += dValueChangeWeight * dPartWeight * dSmoothForceWeight;
 
 
 				}
 
 				// weighing reduction when force values not reached 14 (-> measurement has been stopped)
 
-				dDirectionWeight = 1;
+				dSpreadWeight = 1;
 				int nShortStarted = 14;
 
 				// The spread is measured only over values from index 14 on. It needs at least 16
@@ -154,13 +151,13 @@ namespace WELRINEX.Polux.Measurement
 					// Coefficient of variation capped at 0.1 and then scaled to 0..1. A steady
 					// tail gives a weight near 0 and so cancels the drop correction. A tail spread
 					// of 10% or more applies the correction in full.
-					dDirectionWeight = Math.Min(Math.Sqrt(dDiffSum / (SmoothForceValues.Count - nShortStarted - 1)) / dAvg, 0.1) / 0.1;
+					dSpreadWeight = Math.Min(Math.Sqrt(dDiffSum / (SmoothForceValues.Count - nShortStarted - 1)) / dAvg, 0.1) / 0.1;
 
 				}
 
 
 				// Clamped to the range 0..255*ForceFactor. With ForceFactor 2 the maximum is 510.
-				m_nFinalForce = (int)(nForce + dDirectionWeight * dCorrection);
+				m_nFinalForce = (int)(nForce + dSpreadWeight * dCorrection);
 
 				// Adapt of Force computation because of new Firmware.
 				if (m_nFinalForce > (int)(255 * ForceFactor))
@@ -344,9 +341,9 @@ namespace WELRINEX.Polux.Measurement
 				m_nForceFactor = p_nForceFactor;
 
 			// Calculate the time and data information
-			DateTime dtDate = BaseMessage.GetTimeValue(p_strContent.Substring(8, 6));
-			DateTime dtTime = BaseMessage.GetDateValue(p_strContent.Substring(14, 8));
-			m_dtMeasurementTime = new DateTime(dtTime.Year, dtTime.Month, dtTime.Day, dtDate.Hour, dtDate.Minute, dtDate.Second);
+			DateTime dtTime = BaseMessage.GetTimeValue(p_strContent.Substring(8, 6));
+			DateTime dtDate = BaseMessage.GetDateValue(p_strContent.Substring(14, 8));
+			m_dtMeasurementTime = new DateTime(dtDate.Year, dtDate.Month, dtDate.Day, dtTime.Hour, dtTime.Minute, dtTime.Second);
 
 			int nCount = 22;
 			// Error and FixationStep use .Value, so a non-numeric field throws instead of giving
@@ -546,14 +543,14 @@ namespace WELRINEX.Polux.Measurement
 
 			lstIndices.Sort();
 
-			int nIndexStart = -1;
+			int nLastStoredIndex = -1;
 			bool bForceSaving = false;
 			if (Application.Current.Properties.ContainsKey(p_strSerial))
 			{
-				nIndexStart = (int)Application.Current.Properties[p_strSerial];
+				nLastStoredIndex = (int)Application.Current.Properties[p_strSerial];
 				if (p_bUpdateLastIndex)
 				{
-					Application.Current.Properties[p_strSerial] = Math.Max(nIndexStart, lstIndices.Max());
+					Application.Current.Properties[p_strSerial] = Math.Max(nLastStoredIndex, lstIndices.Max());
 					bForceSaving = true;
 				}
 			}
@@ -572,7 +569,7 @@ namespace WELRINEX.Polux.Measurement
 			List<int> lstAlreadyDone = new List<int>();
 			foreach (int nIndex in lstIndices)
 			{
-				if (nIndex <= nIndexStart)
+				if (nIndex <= nLastStoredIndex)
 					lstAlreadyDone.Add(nIndex);
 			}
 
@@ -601,10 +598,10 @@ namespace WELRINEX.Polux.Measurement
 		{
 			// Example: real 0 gives 330, which is capped to 255. Real 25 gives 330.3*e^-1, about
 			// 122. The value never falls below 0 because exp is positive.
-			int nTemp = (int)Math.Round((330.3 * Math.Pow(Math.E, -0.04 * p_nRealMoisture)), 0);
-			if (nTemp > 255) nTemp = 255;
-			if (nTemp < 0) nTemp = 0;
-			return nTemp;
+			int nRoughMoisture = (int)Math.Round((330.3 * Math.Pow(Math.E, -0.04 * p_nRealMoisture)), 0);
+			if (nRoughMoisture > 255) nRoughMoisture = 255;
+			if (nRoughMoisture < 0) nRoughMoisture = 0;
+			return nRoughMoisture;
 		}
 		public static int GetRealMoisture(int p_nRoughMoisture)
 		{
