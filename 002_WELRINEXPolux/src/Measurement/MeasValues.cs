@@ -103,11 +103,11 @@ namespace WELRINEX.Polux.Measurement
         {
             get
             {
-                byte[] larbBytes = new byte [m_arnRoughValues.Count];
+                byte[] arbBytes = new byte [m_arnRoughValues.Count];
                 for (int i = 0; i < m_arnRoughValues.Count; i++)
-                    larbBytes[i] = (byte)(m_arnRoughValues[i] / m_dFactor); 
+                    arbBytes[i] = (byte)(m_arnRoughValues[i] / m_dFactor); 
 
-                return Convert.ToBase64String(larbBytes);
+                return Convert.ToBase64String(arbBytes);
             }
         }
         internal int MaxValuesCount
@@ -222,15 +222,15 @@ namespace WELRINEX.Polux.Measurement
 
             // Convert the Base64 string into a byte array
             char[] charBase64 = p_strXMLString.ToCharArray();
-            byte[] rB = Convert.FromBase64CharArray(charBase64, 0, charBase64.Length);
+            byte[] arbBytes = Convert.FromBase64CharArray(charBase64, 0, charBase64.Length);
 
             if (p_mtType == MeasTypes.Force)
-                DebugTableContent(rB);
+                DebugTableContent(arbBytes);
     
             // Copy the byte array into an array of integers
-            m_arnRoughValues = new List<int>(rB.Length);
-            for (int i = 0; i < rB.Length; i++)
-                m_arnRoughValues.Add((int)(rB[i] * m_dFactor));
+            m_arnRoughValues = new List<int>(arbBytes.Length);
+            for (int i = 0; i < arbBytes.Length; i++)
+                m_arnRoughValues.Add((int)(arbBytes[i] * m_dFactor));
 
             Initialize();
         }
@@ -253,10 +253,9 @@ namespace WELRINEX.Polux.Measurement
 
             // Build the measurements with the same unique value
             m_arnRoughValues = new List<int>(MaxValuesCount);
-            int nValue = p_nUniqueValue;
 
             for (int i = 0; i < MaxValuesCount; i++)
-                m_arnRoughValues.Add(nValue);
+                m_arnRoughValues.Add(p_nUniqueValue);
 
             if (p_mtType == MeasTypes.Moisture && p_nUniqueValue == 0)
             {
@@ -269,14 +268,14 @@ namespace WELRINEX.Polux.Measurement
 
         internal static int GetLastAverageValue(List<int> p_arnValues, int p_nNbValues)
         {
-            int nValue = 0;
+            int nSum = 0;
 
             if (p_nNbValues > p_arnValues.Count)
                 p_nNbValues = p_arnValues.Count;
             for (int i = p_arnValues.Count - p_nNbValues; i < p_arnValues.Count; i++)
-                nValue += p_arnValues[i];
+                nSum += p_arnValues[i];
 
-            return (int)Math.Round((double)nValue / p_nNbValues);
+            return (int)Math.Round((double)nSum / p_nNbValues);
         }
 
         internal static int GetMaxValuesCount(MeasTypes p_mtType)
@@ -325,7 +324,7 @@ namespace WELRINEX.Polux.Measurement
 
         private string ListToString(char p_cSeparator, List<int> p_arnData)
         {
-            StringBuilder l_sbRoughValuesBuilder = new StringBuilder();
+            StringBuilder l_sbValuesBuilder = new StringBuilder();
             bool l_bFirstValue = true;
            
             foreach (int nValue in p_arnData)
@@ -336,15 +335,15 @@ namespace WELRINEX.Polux.Measurement
                 }
                 else
                 {
-                    l_sbRoughValuesBuilder.Append(p_cSeparator);
+                    l_sbValuesBuilder.Append(p_cSeparator);
                 }
 
-                l_sbRoughValuesBuilder.Append(Convert.ToString(nValue, CultureInfo.InvariantCulture));
+                l_sbValuesBuilder.Append(Convert.ToString(nValue, CultureInfo.InvariantCulture));
             }
 
-            l_sbRoughValuesBuilder.Append(p_cSeparator, MaxValuesCount - p_arnData.Count);
+            l_sbValuesBuilder.Append(p_cSeparator, MaxValuesCount - p_arnData.Count);
 
-            return l_sbRoughValuesBuilder.ToString();
+            return l_sbValuesBuilder.ToString();
         }
         
         private int GetLastAverageValue(int p_nNbValues)
