@@ -43,17 +43,17 @@ namespace WELRINEX.Polux.Measurement
                 m_sfBackground.Canvas.DrawTextOnPath(l_strTitle, l_spPath, 0, 0, m_spTitle);
             }
 
-            float l_nXStep = (float)CHART_WIDTH / 50;
-            float l_nCurrentX = CHART_LEFT;
+            float l_fXStep = CHART_WIDTH / 50;
+            float l_fCurrentX = CHART_LEFT;
             using (SKPath l_spPath = new SKPath())
             {
                 l_spPath.MoveTo(CHART_LEFT, CHART_BOTTOM);
-                foreach (int oY in p_pmMeasurement.SmoothForceValues)
+                foreach (int l_nY in p_pmMeasurement.SmoothForceValues)
                 {
-                    float dY = CHART_BOTTOM - CHART_HEIGHT / l_fMaxValue * oY;
+                    float l_fY = CHART_BOTTOM - CHART_HEIGHT / l_fMaxValue * l_nY;
 
-                    l_spPath.LineTo(l_nCurrentX, dY);
-                    l_nCurrentX += l_nXStep;
+                    l_spPath.LineTo(l_fCurrentX, l_fY);
+                    l_fCurrentX += l_fXStep;
                 }
 
                 m_sfBackground.Canvas.DrawPath(l_spPath, m_spForce);
@@ -95,37 +95,37 @@ namespace WELRINEX.Polux.Measurement
                 l_nMaxValue = (l_nMaxValue / 25 + l_nRemainder) * 25;
             }
 
-            float l_nCurrentY = CHART_BOTTOM;
-            float l_fYAxisStep = (float)CHART_HEIGHT / (l_nMaxValue / 25);
+            float l_fCurrentY = CHART_BOTTOM;
+            float l_fYAxisStep = CHART_HEIGHT / (l_nMaxValue / 25);
             for (int i = 0; i <= l_nMaxValue; i += 25)
             {
-                p_sfSurface.Canvas.DrawLine(CHART_LEFT, l_nCurrentY, 240, l_nCurrentY, m_spAxis);
+                p_sfSurface.Canvas.DrawLine(CHART_LEFT, l_fCurrentY, 240, l_fCurrentY, m_spAxis);
 
                 using (SKPath l_spPath = new SKPath())
                 {
-                    l_spPath.MoveTo(5, l_nCurrentY);
-                    l_spPath.LineTo(20, l_nCurrentY);
+                    l_spPath.MoveTo(5, l_fCurrentY);
+                    l_spPath.LineTo(20, l_fCurrentY);
                     p_sfSurface.Canvas.DrawTextOnPath(i.ToString(), l_spPath, 0, 4, m_spYAxisValues);
                 }
 
-                l_nCurrentY -= l_fYAxisStep;
+                l_fCurrentY -= l_fYAxisStep;
             }
 
-            float l_nCurrentX = CHART_LEFT;
+            float l_fCurrentX = CHART_LEFT;
             l_fYAxisStep = 43; // Should be 50, but 215 / 5 = 43 ...
             const int l_nXMaxValue = 50;
             for (int i = 0; i <= l_nXMaxValue; i += 10)
             {
-                p_sfSurface.Canvas.DrawLine(l_nCurrentX, CHART_BOTTOM, l_nCurrentX, 233, m_spAxis);
+                p_sfSurface.Canvas.DrawLine(l_fCurrentX, CHART_BOTTOM, l_fCurrentX, 233, m_spAxis);
 
                 using (SKPath l_spPath = new SKPath())
                 {
-                    l_spPath.MoveTo(l_nCurrentX - 10, 245);
-                    l_spPath.LineTo(l_nCurrentX + 10, 245);
+                    l_spPath.MoveTo(l_fCurrentX - 10, 245);
+                    l_spPath.LineTo(l_fCurrentX + 10, 245);
                     p_sfSurface.Canvas.DrawTextOnPath(i.ToString(), l_spPath, 0, 0, m_spXAxisValues);
                 }
 
-                l_nCurrentX += l_fYAxisStep;
+                l_fCurrentX += l_fYAxisStep;
             }
 
             return l_nMaxValue;
