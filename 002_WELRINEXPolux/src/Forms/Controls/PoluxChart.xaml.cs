@@ -32,7 +32,7 @@ namespace WELRINEX.Polux.Forms.Controls
         private readonly Color m_cScrewColorPoint = PoluxMeasurement.ScrewChartColor;
         private readonly Color m_cMoistureColorPoint = PoluxMeasurement.MoistureChartColor;
         private readonly Color m_cForceColorPoint = PoluxMeasurement.ForceChartColor;
-        private readonly Color m_cPinsPowerFillColorpoint = PoluxMeasurement.PinsPowerChartFillColor;
+        private readonly Color m_cPinsPowerFillColorPoint = PoluxMeasurement.PinsPowerChartFillColor;
 
         private float m_fMarginsTop = 10;
         private float m_fMarginsBottom = 30;
@@ -278,19 +278,19 @@ namespace WELRINEX.Polux.Forms.Controls
                                 // Every other force tick is long and labelled, starting with the
                                 // short unlabelled tick at 0; with an interval of 20 only 20, 60,
                                 // 100 and so on are labelled.
-                                bool boForceFillControl = false;
+                                bool boLabelledForceTick = false;
 
                                 //Write the chart's name rotating the axis and then rotating it back
                                 p_scCanvas.Save();
                                 // The canvas is rotated about its centre, so the title has to be
-                                // placed in rotated coordinates; nuyOne is the distance from the
+                                // placed in rotated coordinates; fEdgeDistance is the distance from the
                                 // rotated clip edge, and it puts the text 20 units in from the
                                 // left edge of the canvas.
                                 p_scCanvas.RotateDegrees(-90, p_skrBounds.Right / 2, p_skrBounds.Bottom / 2);
-                                var canvasRotation = p_scCanvas.LocalClipBounds;
-                                var nuyOther = canvasRotation.Bottom;
-                                var nuyOne = p_skrBounds.Right - nuyOther;
-                                SKPoint skpUp = new SKPoint(p_skrBounds.Right / 2, -(nuyOne - 20));
+                                var rectRotatedBounds = p_scCanvas.LocalClipBounds;
+                                var fRotatedBottom = rectRotatedBounds.Bottom;
+                                var fEdgeDistance = p_skrBounds.Right - fRotatedBottom;
+                                SKPoint skpUp = new SKPoint(p_skrBounds.Right / 2, -(fEdgeDistance - 20));
                                 p_scCanvas.DrawText(m_strForceChart, skpUp, titlePaint);
 
                                 p_scCanvas.Restore();
@@ -310,7 +310,7 @@ namespace WELRINEX.Polux.Forms.Controls
                                     // / 20 = 25 steps) so that the last tick lands on the top
                                     // edge. Moisture's 180 with steps of 20 works the same way.
                                     float fRealIntervalPoint = (m_skpGraphBottomLeft.Y) - (i * fIntervalFactorY);
-                                    float fConstantLength = (boForceFillControl) ? 20 : 10;
+                                    float fConstantLength = (boLabelledForceTick) ? 20 : 10;
 
                                     SKPoint skpGraphLeftLeft = new SKPoint(m_skpGraphBottomLeft.X - (fConstantLength / 2), fRealIntervalPoint);
                                     SKPoint skpGraphLeftRight = new SKPoint(m_skpGraphBottomLeft.X + (fConstantLength / 2), fRealIntervalPoint);
@@ -323,7 +323,7 @@ namespace WELRINEX.Polux.Forms.Controls
 
                                     p_scCanvas.DrawLine(skpGridPointLeft, skpGridPointRight, graphMarkPaint);
 
-                                    if (boForceFillControl)
+                                    if (boLabelledForceTick)
                                     {
                                         float fCapTextConstant = textPaint.FontMetrics.CapHeight / 2;
 
@@ -334,7 +334,7 @@ namespace WELRINEX.Polux.Forms.Controls
                                         p_scCanvas.DrawText(i.ToString(), skpTextDrawingPoint, textPaint);
                                     }
 
-                                    boForceFillControl = boForceFillControl == false ? true : false;
+                                    boLabelledForceTick = boLabelledForceTick == false ? true : false;
                                 }
 
                                 //-----------------------------------------
@@ -351,18 +351,18 @@ namespace WELRINEX.Polux.Forms.Controls
                                 p_scCanvas.DrawText(m_strMoistureChart, skpUp, titlePaint);
                                 p_scCanvas.Restore();
 
-                                float fIntervalFactorXTwo = fAxisDiffY / m_fMoistureMax;
+                                float fIntervalFactorMoistureY = fAxisDiffY / m_fMoistureMax;
 
                                 textPaint.TextAlign = SKTextAlign.Left;
                                 for (int i = 0; i <= m_fMoistureMax; i = i + (int)m_fMoistureInterval)
                                 {
                                     //Line prop
-                                    float fConstantLenght = 20;
+                                    float fConstantLength = 20;
 
                                     //Line DRAW
-                                    float fRealIntervalPoint = (m_skpGraphBottomLeft.Y) - (i * fIntervalFactorXTwo);
-                                    SKPoint skpGraphRightLeft = new SKPoint(m_skpGraphBottomRight.X - (fConstantLenght / 2), fRealIntervalPoint);
-                                    SKPoint skpGraphRightRight = new SKPoint(m_skpGraphBottomRight.X + (fConstantLenght / 2), fRealIntervalPoint);
+                                    float fRealIntervalPoint = (m_skpGraphBottomLeft.Y) - (i * fIntervalFactorMoistureY);
+                                    SKPoint skpGraphRightLeft = new SKPoint(m_skpGraphBottomRight.X - (fConstantLength / 2), fRealIntervalPoint);
+                                    SKPoint skpGraphRightRight = new SKPoint(m_skpGraphBottomRight.X + (fConstantLength / 2), fRealIntervalPoint);
 
                                     p_scCanvas.DrawLine(skpGraphRightLeft, skpGraphRightRight, markPaint);
 
@@ -399,10 +399,10 @@ namespace WELRINEX.Polux.Forms.Controls
                     IsAntialias = true,
                     PathEffect = SKPathEffect.CreateCorner(2)
                 })
-                using (SKPaint PinsPowerPaint = new SKPaint
+                using (SKPaint pinsPowerPaint = new SKPaint
                 {
                     Style = SKPaintStyle.Fill,
-                    Color = SKColor.Parse(m_cPinsPowerFillColorpoint.ToHex()),
+                    Color = SKColor.Parse(m_cPinsPowerFillColorPoint.ToHex()),
                     IsAntialias = true
                 })
                 {
@@ -425,7 +425,7 @@ namespace WELRINEX.Polux.Forms.Controls
                             liMeasuresToDraw = this.Measurement.SmoothMoistureValues;
                             break;
                         // Pins power keeps the paint's default colour and stroke, because it is
-                        // only drawn through the PinsPowerPaint fill further down.
+                        // only drawn through the pinsPowerPaint fill further down.
                         case ChartTypes.PinsPower:
                             liMeasuresToDraw = this.Measurement.SmoothPinsPowerValues;
                             break;
@@ -442,7 +442,7 @@ namespace WELRINEX.Polux.Forms.Controls
 
                     for (int i = 0; i < iRange; i++)
                     {
-                        float fMeasure = Convert.ToSingle(i);
+                        float fSeconds = Convert.ToSingle(i);
                         int iValueOfMeasureToDraw = liMeasuresToDraw[i];
 
                         // The graph height is the bottom axis Y minus the top margin; it relies on
@@ -457,12 +457,12 @@ namespace WELRINEX.Polux.Forms.Controls
                         {
                             // An empty list never gets here, because the loop does not run when
                             // Count is zero.
-                            float fPercentage = m_fSecondMax / liMeasuresToDraw.Count;
-                            fMeasure = i * fPercentage;
+                            float fSecondsPerSample = m_fSecondMax / liMeasuresToDraw.Count;
+                            fSeconds = i * fSecondsPerSample;
                         }
 
                         float fSecondFactor = (m_skpGraphBottomRight.X - m_fMarginsLeft) / m_fSecondMax;
-                        float fRealPointX = m_fMarginsLeft + (fMeasure * fSecondFactor);
+                        float fRealPointX = m_fMarginsLeft + (fSeconds * fSecondFactor);
 
                         // Every curve except moisture is scaled on the force axis (0 to
                         // m_fForceMax), so screw power and pins power values share the left scale.
@@ -473,8 +473,8 @@ namespace WELRINEX.Polux.Forms.Controls
                         // 400 / 180 = 200 px above the bottom.
                         if (p_mtMeasureToDraw == ChartTypes.Moisture)
                         {
-                            float fStepTwo = fTopOfY / m_fMoistureMax;
-                            fRealPointY = m_skpGraphBottomLeft.Y - (iValueOfMeasureToDraw * fStepTwo);
+                            float fMoistureStep = fTopOfY / m_fMoistureMax;
+                            fRealPointY = m_skpGraphBottomLeft.Y - (iValueOfMeasureToDraw * fMoistureStep);
                         }
 
                         if (boFirstPoint)
@@ -509,7 +509,7 @@ namespace WELRINEX.Polux.Forms.Controls
                             fillPath.LineTo(m_skpGraphBottomLeft);
                             fillPath.LineTo(measurePath.GetPoint(0));
 
-                            p_scCanvas.DrawPath(fillPath, PinsPowerPaint);
+                            p_scCanvas.DrawPath(fillPath, pinsPowerPaint);
                         }
                     }
                 }
@@ -548,27 +548,27 @@ namespace WELRINEX.Polux.Forms.Controls
         /// <summary>
         /// Dynamic Legend press.
         /// </summary>
-        private void TapGestureRecognizer_Tapped(object p_lblSender, EventArgs p_eaArgs)
+        private void TapGestureRecognizer_Tapped(object p_objSender, EventArgs p_eaArgs)
         {
-            View oActualControl = p_lblSender as View;
+            View oActualControl = p_objSender as View;
             // The legend column index is cast straight to ChartTypes, so the column order in the
             // XAML (Force 0, Moisture 1, ScrewPower 2, PinsPower 3) must match the enum's
             // underlying values; reordering either one makes a tap toggle a different curve.
-            ChartTypes m_ElementColumn = (ChartTypes)(int)oActualControl.Parent.GetValue(Grid.ColumnProperty);
+            ChartTypes ctChartType = (ChartTypes)(int)oActualControl.Parent.GetValue(Grid.ColumnProperty);
 
             // Only the dictionary entry is flipped here, not the IsXShown setters, so
             // ChangeChartVisibility is not run and the legend entry stays visible and is only
             // dimmed.
-            m_dicActiveCharts[m_ElementColumn] = !m_dicActiveCharts[m_ElementColumn];
+            m_dicActiveCharts[ctChartType] = !m_dicActiveCharts[ctChartType];
 
             // A hidden curve keeps its legend entry at 25% opacity so it can still be tapped to
             // bring the curve back.
-            double opacityForInvisibleGraphs = m_dicActiveCharts[m_ElementColumn] ? 1 : 0.25;
+            double dLegendOpacity = m_dicActiveCharts[ctChartType] ? 1 : 0.25;
 
             if (oActualControl.Parent is StackLayout) {
-                (oActualControl.Parent as StackLayout).Opacity = opacityForInvisibleGraphs;
+                (oActualControl.Parent as StackLayout).Opacity = dLegendOpacity;
             } else {
-                oActualControl.Opacity = opacityForInvisibleGraphs;
+                oActualControl.Opacity = dLegendOpacity;
             }
             
 
