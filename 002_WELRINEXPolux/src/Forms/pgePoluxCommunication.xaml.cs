@@ -107,7 +107,7 @@ namespace WELRINEX.Polux.Forms
                 m_bIsPoluxV = p_pdDevice.DeviceType >= DeviceTypes.PoluxV;
 
             SetCurrentTaskIcon("None");
-            m_svgWarning.Source = GetimageSourceByConverter("Warning");
+            m_svgWarning.Source = GetImageSourceByConverter("Warning");
 
             m_pcCommunicator = new PoluxCommunicator() { Device = p_pdDevice };
             m_ehPortClosed = new EventHandler(m_pcCommunicator_PortClosed);
@@ -206,7 +206,7 @@ namespace WELRINEX.Polux.Forms
 
         #region Private Methods
 
-        private static ImageSource GetimageSourceByConverter(string p_strImageName, object p_oParameter = null)
+        private static ImageSource GetImageSourceByConverter(string p_strImageName, object p_oParameter = null)
         {
             var svgConverter = new SVGResourceNameToImageSourceConverter();
             return (ImageSource)svgConverter.Convert(p_strImageName, typeof(ImageSource), p_oParameter, System.Threading.Thread.CurrentThread.CurrentUICulture);
@@ -243,8 +243,8 @@ namespace WELRINEX.Polux.Forms
                 string l_strForceFactor = "350";
                 if (m_dtFirmwareVersion >= PoluxMeasurement.V_16_01_2018_10_15)
                     l_strForceFactor = "700";
-                Response l_r = new Response(PoluxCommands.GetForceFactor, l_strForceFactor);
-                m_pcCommunicator_ResponseReceived(m_pcCommunicator, new ResponseReceivedEventHandlerArgs(l_r));
+                Response l_rResponse = new Response(PoluxCommands.GetForceFactor, l_strForceFactor);
+                m_pcCommunicator_ResponseReceived(m_pcCommunicator, new ResponseReceivedEventHandlerArgs(l_rResponse));
                 return;
             }
 
@@ -432,7 +432,7 @@ namespace WELRINEX.Polux.Forms
         }
         private void SetCurrentTaskIcon(string p_strSvg)
         {
-            m_svgCurrentTask.Source = GetimageSourceByConverter(p_strSvg);
+            m_svgCurrentTask.Source = GetImageSourceByConverter(p_strSvg);
         }
 
         #endregion
