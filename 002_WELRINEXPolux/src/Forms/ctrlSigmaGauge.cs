@@ -244,7 +244,6 @@ namespace WELRINEX.Polux.Forms
             ctrlSigmaGauge ctrl = (ctrlSigmaGauge)p_objBindable;
 
             Double? newValue = null;
-            p_objNewValue?.GetType();
             if (p_objNewValue != null)
             {
                 // A non-null boxed value is unboxed to Double here, then lifted to Double?.
