@@ -111,7 +111,7 @@ namespace WELRINEX.Polux.Forms.Converters{
             }
 
             var l_pAssembly = typeof(SVGResourceNameToImageSourceConverter).Assembly;
-            var l_strId = l_pAssembly.GetName().Name;
+            var l_strAssemblyName = l_pAssembly.GetName().Name;
 
             var l_strResourceId = System.Convert.ToString(p_objValue, CultureInfo.InvariantCulture);
             // The "[Invert]" marker inside the resource name requests inversion just as the Invert
@@ -121,7 +121,7 @@ namespace WELRINEX.Polux.Forms.Converters{
                 l_strResourceId = l_strResourceId.Replace(InvertString, string.Empty);
             }
             // For example "Icons.Home" resolves to "<assembly>.Forms.Images.Icons.Home.svg".
-            var l_strResourceName = $"{l_strId}.Forms.Images.{l_strResourceId}.svg";
+            var l_strResourceName = $"{l_strAssemblyName}.Forms.Images.{l_strResourceId}.svg";
             var l_pOptions = new Options(p_objParameter);
 
             SKSvg l_pSVG = new SKSvg();
@@ -155,14 +155,14 @@ namespace WELRINEX.Polux.Forms.Converters{
             var l_nScale = (float)(l_pOptions.Height * DeviceDisplay.MainDisplayInfo.Density / l_pSVG.Picture.CullRect.Height);
             l_pMatrix = SKMatrix.CreateScale(l_nScale, l_nScale);
             l_nHeight *= l_nScale;
-            var l_nWidth2 = l_nWidth * l_nScale;
+            var l_nScaledWidth = l_nWidth * l_nScale;
             SKColorFilter l_pFilter = null;
             if (l_bInvert || l_pOptions.Invert){
                 l_pFilter = SKColorFilter.CreateHighContrast(false, SKHighContrastConfigInvertStyle.InvertBrightness, 0.0f);
             }
             // Casting to int truncates the scaled size, which can trim a fraction of a pixel from
             // the right or bottom edge.
-            var l_pBitmap = new SKBitmap((int)l_nWidth2, (int)l_nHeight, false);
+            var l_pBitmap = new SKBitmap((int)l_nScaledWidth, (int)l_nHeight, false);
 
             // Only the bitmap is handed out; the other Skia objects are released once drawn.
             using (var l_pCanvas = new SKCanvas(l_pBitmap))
