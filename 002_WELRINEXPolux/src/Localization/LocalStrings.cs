@@ -35,7 +35,7 @@ namespace WELRINEX.Polux.Localization
 		static LocalStrings()
 		{
 			m_strCultureName = string.Empty;
-			m_arstrValues = new List<LangString>();
+			m_arlsValues = new List<LangString>();
 
 			CultureName = CultureInfo.CurrentCulture.Name;
 		}
@@ -51,7 +51,7 @@ namespace WELRINEX.Polux.Localization
 		/// </summary>
 		internal static string GetString(string p_strName)
 		{
-			foreach (LangString lsLangNotion in m_arstrValues)
+			foreach (LangString lsLangNotion in m_arlsValues)
 			{
 				if (lsLangNotion.Name.CompareTo(p_strName) == 0)
 					return lsLangNotion.Value;
@@ -69,12 +69,12 @@ namespace WELRINEX.Polux.Localization
 				string strHeader = srStream.ReadLine();
 				string[] arstrHeaders = strHeader.Split('\t');
 
-				int nStartIndex;
+				int nLanguageColumn;
 
 				bool bFound = false;
-				for (nStartIndex = 0; nStartIndex < arstrHeaders.Length; nStartIndex++)
+				for (nLanguageColumn = 0; nLanguageColumn < arstrHeaders.Length; nLanguageColumn++)
 				{
-					if (arstrHeaders[nStartIndex].ToUpper().CompareTo(CultureName) == 0)
+					if (arstrHeaders[nLanguageColumn].ToUpper().CompareTo(CultureName) == 0)
 					{
 						bFound = true;
 						break;
@@ -84,9 +84,9 @@ namespace WELRINEX.Polux.Localization
 				// With no matching language column, column 1 is used. Rows too short for the
 				// chosen column are skipped, so their keys return an empty string.
 				if (!bFound)
-					nStartIndex = 1;
+					nLanguageColumn = 1;
 
-				m_arstrValues.Clear();
+				m_arlsValues.Clear();
 
 				string strLine = srStream.ReadLine();
 				string[] arstrLine = null;
@@ -94,8 +94,8 @@ namespace WELRINEX.Polux.Localization
 				while (strLine != null)
 				{
 					arstrLine = strLine.Split('\t');
-					if (arstrLine.Length > nStartIndex)
-						m_arstrValues.Add(new LangString(arstrLine[0], arstrLine[nStartIndex]));
+					if (arstrLine.Length > nLanguageColumn)
+						m_arlsValues.Add(new LangString(arstrLine[0], arstrLine[nLanguageColumn]));
 					strLine = srStream.ReadLine();
 				}
 
@@ -104,7 +104,7 @@ namespace WELRINEX.Polux.Localization
 
 		static string m_strCultureName;
 
-		static List<LangString> m_arstrValues;
+		static List<LangString> m_arlsValues;
 
 		class LangString
 		{
