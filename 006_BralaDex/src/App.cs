@@ -55,7 +55,7 @@ namespace BralaDex
 		protected override void OnResume ()
 		{
 			// Subscribers must listen for sender type App and this exact message string.
-			MessagingCenter.Send(this, "AppResumed");// Handle when your app resumes
+			MessagingCenter.Send(this, NotificationMessages.AppResumed);// Handle when your app resumes
 		}
 	}
 }
