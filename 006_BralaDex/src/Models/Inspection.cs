@@ -454,7 +454,7 @@ namespace BralaDex.Models
         {
             get
             {
-                return (UnitsConverter.Current.GetDisplayTemperature(Temperature, 5));
+                return (UnitsConverter.Current.GetDisplayTemperature(Temperature, UnitsConverter.TemperatureDisplayStep));
             }
             set
             {

@@ -53,7 +53,7 @@ namespace BralaDex.Models
             get
             {
                 // This customer check comes first, so it uses a 0.1 step even in imperial mode.
-                if( Customer.Current.ID == "UTE" ) return 0.1;//In meters
+                if( Customer.Current.IsUTE ) return 0.1;//In meters
 
                 // A step of 5 ft; the metric step is 1 m.
                 if( CurrentDimensionsSystem.Equals( SystemsOfUnits.Imperial ) ) return 5;//In feet
