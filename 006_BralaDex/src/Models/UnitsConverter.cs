@@ -427,15 +427,15 @@ namespace BralaDex.Models
             if (Double.IsNaN(p_dStep))
                 return p_dValue;
 
-            var l_fValue = p_dValue;
+            var l_dValue = p_dValue;
             // The floating-point remainder is not exact: for example 0.3 % 0.1 is close to 0.1,
             // not 0.
-            var l_fModulo = l_fValue % p_dStep;
+            var l_dModulo = l_dValue % p_dStep;
 
-            l_fValue -= l_fModulo;
-            if (l_fModulo > p_dStep / 2) l_fValue += p_dStep;
+            l_dValue -= l_dModulo;
+            if (l_dModulo > p_dStep / 2) l_dValue += p_dStep;
 
-            return l_fValue;
+            return l_dValue;
         }
         #endregion
     }
