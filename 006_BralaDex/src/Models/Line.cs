@@ -53,11 +53,11 @@ namespace BralaDex.Models
         {
             if( !p_nLineID.HasValue ) return null;
 
-            foreach( var l_iZone in Zone.Items )
+            foreach( var l_zZone in Zone.Items )
             {
-                foreach( var l_iLine in l_iZone.Lines )
+                foreach( var l_lLine in l_zZone.Lines )
                 {
-                    if( l_iLine.ID == p_nLineID.Value ) return l_iLine;
+                    if( l_lLine.ID == p_nLineID.Value ) return l_lLine;
                 }
             }
 

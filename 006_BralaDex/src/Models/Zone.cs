@@ -18,20 +18,20 @@ namespace BralaDex.Models
         static public async Task LoadZonesAsync()
         {
             //fill zones
-            var l_ariZonesList = await App.Locator.DataProvider.GetZonesAsync();
-            foreach( var l_iZone in l_ariZonesList )
+            var l_arzZonesList = await App.Locator.DataProvider.GetZonesAsync();
+            foreach( var l_zZone in l_arzZonesList )
             {
-                m_arzItems.Add( l_iZone );
+                m_arzItems.Add( l_zZone );
             }
 
             //fill lines
             foreach( var l_zCurrent in m_arzItems )
             {
                 // One query per zone, which fills every zone's Lines before the method returns.
-                var l_arlIndices = await App.Locator.DataProvider.GetLinesAsync( l_zCurrent.ID );
+                var l_arlLinesList = await App.Locator.DataProvider.GetLinesAsync( l_zCurrent.ID );
                 // Lines loaded here keep IsLoaded false, so edits to them are not saved
                 // automatically.
-                l_zCurrent.m_arlLines = new ObservableCollection<Line>( l_arlIndices );
+                l_zCurrent.m_arlLines = new ObservableCollection<Line>( l_arlLinesList );
             }
         }
 
@@ -92,9 +92,9 @@ namespace BralaDex.Models
         {
             if( !p_nZoneID.HasValue ) return null;
 
-            foreach( var l_iZone in Items )
+            foreach( var l_zZone in Items )
             {
-                if( l_iZone.ID == p_nZoneID ) return l_iZone;
+                if( l_zZone.ID == p_nZoneID ) return l_zZone;
             }
             return null;
         }
@@ -122,9 +122,9 @@ namespace BralaDex.Models
 
             // Throws if Lines was never filled, which is the case for zones not loaded through
             // LoadZonesAsync or AddItemAsync.
-            foreach( var l_iLine in Lines )
+            foreach( var l_lLine in Lines )
             {
-                if( l_iLine.ID == p_nLineID ) return l_iLine;
+                if( l_lLine.ID == p_nLineID ) return l_lLine;
             }
             return null;
         }
