@@ -105,9 +105,9 @@ namespace BralaDex.Models
             Count,
         }
 
-        public static ObservableCollection<IDName> GetItems(IDNameTypes p_inType)
+        public static ObservableCollection<IDName> GetItems(IDNameTypes p_intType)
         {
-            return m_ararinItems[(int)p_inType];
+            return m_ararinItems[(int)p_intType];
         }
 
         public enum FindTypes
@@ -143,7 +143,7 @@ namespace BralaDex.Models
         }
 
         /// <summary>
-        /// Builds keys such as "Rains_Heavy" from the enum type name and member name; these are
+        /// Builds keys such as "Rains_Strong" from the enum type name and member name; these are
         /// both the resource keys and the abbreviations.
         /// </summary>
         public static string GetEnumAbbreviation(object p_objValue)
