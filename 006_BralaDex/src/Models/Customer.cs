@@ -225,12 +225,12 @@ namespace BralaDex.Models
             }
 
             // Row 1 is the header; rows whose ID cell is empty or not text are skipped.
-            for (int f = 2; f <= l_xfCustomers.RowCount; ++f)
+            for (int nRow = 2; nRow <= l_xfCustomers.RowCount; ++nRow)
             {
-                object cellIDValue = l_xfCustomers.GetCellValue(f, (int)ExcelCols.ID);
+                object cellIDValue = l_xfCustomers.GetCellValue(nRow, (int)ExcelCols.ID);
                 if (cellIDValue is string && !string.IsNullOrEmpty((string)cellIDValue))
                 {
-                    var customer = new Customer(l_xfCustomers, f);
+                    var customer = new Customer(l_xfCustomers, nRow);
 
                     m_arcItems.Add(customer);
 
