@@ -172,9 +172,9 @@ namespace BralaDex.Models
             {
                 // The owning Line is loaded lazily once and then cached. LineID changes do not
                 // clear this cache.
-                if (m_lLine != null) return (m_lLine);
+                if (m_lLine != null) return m_lLine;
                 m_lLine = Line.GetItem(m_nLineID);
-                return (m_lLine);
+                return m_lLine;
             }
         }
         /// <summary>
@@ -183,7 +183,7 @@ namespace BralaDex.Models
         /// </summary>
         [Ignore]
         public string LineName
-        { get { return (this.Line?.Name); } }
+        { get { return this.Line?.Name; } }
 
         /// <summary>
         /// Name of the zone the inspection belongs to.
@@ -191,7 +191,7 @@ namespace BralaDex.Models
         /// </summary>
         [Ignore]
         public string ZoneName
-        { get { return (this.Line?.OwnerZone?.Name); } }
+        { get { return this.Line?.OwnerZone?.Name; } }
         /// <summary>
         /// Date and time of the inspection.
         /// </summary>
@@ -233,10 +233,10 @@ namespace BralaDex.Models
             {
                 // Returns null without querying when no inspector is set. Otherwise the looked-up
                 // Inspector is cached until InspectorID changes.
-                if (InspectorID == null) return (null);
-                if (m_iInspector != null) return (m_iInspector);
+                if (InspectorID == null) return null;
+                if (m_iInspector != null) return m_iInspector;
                 m_iInspector = Inspector.GetItem(InspectorID);
-                return (m_iInspector);
+                return m_iInspector;
             }
             set { InspectorID = value?.ID; }
         }
@@ -272,12 +272,12 @@ namespace BralaDex.Models
         {
             get
             {
-                if (string.IsNullOrEmpty(RainID)) return (null);
-                if (m_inRain != null) return (m_inRain);
+                if (string.IsNullOrEmpty(RainID)) return null;
+                if (m_inRain != null) return m_inRain;
                 // The looked-up object is cached. Setting RainID directly does not clear this
                 // cache, so an earlier lookup can outlive an ID change.
                 m_inRain = IDName.FindItem(IDName.IDNameTypes.Rain, RainID);
-                return (m_inRain);
+                return m_inRain;
             }
             set
             {
@@ -335,10 +335,10 @@ namespace BralaDex.Models
         {
             get
             {
-                if (string.IsNullOrEmpty(SpeciesID)) return (null);
-                if (m_sSpecies != null) return (m_sSpecies);
+                if (string.IsNullOrEmpty(SpeciesID)) return null;
+                if (m_sSpecies != null) return m_sSpecies;
                 m_sSpecies = Species.GetItem(SpeciesID);
-                return (m_sSpecies);
+                return m_sSpecies;
             }
             set
             {
@@ -353,7 +353,7 @@ namespace BralaDex.Models
         {
             get
             {
-                return (Species?.GetNominal(PoleLength));
+                return Species?.GetNominal(PoleLength);
             }
         }
         /// <summary>
@@ -365,7 +365,7 @@ namespace BralaDex.Models
         {
             get
             {
-                return (UnitsConverter.Current.GetDisplayStrengthString(Species?.GetNominal(PoleLength)));
+                return UnitsConverter.Current.GetDisplayStrengthString(Species?.GetNominal(PoleLength));
             }
         }
         /// <summary>
@@ -379,14 +379,14 @@ namespace BralaDex.Models
             get
             {
                 double? dbl = UnitsConverter.Current.GetDisplayStrength(Species?.GetNominal(PoleLength));
-                if (dbl == null) return (null);
+                if (dbl == null) return null;
                 // Only values above 1000 are rounded, to whole units; smaller values keep their
                 // decimals for export.
                 if ((dbl ?? 0d) > 1000d)
                 {
                     dbl = Math.Round(dbl.Value, 0);
                 }
-                return (dbl);
+                return dbl;
             }
         }
         /// <summary>
@@ -417,10 +417,10 @@ namespace BralaDex.Models
         {
             get
             {
-                if (string.IsNullOrEmpty(ImpregnationID)) return (null);
-                if (m_iImpregnation != null) return (m_iImpregnation);
+                if (string.IsNullOrEmpty(ImpregnationID)) return null;
+                if (m_iImpregnation != null) return m_iImpregnation;
                 m_iImpregnation = Impregnation.GetItem(ImpregnationID);
-                return (m_iImpregnation);
+                return m_iImpregnation;
             }
             set
             {
@@ -454,7 +454,7 @@ namespace BralaDex.Models
         {
             get
             {
-                return (UnitsConverter.Current.GetDisplayTemperature(Temperature, UnitsConverter.TemperatureDisplayStep));
+                return UnitsConverter.Current.GetDisplayTemperature(Temperature, UnitsConverter.TemperatureDisplayStep);
             }
             set
             {
@@ -490,7 +490,7 @@ namespace BralaDex.Models
 
             get
             {
-                return (UnitsConverter.Current.GetDisplayCircumferenceString(Circumference, UnitsConverter.CircumferenceDisplayStep));
+                return UnitsConverter.Current.GetDisplayCircumferenceString(Circumference, UnitsConverter.CircumferenceDisplayStep);
             }
             set
             {
@@ -507,10 +507,10 @@ namespace BralaDex.Models
             get
             {
                 int? nRounded = UnitsConverter.Current.GetDisplayLengthSmall(Circumference, UnitsConverter.CircumferenceDisplayStep);
-                if (nRounded == null) return (null);
+                if (nRounded == null) return null;
                 // The display helper returns an int, so the exported circumference is already
                 // rounded to the display step.
-                return (nRounded ?? 0);
+                return nRounded ?? 0;
             }
         }
         /// <summary>
@@ -561,10 +561,10 @@ namespace BralaDex.Models
         {
             get
             {
-                if (string.IsNullOrEmpty(StructuralTypeID)) return (null);
-                if (m_inStructuralType != null) return (m_inStructuralType);
+                if (string.IsNullOrEmpty(StructuralTypeID)) return null;
+                if (m_inStructuralType != null) return m_inStructuralType;
                 m_inStructuralType = IDName.FindItem(IDName.IDNameTypes.StructuralType, StructuralTypeID);
-                return (m_inStructuralType);
+                return m_inStructuralType;
             }
             set
             {
@@ -581,7 +581,7 @@ namespace BralaDex.Models
         {
             get
             {
-                return (UnitsConverter.Current.GetDisplayLengthMedium(PoleLength, UnitsConverter.PoleLengthDisplayStep));
+                return UnitsConverter.Current.GetDisplayLengthMedium(PoleLength, UnitsConverter.PoleLengthDisplayStep);
             }
             set
             {
@@ -617,8 +617,8 @@ namespace BralaDex.Models
                 // An unknown impregnation year is treated as 25 years of service. With a year
                 // given, the age is the calendar-year difference, for example 2 for a year two
                 // years back, whatever the month.
-                if (ImpregnationYear == null) return (25);  // average value
-                return (DateTime.Today.Year - m_nImpregnationYear.Value);
+                if (ImpregnationYear == null) return 25;  // average value
+                return DateTime.Today.Year - m_nImpregnationYear.Value;
             }
         }
         /// <summary>
@@ -629,8 +629,8 @@ namespace BralaDex.Models
         {
             get
             {
-                if (Rain == null) return (false);
-                return (Rain.CorrespondTo(Rains.Strong));
+                if (Rain == null) return false;
+                return Rain.CorrespondTo(Rains.Strong);
             }
         }
         /// <summary>
@@ -641,8 +641,8 @@ namespace BralaDex.Models
         {
             get
             {
-                if (StructuralType == null) return (false);
-                return (StructuralType.CorrespondTo(StructuralTypes.CrossBeam));
+                if (StructuralType == null) return false;
+                return StructuralType.CorrespondTo(StructuralTypes.CrossBeam);
             }
         }
         /// <summary>
@@ -697,9 +697,9 @@ namespace BralaDex.Models
         {
             get
             {
-                if (Longitude == null) return (false);
-                if (Latitude == null) return (false);
-                return (true);
+                if (Longitude == null) return false;
+                if (Latitude == null) return false;
+                return true;
             }
         }
         /// <summary>
@@ -707,7 +707,7 @@ namespace BralaDex.Models
         /// </summary>
         [Ignore]
         public bool HasNoGPSCoordinates
-        { get { return (!HasGPSCoordinates); } }
+        { get { return !HasGPSCoordinates; } }
 
         /// <summary>
         /// Says if any of the inspections from the Zone.Items is too close.
@@ -721,7 +721,7 @@ namespace BralaDex.Models
             get
             {
                 // A pole without both coordinates is never reported as too close.
-                if (HasNoGPSCoordinates) return (false);
+                if (HasNoGPSCoordinates) return false;
                 foreach (Zone zone in Zone.Items)
                 {
                     foreach (Line line in zone.Lines)
@@ -729,11 +729,11 @@ namespace BralaDex.Models
                         if (line.Inspections == null) continue;
                         foreach (Inspection insp in line.Inspections)
                         {
-                            if (IsTooClose(insp)) return (true);
+                            if (IsTooClose(insp)) return true;
                         }
                     }
                 }
-                return (false);
+                return false;
             }
         }
 
@@ -1081,7 +1081,7 @@ namespace BralaDex.Models
         {
             get
             {
-                return (UnitsConverter.Current.GetDisplayLengthSmallString(MechanicalDamageNumeric, UnitsConverter.MechanicalDamageDisplayStep));
+                return UnitsConverter.Current.GetDisplayLengthSmallString(MechanicalDamageNumeric, UnitsConverter.MechanicalDamageDisplayStep);
             }
             set
             {
@@ -1097,7 +1097,7 @@ namespace BralaDex.Models
         {
             get
             {
-                return (UnitsConverter.Current.GetDisplayLengthSmall(MechanicalDamageNumeric, UnitsConverter.MechanicalDamageDisplayStep));
+                return UnitsConverter.Current.GetDisplayLengthSmall(MechanicalDamageNumeric, UnitsConverter.MechanicalDamageDisplayStep);
             }
         }
 
@@ -1126,7 +1126,7 @@ namespace BralaDex.Models
         {
             get
             {
-                return (UnitsConverter.Current.GetDisplayLengthSmallString(SurfaceDecay, UnitsConverter.SurfaceDecayDisplayStep));
+                return UnitsConverter.Current.GetDisplayLengthSmallString(SurfaceDecay, UnitsConverter.SurfaceDecayDisplayStep);
             }
             set
             {
@@ -1142,7 +1142,7 @@ namespace BralaDex.Models
         {
             get
             {
-                return (UnitsConverter.Current.GetDisplayLengthSmall(SurfaceDecay, UnitsConverter.SurfaceDecayDisplayStep));
+                return UnitsConverter.Current.GetDisplayLengthSmall(SurfaceDecay, UnitsConverter.SurfaceDecayDisplayStep);
             }
         }
 
@@ -1179,9 +1179,9 @@ namespace BralaDex.Models
             // affect this flag.
             get
             {
-                if (string.IsNullOrEmpty(MeasurementString1)) return (false);
-                if (string.IsNullOrEmpty(MeasurementString2)) return (false);
-                return (true);
+                if (string.IsNullOrEmpty(MeasurementString1)) return false;
+                if (string.IsNullOrEmpty(MeasurementString2)) return false;
+                return true;
             }
         }
         /// <summary>
@@ -1222,23 +1222,23 @@ namespace BralaDex.Models
             switch (p_nIndex)
             {
                 case 0:
-                    if (string.IsNullOrEmpty(MeasurementString1)) return (null);
+                    if (string.IsNullOrEmpty(MeasurementString1)) return null;
                     if (m_pmMeasurement1 == null) m_pmMeasurement1 = new PoluxMeasurement(MeasurementString1);
-                    return (m_pmMeasurement1);
+                    return m_pmMeasurement1;
                 case 1:
-                    if (string.IsNullOrEmpty(MeasurementString2)) return (null);
+                    if (string.IsNullOrEmpty(MeasurementString2)) return null;
                     if (m_pmMeasurement2 == null) m_pmMeasurement2 = new PoluxMeasurement(MeasurementString2);
-                    return (m_pmMeasurement2);
+                    return m_pmMeasurement2;
                 case 2:
-                    if (string.IsNullOrEmpty(MeasurementString3)) return (null);
+                    if (string.IsNullOrEmpty(MeasurementString3)) return null;
                     if (m_pmMeasurement3 == null) m_pmMeasurement3 = new PoluxMeasurement(MeasurementString3);
-                    return (m_pmMeasurement3);
+                    return m_pmMeasurement3;
                 case 3:
-                    if (string.IsNullOrEmpty(MeasurementString4)) return (null);
+                    if (string.IsNullOrEmpty(MeasurementString4)) return null;
                     if (m_pmMeasurement4 == null) m_pmMeasurement4 = new PoluxMeasurement(MeasurementString4);
-                    return (m_pmMeasurement4);
+                    return m_pmMeasurement4;
                 default:
-                    return (null);
+                    return null;
             }
         }
         /// <summary>
@@ -1249,7 +1249,7 @@ namespace BralaDex.Models
         {
             get
             {
-                return (GetMeasurement(0));
+                return GetMeasurement(0);
             }
         }
         /// <summary>
@@ -1260,7 +1260,7 @@ namespace BralaDex.Models
         {
             get
             {
-                return (Measurement1?.ID);
+                return Measurement1?.ID;
             }
         }
         /// <summary>
@@ -1302,7 +1302,7 @@ namespace BralaDex.Models
         {
             get
             {
-                return (UnitsConverter.Current.GetDisplayStrengthString(Sigma1));
+                return UnitsConverter.Current.GetDisplayStrengthString(Sigma1);
             }
         }
         /// <summary>
@@ -1314,7 +1314,7 @@ namespace BralaDex.Models
         {
             get
             {
-                return (UnitsConverter.Current.GetDisplayStrength(Sigma1));
+                return UnitsConverter.Current.GetDisplayStrength(Sigma1);
             }
         }
         /// <summary>
@@ -1366,7 +1366,7 @@ namespace BralaDex.Models
         {
             get
             {
-                return (GetMeasurement(1));
+                return GetMeasurement(1);
             }
         }
         /// <summary>
@@ -1377,7 +1377,7 @@ namespace BralaDex.Models
         {
             get
             {
-                return (Measurement2?.ID);
+                return Measurement2?.ID;
             }
         }
         /// <summary>
@@ -1419,7 +1419,7 @@ namespace BralaDex.Models
         {
             get
             {
-                return (UnitsConverter.Current.GetDisplayStrengthString(Sigma2));
+                return UnitsConverter.Current.GetDisplayStrengthString(Sigma2);
             }
         }
         /// <summary>
@@ -1431,7 +1431,7 @@ namespace BralaDex.Models
         {
             get
             {
-                return (UnitsConverter.Current.GetDisplayStrength(Sigma2));
+                return UnitsConverter.Current.GetDisplayStrength(Sigma2);
             }
         }
         /// <summary>
@@ -1494,7 +1494,7 @@ namespace BralaDex.Models
         {
             get
             {
-                return (GetMeasurement(2));
+                return GetMeasurement(2);
             }
         }
         /// <summary>
@@ -1505,7 +1505,7 @@ namespace BralaDex.Models
         {
             get
             {
-                return (Measurement3?.ID);
+                return Measurement3?.ID;
             }
         }
         /// <summary>
@@ -1547,7 +1547,7 @@ namespace BralaDex.Models
         {
             get
             {
-                return (UnitsConverter.Current.GetDisplayStrengthString(Sigma3));
+                return UnitsConverter.Current.GetDisplayStrengthString(Sigma3);
             }
         }
         /// <summary>
@@ -1559,7 +1559,7 @@ namespace BralaDex.Models
         {
             get
             {
-                return (UnitsConverter.Current.GetDisplayStrength(Sigma3));
+                return UnitsConverter.Current.GetDisplayStrength(Sigma3);
             }
         }
         /// <summary>
@@ -1614,7 +1614,7 @@ namespace BralaDex.Models
         {
             get
             {
-                return (GetMeasurement(3));
+                return GetMeasurement(3);
             }
         }
         /// <summary>
@@ -1625,7 +1625,7 @@ namespace BralaDex.Models
         {
             get
             {
-                return (Measurement4?.ID);
+                return Measurement4?.ID;
             }
         }
         /// <summary>
@@ -1667,7 +1667,7 @@ namespace BralaDex.Models
         {
             get
             {
-                return (UnitsConverter.Current.GetDisplayStrengthString(Sigma4));
+                return UnitsConverter.Current.GetDisplayStrengthString(Sigma4);
             }
         }
         /// <summary>
@@ -1679,7 +1679,7 @@ namespace BralaDex.Models
         {
             get
             {
-                return (UnitsConverter.Current.GetDisplayStrength(Sigma4));
+                return UnitsConverter.Current.GetDisplayStrength(Sigma4);
             }
         }
         /// <summary>
@@ -1729,7 +1729,7 @@ namespace BralaDex.Models
         {
             get
             {
-                return (UnitsConverter.Current.GetDisplayStrengthString(SigmaAvg));
+                return UnitsConverter.Current.GetDisplayStrengthString(SigmaAvg);
             }
         }
         /// <summary>
@@ -1741,7 +1741,7 @@ namespace BralaDex.Models
         {
             get
             {
-                return (UnitsConverter.Current.GetDisplayStrength(SigmaAvg));
+                return UnitsConverter.Current.GetDisplayStrength(SigmaAvg);
             }
         }
         /// <summary>
@@ -1802,7 +1802,7 @@ namespace BralaDex.Models
             get
             {
                 // True for poles rated by manual correction alone, with no measured curves.
-                return (!HasMeasurement && m_prResultCorrection != PoluxResults.Undefined);
+                return !HasMeasurement && m_prResultCorrection != PoluxResults.Undefined;
             }
         }
 
@@ -1816,8 +1816,8 @@ namespace BralaDex.Models
             get
             {
                 // A correction other than Undefined always overrides the computed average result.
-                if (ResultCorrection != PoluxResults.Undefined) return (ResultCorrection);
-                return (ResultAvg);
+                if (ResultCorrection != PoluxResults.Undefined) return ResultCorrection;
+                return ResultAvg;
             }
         }
 
@@ -1834,7 +1834,7 @@ namespace BralaDex.Models
                 switch (FinalResult)
                 {
                     case PoluxResults.Black:
-                        return ("ResultBlack");
+                        return "ResultBlack";
                     case PoluxResults.Red:
                         {
                             // Customers with ShowNoEntryIcon show the same NoEntry icon for both
@@ -1842,23 +1842,23 @@ namespace BralaDex.Models
                             // value maps to "None".
                             if (Customer.Current != null && Customer.Current.ShowNoEntryIcon)
                             {
-                                return ("NoEntry");
+                                return "NoEntry";
                             }
-                            return ("ResultRed");
+                            return "ResultRed";
                         }
                     case PoluxResults.Orange:
                         {
                             if (Customer.Current != null && Customer.Current.ShowNoEntryIcon)
                             {
-                                return ("NoEntry");
+                                return "NoEntry";
                             }
-                            return ("ResultOrange");
+                            return "ResultOrange";
                         }
                     case PoluxResults.LightGreen:
                     case PoluxResults.Green:
-                        return ("ResultGreen");
+                        return "ResultGreen";
                     default:
-                        return ("None");
+                        return "None";
                 }
             }
         }
@@ -2332,18 +2332,18 @@ namespace BralaDex.Models
         {
             // Skips comparing the inspection with itself. Items are matched by ID, so any two
             // unsaved items sharing the same default ID are also treated as the same item.
-            if (p_iToCheck.ID == this.ID) return (false);
-            if (this.HasNoGPSCoordinates) return (false);
-            if (p_iToCheck.HasNoGPSCoordinates) return (false);
+            if (p_iToCheck.ID == this.ID) return false;
+            if (this.HasNoGPSCoordinates) return false;
+            if (p_iToCheck.HasNoGPSCoordinates) return false;
             // The coordinates are compared per axis in raw degrees, not as a distance. Two poles
             // count as too close only if both latitude and longitude differ by less than
             // 0.00005°. At the equator that is roughly 5.5 m per axis, and the longitude span
             // shrinks further toward the poles.
             double lat = Math.Abs(p_iToCheck.Latitude.Value - this.Latitude.Value);
             double lon = Math.Abs(p_iToCheck.Longitude.Value - this.Longitude.Value);
-            if (lat >= 0.00005) return (false);
-            if (lon >= 0.00005) return (false);
-            return (true);
+            if (lat >= 0.00005) return false;
+            if (lon >= 0.00005) return false;
+            return true;
         }
         /// <summary>
         /// Analyze specified curve.
@@ -2359,9 +2359,9 @@ namespace BralaDex.Models
             // Returns null, not an empty string, for a missing, invalid or zero-force curve.
             // MustDowngrade treats null as no downgrade. A curve that was analysed but had no
             // defects yields "".
-            if (p_pmMeasurement == null) return (null);
-            if (p_pmMeasurement.IsValid == false) return (null);
-            if (p_pmMeasurement.FinalForce <= 0) return (null);
+            if (p_pmMeasurement == null) return null;
+            if (p_pmMeasurement.IsValid == false) return null;
+            if (p_pmMeasurement.FinalForce <= 0) return null;
             CurveAnalyzer curve = new CurveAnalyzer(p_pmMeasurement.SmoothForceValues);
             // The argument values set the detector sensitivity of the CurveAnalyzer. Changing them
             // changes which poles are flagged, and a flagged PXP tag downgrades the rating.
@@ -2391,7 +2391,7 @@ namespace BralaDex.Models
             }
             // Tags are space-separated in a fixed order: PXP, PXO, PXF, PXC. For example, a
             // drill-like and rotten curve gives "PXP PXO".
-            return (string.Join(" ", result));
+            return string.Join(" ", result);
         }
         /// <summary>
         /// Says if an analysis text will make the curve go to RED result
@@ -2400,10 +2400,10 @@ namespace BralaDex.Models
         /// <returns>True if it will go RED</returns>
         private bool MustDowngrade(string p_strAnalysis)
         {
-            if (p_strAnalysis == null) return (false);
+            if (p_strAnalysis == null) return false;
             // Only the drill tag (PXP) triggers a downgrade; the rotten, end and cavity tags are
             // informational here. This is a substring test, so any text containing "PXP" matches.
-            return (p_strAnalysis.Contains(Inspection.ANALYSIS_DRILL));
+            return p_strAnalysis.Contains(Inspection.ANALYSIS_DRILL);
         }
         /// <summary>
         /// Get results after a downgrade from an analysis text.
@@ -2441,7 +2441,7 @@ namespace BralaDex.Models
                     p_prAnalysis = result;
                 }
             }
-            return (result);
+            return result;
         }
 
         /// <summary>
@@ -2487,7 +2487,7 @@ namespace BralaDex.Models
                     p_prAnalysis = result;
                 }
             }
-            return (result);
+            return result;
         }
 
         #endregion
