@@ -378,15 +378,15 @@ namespace BralaDex.Models
         {
             get
             {
-                double? dbl = UnitsConverter.Current.GetDisplayStrength(Species?.GetNominal(PoleLength));
-                if (dbl == null) return null;
+                double? dNominal = UnitsConverter.Current.GetDisplayStrength(Species?.GetNominal(PoleLength));
+                if (dNominal == null) return null;
                 // Only values above 1000 are rounded, to whole units; smaller values keep their
                 // decimals for export.
-                if ((dbl ?? 0d) > 1000d)
+                if ((dNominal ?? 0d) > 1000d)
                 {
-                    dbl = Math.Round(dbl.Value, 0);
+                    dNominal = Math.Round(dNominal.Value, 0);
                 }
-                return dbl;
+                return dNominal;
             }
         }
         /// <summary>
