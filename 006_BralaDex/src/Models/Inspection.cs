@@ -160,7 +160,7 @@ namespace BralaDex.Models
         public Int32 LineID
         {
             get { return m_nLineID; }
-            set { Set(ref m_nLineID, value, "LineID"); }
+            set { Set(ref m_nLineID, value, nameof(LineID)); }
         }
         /// <summary>
         /// Child owner line which this inspection belongs to
@@ -198,7 +198,7 @@ namespace BralaDex.Models
         public DateTime Time
         {
             get { return m_dtTime; }
-            set { Set(ref m_dtTime, value, "Time"); }
+            set { Set(ref m_dtTime, value, nameof(Time)); }
         }
         /// <summary>
         /// ID of the inspector who made this inspection. 
@@ -212,7 +212,7 @@ namespace BralaDex.Models
                 // The cached Inspector is cleared only when the ID actually changes, so the next
                 // read reloads it for the new ID. The chosen value also becomes the default for
                 // the next new inspection.
-                if (Set(ref m_nInspectorID, value, "InspectorID"))
+                if (Set(ref m_nInspectorID, value, nameof(InspectorID)))
                 {
                     // otherwise, the getter won't be evaluated ...
                     m_iInspector = null;
@@ -254,7 +254,7 @@ namespace BralaDex.Models
                 // Rain, species, impregnation, year, temperature, circumference, structure and
                 // length setters each recompute the rating and save the value as the default for
                 // the next new inspection.
-                if (Set(ref m_strRainID, value, "RainID"))
+                if (Set(ref m_strRainID, value, nameof(RainID)))
                 {
                     DoPoluxCalculation();
                     RaisePropertyChanged(() => Rain);
@@ -294,7 +294,7 @@ namespace BralaDex.Models
         public string PoleNumber
         {
             get { return m_strPoleNumber; }
-            set { Set(ref m_strPoleNumber, value, "PoleNumber"); }
+            set { Set(ref m_strPoleNumber, value, nameof(PoleNumber)); }
         }
         /// <summary>
         /// Pole tag, 12 characters
@@ -303,7 +303,7 @@ namespace BralaDex.Models
         public string PoleTag
         {
             get { return m_strPoleTag; }
-            set { Set(ref m_strPoleTag, value, "PoleTag"); }
+            set { Set(ref m_strPoleTag, value, nameof(PoleTag)); }
         }
         /// <summary>
         /// Text representation of wood species
@@ -316,7 +316,7 @@ namespace BralaDex.Models
             }
             set
             {
-                if (Set(ref m_strSpeciesID, value, "SpeciesID"))
+                if (Set(ref m_strSpeciesID, value, nameof(SpeciesID)))
                 {
                     DoPoluxCalculation();
                     RaisePropertyChanged(() => Species);
@@ -400,7 +400,7 @@ namespace BralaDex.Models
             }
             set
             {
-                if (Set(ref m_strImpregnationID, value, "ImpregnationID"))
+                if (Set(ref m_strImpregnationID, value, nameof(ImpregnationID)))
                 {
                     DoPoluxCalculation();
                     RaisePropertyChanged(() => Impregnation);
@@ -436,7 +436,7 @@ namespace BralaDex.Models
             get { return m_nImpregnationYear; }
             set
             {
-                if (Set(ref m_nImpregnationYear, value, "ImpregnationYear"))
+                if (Set(ref m_nImpregnationYear, value, nameof(ImpregnationYear)))
                 {
                     DoPoluxCalculation();
                     RaisePropertyChanged(() => PoleAge);
@@ -471,7 +471,7 @@ namespace BralaDex.Models
             get { return m_dTemperature; }
             set
             {
-                if (Set(ref m_dTemperature, value, "Temperature"))
+                if (Set(ref m_dTemperature, value, nameof(Temperature)))
                 {
                     DoPoluxCalculation();
                     RaisePropertyChanged(() => DisplayTemperature);
@@ -522,7 +522,7 @@ namespace BralaDex.Models
             get { return m_dCircumference; }
             set
             {
-                if (Set(ref m_dCircumference, value, "Circumference"))
+                if (Set(ref m_dCircumference, value, nameof(Circumference)))
                 {
                     DoPoluxCalculation();
                     RaisePropertyChanged(() => DisplayCircumference);
@@ -543,7 +543,7 @@ namespace BralaDex.Models
             }
             set
             {
-                if (Set(ref m_strStructuralTypeID, value, "StructuralTypeID"))
+                if (Set(ref m_strStructuralTypeID, value, nameof(StructuralTypeID)))
                 {
                     DoPoluxCalculation();
                     RaisePropertyChanged(() => StructuralType);
@@ -597,7 +597,7 @@ namespace BralaDex.Models
             get { return m_dPoleLength; }
             set
             {
-                if (Set(ref m_dPoleLength, value, "PoleLength"))
+                if (Set(ref m_dPoleLength, value, nameof(PoleLength)))
                 {
                     DoPoluxCalculation();
                     RaisePropertyChanged(() => DisplayPoleLength);
@@ -656,7 +656,7 @@ namespace BralaDex.Models
             }
             set
             {
-                if (Set(ref m_dLongitude, value, "Longitude"))
+                if (Set(ref m_dLongitude, value, nameof(Longitude)))
                 {
                     RaisePropertyChanged(() => HasGPSCoordinates);
                     RaisePropertyChanged(() => HasNoGPSCoordinates);
@@ -674,7 +674,7 @@ namespace BralaDex.Models
             }
             set
             {
-                if (Set(ref m_dLatitude, value, "Latitude"))
+                if (Set(ref m_dLatitude, value, nameof(Latitude)))
                 {
                     RaisePropertyChanged(() => HasGPSCoordinates);
                     RaisePropertyChanged(() => HasNoGPSCoordinates);
@@ -687,7 +687,7 @@ namespace BralaDex.Models
         public double? Accuracy
         {
             get { return m_dAccuracy; }
-            set { Set(ref m_dAccuracy, value, "Accuracy"); }
+            set { Set(ref m_dAccuracy, value, nameof(Accuracy)); }
         }
         /// <summary>
         /// GPS coordinates of the inspection point
@@ -749,7 +749,7 @@ namespace BralaDex.Models
             get { return m_nWetGround; }
             set
             {
-                if (Set(ref m_nWetGround, value, "WetGround"))
+                if (Set(ref m_nWetGround, value, nameof(WetGround)))
                 {
                     DoPoluxCalculation();
                 }
@@ -764,7 +764,7 @@ namespace BralaDex.Models
             get { return m_nMechanicalDamage; }
             set
             {
-                if (Set(ref m_nMechanicalDamage, value, "MechanicalDamage"))
+                if (Set(ref m_nMechanicalDamage, value, nameof(MechanicalDamage)))
                 {
                     DoPoluxCalculation();
                 }
@@ -779,7 +779,7 @@ namespace BralaDex.Models
             get { return m_nWoodpecker; }
             set
             {
-                if (Set(ref m_nWoodpecker, value, "Woodpecker"))
+                if (Set(ref m_nWoodpecker, value, nameof(Woodpecker)))
                 {
                     DoPoluxCalculation();
                 }
@@ -794,7 +794,7 @@ namespace BralaDex.Models
             get { return m_nCracks; }
             set
             {
-                if (Set(ref m_nCracks, value, "Cracks"))
+                if (Set(ref m_nCracks, value, nameof(Cracks)))
                 {
                     DoPoluxCalculation();
                 }
@@ -809,7 +809,7 @@ namespace BralaDex.Models
             get { return m_nInsects; }
             set
             {
-                if (Set(ref m_nInsects, value, "Insects"))
+                if (Set(ref m_nInsects, value, nameof(Insects)))
                 {
                     DoPoluxCalculation();
                 }
@@ -824,7 +824,7 @@ namespace BralaDex.Models
             get { return m_nKnots; }
             set
             {
-                if (Set(ref m_nKnots, value, "Knots"))
+                if (Set(ref m_nKnots, value, nameof(Knots)))
                 {
                     DoPoluxCalculation();
                 }
@@ -839,7 +839,7 @@ namespace BralaDex.Models
             get { return m_nTopDecay; }
             set
             {
-                if (Set(ref m_nTopDecay, value, "TopDecay"))
+                if (Set(ref m_nTopDecay, value, nameof(TopDecay)))
                 {
                     DoPoluxCalculation();
                 }
@@ -854,7 +854,7 @@ namespace BralaDex.Models
             get { return m_nCarpenterAnts; }
             set
             {
-                if (Set(ref m_nCarpenterAnts, value, "CarpenterAnts"))
+                if (Set(ref m_nCarpenterAnts, value, nameof(CarpenterAnts)))
                 {
                     DoPoluxCalculation();
                 }
@@ -869,7 +869,7 @@ namespace BralaDex.Models
             get { return m_nButtRot; }
             set
             {
-                if (Set(ref m_nButtRot, value, "ButtRot"))
+                if (Set(ref m_nButtRot, value, nameof(ButtRot)))
                 {
                     DoPoluxCalculation();
                 }
@@ -884,7 +884,7 @@ namespace BralaDex.Models
             get { return m_nFireDamage; }
             set
             {
-                if (Set(ref m_nFireDamage, value, "FireDamage"))
+                if (Set(ref m_nFireDamage, value, nameof(FireDamage)))
                 {
                     DoPoluxCalculation();
                 }
@@ -899,7 +899,7 @@ namespace BralaDex.Models
             get { return m_nBentPole; }
             set
             {
-                if (Set(ref m_nBentPole, value, "BentPole"))
+                if (Set(ref m_nBentPole, value, nameof(BentPole)))
                 {
                     DoPoluxCalculation();
                 }
@@ -914,7 +914,7 @@ namespace BralaDex.Models
             get { return m_nLightningDamage; }
             set
             {
-                if (Set(ref m_nLightningDamage, value, "LightningDamage"))
+                if (Set(ref m_nLightningDamage, value, nameof(LightningDamage)))
                 {
                     DoPoluxCalculation();
                 }
@@ -929,7 +929,7 @@ namespace BralaDex.Models
             get { return m_nSplitTop; }
             set
             {
-                if (Set(ref m_nSplitTop, value, "SplitTop"))
+                if (Set(ref m_nSplitTop, value, nameof(SplitTop)))
                 {
                     DoPoluxCalculation();
                 }
@@ -944,7 +944,7 @@ namespace BralaDex.Models
             get { return m_nBrokenGround; }
             set
             {
-                if (Set(ref m_nBrokenGround, value, "BrokenGround"))
+                if (Set(ref m_nBrokenGround, value, nameof(BrokenGround)))
                 {
                     DoPoluxCalculation();
                 }
@@ -959,7 +959,7 @@ namespace BralaDex.Models
             get { return m_nLooseHardware; }
             set
             {
-                if (Set(ref m_nLooseHardware, value, "LooseHardware"))
+                if (Set(ref m_nLooseHardware, value, nameof(LooseHardware)))
                 {
                     DoPoluxCalculation();
                 }
@@ -974,7 +974,7 @@ namespace BralaDex.Models
             get { return m_nTermites; }
             set
             {
-                if (Set(ref m_nTermites, value, "Termites"))
+                if (Set(ref m_nTermites, value, nameof(Termites)))
                 {
                     DoPoluxCalculation();
                 }
@@ -989,7 +989,7 @@ namespace BralaDex.Models
             get { return m_nVoleDamage; }
             set
             {
-                if (Set(ref m_nVoleDamage, value, "VoleDamage"))
+                if (Set(ref m_nVoleDamage, value, nameof(VoleDamage)))
                 {
                     DoPoluxCalculation();
                 }
@@ -1004,7 +1004,7 @@ namespace BralaDex.Models
             get { return m_nFrayedPrimaryOrNeutralWire; }
             set
             {
-                if (Set(ref m_nFrayedPrimaryOrNeutralWire, value, "FrayedPrimaryOrNeutralWire"))
+                if (Set(ref m_nFrayedPrimaryOrNeutralWire, value, nameof(FrayedPrimaryOrNeutralWire)))
                 {
                     DoPoluxCalculation();
                 }
@@ -1019,7 +1019,7 @@ namespace BralaDex.Models
             get { return m_nCritical; }
             set
             {
-                if (Set(ref m_nCritical, value, "Critical"))
+                if (Set(ref m_nCritical, value, nameof(Critical)))
                 {
                     DoPoluxCalculation();
                 }
@@ -1034,7 +1034,7 @@ namespace BralaDex.Models
             get { return m_nBadCrossarm; }
             set
             {
-                if (Set(ref m_nBadCrossarm, value, "BadCrossarm"))
+                if (Set(ref m_nBadCrossarm, value, nameof(BadCrossarm)))
                 {
                     DoPoluxCalculation();
                 }
@@ -1049,7 +1049,7 @@ namespace BralaDex.Models
             get { return m_nTrimTrees; }
             set
             {
-                if (Set(ref m_nTrimTrees, value, "TrimTrees"))
+                if (Set(ref m_nTrimTrees, value, nameof(TrimTrees)))
                 {
                     DoPoluxCalculation();
                 }
@@ -1065,7 +1065,7 @@ namespace BralaDex.Models
             get { return m_dMechanicalDamageNumeric; }
             set
             {
-                if (Set(ref m_dMechanicalDamageNumeric, value, "MechanicalDamageNumeric"))
+                if (Set(ref m_dMechanicalDamageNumeric, value, nameof(MechanicalDamageNumeric)))
                 {
                     DoPoluxCalculation();
                     RaisePropertyChanged(() => DisplayMechanicalDamageNumeric);
@@ -1110,7 +1110,7 @@ namespace BralaDex.Models
             get { return m_dSurfaceDecay; }
             set
             {
-                if (Set(ref m_dSurfaceDecay, value, "SurfaceDecay"))
+                if (Set(ref m_dSurfaceDecay, value, nameof(SurfaceDecay)))
                 {
                     DoPoluxCalculation();
                     RaisePropertyChanged(() => DisplaySurfaceDecay);
@@ -1155,7 +1155,7 @@ namespace BralaDex.Models
         public System.String CustomerID
         {
             get { return m_strCustomerID; }
-            set { Set(ref m_strCustomerID, value, "CustomerID"); }
+            set { Set(ref m_strCustomerID, value, nameof(CustomerID)); }
         }
         /// <summary>
         /// Description of customer applying Polux
@@ -1163,7 +1163,7 @@ namespace BralaDex.Models
         public System.String CustomerDescription
         {
             get { return m_strCustomerDescription; }
-            set { Set(ref m_strCustomerDescription, value, "CustomerDescription"); }
+            set { Set(ref m_strCustomerDescription, value, nameof(CustomerDescription)); }
         }
 
         // ---------------------------------------------------
@@ -1190,7 +1190,7 @@ namespace BralaDex.Models
         public System.String PoluxSerialNumber
         {
             get { return m_strPoluxSerialNumber; }
-            set { Set(ref m_strPoluxSerialNumber, value, "PoluxSerialNumber"); }
+            set { Set(ref m_strPoluxSerialNumber, value, nameof(PoluxSerialNumber)); }
         }
         /// <summary>
         /// first measurement, serialized. For database.
@@ -1200,7 +1200,7 @@ namespace BralaDex.Models
             get { return m_strMeasurement1; }
             set
             {
-                if (Set(ref m_strMeasurement1, value, "MeasurementString1"))
+                if (Set(ref m_strMeasurement1, value, nameof(MeasurementString1)))
                 {
                     // The cached parsed measurement is dropped so GetMeasurement re-parses the new
                     // string. This must happen before DoPoluxCalculation, or the old curve would
@@ -1269,7 +1269,7 @@ namespace BralaDex.Models
         public System.Int32? Force1
         {
             get { return m_nForce1; }
-            set { Set(ref m_nForce1, value, "Force1"); }
+            set { Set(ref m_nForce1, value, nameof(Force1)); }
         }
         /// <summary>
         /// moisture of the first measurement
@@ -1277,7 +1277,7 @@ namespace BralaDex.Models
         public System.Int32? Moisture1
         {
             get { return m_nMoisture1; }
-            set { Set(ref m_nMoisture1, value, "Moisture1"); }
+            set { Set(ref m_nMoisture1, value, nameof(Moisture1)); }
         }
         /// <summary>
         /// first sigma value
@@ -1287,7 +1287,7 @@ namespace BralaDex.Models
             get { return m_dSigma1; }
             set
             {
-                if (Set(ref m_dSigma1, value, "Sigma1"))
+                if (Set(ref m_dSigma1, value, nameof(Sigma1)))
                 {
                     RaisePropertyChanged(() => DisplaySigma1);
                 }
@@ -1323,7 +1323,7 @@ namespace BralaDex.Models
         public System.String Analysis1
         {
             get { return m_strAnalysis1; }
-            set { Set(ref m_strAnalysis1, value, "Analysis1"); }
+            set { Set(ref m_strAnalysis1, value, nameof(Analysis1)); }
         }
         /// <summary>
         /// result of the first measurement
@@ -1331,7 +1331,7 @@ namespace BralaDex.Models
         public PoluxResults Result1
         {
             get { return m_prResult1; }
-            set { Set(ref m_prResult1, value, "Result1"); }
+            set { Set(ref m_prResult1, value, nameof(Result1)); }
         }
         /// <summary>
         /// is first measurement taken only once?
@@ -1339,7 +1339,7 @@ namespace BralaDex.Models
         public System.Boolean IsMeasurement1Unique
         {
             get { return m_bIsMeasurement1Unique; }
-            set { Set(ref m_bIsMeasurement1Unique, value, "IsMeasurement1Unique"); }
+            set { Set(ref m_bIsMeasurement1Unique, value, nameof(IsMeasurement1Unique)); }
         }
         /// <summary>
         /// second measurement, serialized. For database.
@@ -1349,7 +1349,7 @@ namespace BralaDex.Models
             get { return m_strMeasurement2; }
             set
             {
-                if (Set(ref m_strMeasurement2, value, "MeasurementString2"))
+                if (Set(ref m_strMeasurement2, value, nameof(MeasurementString2)))
                 {
                     m_pmMeasurement2 = null;
                     DoPoluxCalculation();
@@ -1386,7 +1386,7 @@ namespace BralaDex.Models
         public System.Int32? Force2
         {
             get { return m_nForce2; }
-            set { Set(ref m_nForce2, value, "Force2"); }
+            set { Set(ref m_nForce2, value, nameof(Force2)); }
         }
         /// <summary>
         /// moisture of the second measurement
@@ -1394,7 +1394,7 @@ namespace BralaDex.Models
         public System.Int32? Moisture2
         {
             get { return m_nMoisture2; }
-            set { Set(ref m_nMoisture2, value, "Moisture2"); }
+            set { Set(ref m_nMoisture2, value, nameof(Moisture2)); }
         }
         /// <summary>
         /// second sigma value
@@ -1404,7 +1404,7 @@ namespace BralaDex.Models
             get { return m_dSigma2; }
             set
             {
-                if (Set(ref m_dSigma2, value, "Sigma2"))
+                if (Set(ref m_dSigma2, value, nameof(Sigma2)))
                 {
                     RaisePropertyChanged(() => DisplaySigma2);
                 }
@@ -1440,7 +1440,7 @@ namespace BralaDex.Models
         public System.String Analysis2
         {
             get { return m_strAnalysis2; }
-            set { Set(ref m_strAnalysis2, value, "Analysis2"); }
+            set { Set(ref m_strAnalysis2, value, nameof(Analysis2)); }
         }
         /// <summary>
         /// result of the second measurement
@@ -1448,7 +1448,7 @@ namespace BralaDex.Models
         public PoluxResults Result2
         {
             get { return m_prResult2; }
-            set { Set(ref m_prResult2, value, "Result2"); }
+            set { Set(ref m_prResult2, value, nameof(Result2)); }
         }
         /// <summary>
         /// is second measurement taken only once?
@@ -1456,7 +1456,7 @@ namespace BralaDex.Models
         public System.Boolean IsMeasurement2Unique
         {
             get { return m_bIsMeasurement2Unique; }
-            set { Set(ref m_bIsMeasurement2Unique, value, "IsMeasurement2Unique"); }
+            set { Set(ref m_bIsMeasurement2Unique, value, nameof(IsMeasurement2Unique)); }
         }
         /// <summary>
         /// third measurement, serialized. For database.
@@ -1466,7 +1466,7 @@ namespace BralaDex.Models
             get { return m_strMeasurement3; }
             set
             {
-                if (Set(ref m_strMeasurement3, value, "MeasurementString3"))
+                if (Set(ref m_strMeasurement3, value, nameof(MeasurementString3)))
                 {
                     m_pmMeasurement3 = null;
                     // The third measurement feeds the calculation only for 3-measurement
@@ -1514,7 +1514,7 @@ namespace BralaDex.Models
         public System.Int32? Force3
         {
             get { return m_nForce3; }
-            set { Set(ref m_nForce3, value, "Force3"); }
+            set { Set(ref m_nForce3, value, nameof(Force3)); }
         }
         /// <summary>
         /// moisture of the third measurement
@@ -1522,7 +1522,7 @@ namespace BralaDex.Models
         public System.Int32? Moisture3
         {
             get { return m_nMoisture3; }
-            set { Set(ref m_nMoisture3, value, "Moisture3"); }
+            set { Set(ref m_nMoisture3, value, nameof(Moisture3)); }
         }
         /// <summary>
         /// third sigma value
@@ -1532,7 +1532,7 @@ namespace BralaDex.Models
             get { return m_dSigma3; }
             set
             {
-                if (Set(ref m_dSigma3, value, "Sigma3"))
+                if (Set(ref m_dSigma3, value, nameof(Sigma3)))
                 {
                     RaisePropertyChanged(() => DisplaySigma3);
                 }
@@ -1568,7 +1568,7 @@ namespace BralaDex.Models
         public System.String Analysis3
         {
             get { return m_strAnalysis3; }
-            set { Set(ref m_strAnalysis3, value, "Analysis3"); }
+            set { Set(ref m_strAnalysis3, value, nameof(Analysis3)); }
         }
         /// <summary>
         /// result of the third measurement
@@ -1576,7 +1576,7 @@ namespace BralaDex.Models
         public PoluxResults Result3
         {
             get { return m_prResult3; }
-            set { Set(ref m_prResult3, value, "Result3"); }
+            set { Set(ref m_prResult3, value, nameof(Result3)); }
         }
         /// <summary>
         /// is third measurement taken only once?
@@ -1584,7 +1584,7 @@ namespace BralaDex.Models
         public System.Boolean IsMeasurement3Unique
         {
             get { return m_bIsMeasurement3Unique; }
-            set { Set(ref m_bIsMeasurement3Unique, value, "IsMeasurement3Unique"); }
+            set { Set(ref m_bIsMeasurement3Unique, value, nameof(IsMeasurement3Unique)); }
         }
         /// <summary>
         /// fourth measurement, serialized. For database.
@@ -1594,7 +1594,7 @@ namespace BralaDex.Models
             get { return m_strMeasurement4; }
             set
             {
-                if (Set(ref m_strMeasurement4, value, "MeasurementString4"))
+                if (Set(ref m_strMeasurement4, value, nameof(MeasurementString4)))
                 {
                     m_pmMeasurement4 = null;
                     // The fourth measurement never triggers a recompute. It only copies its force
@@ -1634,7 +1634,7 @@ namespace BralaDex.Models
         public System.Int32? Force4
         {
             get { return m_nForce4; }
-            set { Set(ref m_nForce4, value, "Force4"); }
+            set { Set(ref m_nForce4, value, nameof(Force4)); }
         }
         /// <summary>
         /// moisture of the fourth measurement
@@ -1642,7 +1642,7 @@ namespace BralaDex.Models
         public System.Int32? Moisture4
         {
             get { return m_nMoisture4; }
-            set { Set(ref m_nMoisture4, value, "Moisture4"); }
+            set { Set(ref m_nMoisture4, value, nameof(Moisture4)); }
         }
         /// <summary>
         /// fourth sigma value
@@ -1652,7 +1652,7 @@ namespace BralaDex.Models
             get { return m_dSigma4; }
             set
             {
-                if (Set(ref m_dSigma4, value, "Sigma4"))
+                if (Set(ref m_dSigma4, value, nameof(Sigma4)))
                 {
                     RaisePropertyChanged(() => DisplaySigma4);
                 }
@@ -1688,7 +1688,7 @@ namespace BralaDex.Models
         public System.String Analysis4
         {
             get { return m_strAnalysis4; }
-            set { Set(ref m_strAnalysis4, value, "Analysis4"); }
+            set { Set(ref m_strAnalysis4, value, nameof(Analysis4)); }
         }
         /// <summary>
         /// result of the fourth measurement
@@ -1696,7 +1696,7 @@ namespace BralaDex.Models
         public PoluxResults Result4
         {
             get { return m_prResult4; }
-            set { Set(ref m_prResult4, value, "Result4"); }
+            set { Set(ref m_prResult4, value, nameof(Result4)); }
         }
         /// <summary>
         /// is fourth measurement taken only once?
@@ -1704,7 +1704,7 @@ namespace BralaDex.Models
         public System.Boolean IsMeasurement4Unique
         {
             get { return m_bIsMeasurement4Unique; }
-            set { Set(ref m_bIsMeasurement4Unique, value, "IsMeasurement4Unique"); }
+            set { Set(ref m_bIsMeasurement4Unique, value, nameof(IsMeasurement4Unique)); }
         }
         /// <summary>
         /// average r-value of the pole
@@ -1714,7 +1714,7 @@ namespace BralaDex.Models
             get { return m_dSigmaAvg; }
             set
             {
-                if (Set(ref m_dSigmaAvg, value, "SigmaAvg"))
+                if (Set(ref m_dSigmaAvg, value, nameof(SigmaAvg)))
                 {
                     RaisePropertyChanged(() => DisplaySigmaAvg);
                 }
@@ -1751,7 +1751,7 @@ namespace BralaDex.Models
         public int? SigmaNominalFactor
         {
             get { return m_nSigmaNominalFactor; }
-            set { Set(ref m_nSigmaNominalFactor, value, "SigmaNominalFactor"); }
+            set { Set(ref m_nSigmaNominalFactor, value, nameof(SigmaNominalFactor)); }
         }
         /// <summary>
         /// maintenance result by r-value
@@ -1761,7 +1761,7 @@ namespace BralaDex.Models
             get { return m_prResultAvg; }
             set
             {
-                if (Set(ref m_prResultAvg, value, "ResultAvg"))
+                if (Set(ref m_prResultAvg, value, nameof(ResultAvg)))
                 {
                     // FinalResult, its colour and image, and IsOnlyResultCorrection have no
                     // backing fields, so they are notified from here and from the ResultCorrection
@@ -1782,7 +1782,7 @@ namespace BralaDex.Models
             get { return m_prResultCorrection; }
             set
             {
-                if (Set(ref m_prResultCorrection, value, "ResultCorrection"))
+                if (Set(ref m_prResultCorrection, value, nameof(ResultCorrection)))
                 {
                     RaisePropertyChanged(() => FinalResult);
                     RaisePropertyChanged(() => FinalResultColor);
@@ -1882,7 +1882,7 @@ namespace BralaDex.Models
         public Double? OrangeSigma
         {
             get { return m_dSigmaFR; }
-            set { Set(ref m_dSigmaFR, value, "OrangeSigma"); }
+            set { Set(ref m_dSigmaFR, value, nameof(OrangeSigma)); }
         }
         /// <summary>
         /// LightGreen threshold sigma value
@@ -1891,7 +1891,7 @@ namespace BralaDex.Models
         public Double? LightGreenSigma
         {
             get { return m_dSigmaFG; }
-            set { Set(ref m_dSigmaFG, value, "LightGreenSigma"); }
+            set { Set(ref m_dSigmaFG, value, nameof(LightGreenSigma)); }
         }
         /// <summary>
         /// Green threshold sigma value
@@ -1900,7 +1900,7 @@ namespace BralaDex.Models
         public Double? GreenSigma
         {
             get { return m_dSigmaG; }
-            set { Set(ref m_dSigmaG, value, "GreenSigma"); }
+            set { Set(ref m_dSigmaG, value, nameof(GreenSigma)); }
         }
         /// <summary>
         /// Orange average threshold sigma value
@@ -1909,7 +1909,7 @@ namespace BralaDex.Models
         public Double? OrangeSigmaAvg
         {
             get { return m_dSigmaAvgFR; }
-            set { Set(ref m_dSigmaAvgFR, value, "OrangeSigmaAvg"); }
+            set { Set(ref m_dSigmaAvgFR, value, nameof(OrangeSigmaAvg)); }
         }
         /// <summary>
         /// LightGreen average threshold sigma value
@@ -1918,7 +1918,7 @@ namespace BralaDex.Models
         public Double? LightGreenSigmaAvg
         {
             get { return m_dSigmaAvgFG; }
-            set { Set(ref m_dSigmaAvgFG, value, "LightGreenSigmaAvg"); }
+            set { Set(ref m_dSigmaAvgFG, value, nameof(LightGreenSigmaAvg)); }
         }
         /// <summary>
         /// Green average threshold sigma value
@@ -1927,7 +1927,7 @@ namespace BralaDex.Models
         public Double? GreenSigmaAvg
         {
             get { return m_dSigmaAvgG; }
-            set { Set(ref m_dSigmaAvgG, value, "GreenSigmaAvg"); }
+            set { Set(ref m_dSigmaAvgG, value, nameof(GreenSigmaAvg)); }
         }
         #endregion
 
@@ -1938,7 +1938,7 @@ namespace BralaDex.Models
         public System.String Remarks
         {
             get { return m_strRemarks; }
-            set { Set(ref m_strRemarks, value, "Remarks"); }
+            set { Set(ref m_strRemarks, value, nameof(Remarks)); }
         }
         #endregion
 
@@ -1997,7 +1997,7 @@ namespace BralaDex.Models
             Accuracy = p_pNewPosition.Accuracy;
             // HasTooCloseNeighbour has no backing field, so the change is raised explicitly after
             // the position changes.
-            RaisePropertyChanged("HasTooCloseNeighbour");
+            RaisePropertyChanged(nameof(HasTooCloseNeighbour));
         }
 
         #endregion
