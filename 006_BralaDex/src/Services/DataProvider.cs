@@ -177,18 +177,18 @@ namespace BralaDex.Services
             {
                 string l_strResult = Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
 
-                return (l_strResult);
+                return l_strResult;
             }
         }
 
         public string ToSendFolderPath
         {
-            get { return (Path.Combine(DataFolderPath, "ToSend")); }
+            get { return Path.Combine(DataFolderPath, "ToSend"); }
         }
 
         public string DatabaseFilePath
         {
-            get { return (Path.Combine(DataFolderPath, DATABASE_FILE_NAME)); }
+            get { return Path.Combine(DataFolderPath, DATABASE_FILE_NAME); }
         }
 
         #endregion // Properties
@@ -202,7 +202,7 @@ namespace BralaDex.Services
                 {
                     using (SQLiteConnection l_cConnection = OpenConnexion())
                     {
-                        return (l_cConnection.ExecuteScalar<int>($"SELECT COUNT(*) FROM {INSPECTIONS_TABLE_NAME}"));
+                        return l_cConnection.ExecuteScalar<int>($"SELECT COUNT(*) FROM {INSPECTIONS_TABLE_NAME}");
                     }
                 }
             });
@@ -227,7 +227,7 @@ namespace BralaDex.Services
                             l_zItem.IsLoaded = true;
                         }
 
-                        return (l_lstResult);
+                        return l_lstResult;
                     }
                 }
             });
@@ -241,7 +241,7 @@ namespace BralaDex.Services
                 {
                     using (SQLiteConnection l_cConnection = OpenConnexion())
                     {
-                        return (l_cConnection.ExecuteScalar<int>($"SELECT COUNT(*) FROM {INSPECTIONS_TABLE_NAME} WHERE LineID IN (SELECT ID FROM {LINES_TABLE_NAME} WHERE ZoneID=?)", p_nZoneID));
+                        return l_cConnection.ExecuteScalar<int>($"SELECT COUNT(*) FROM {INSPECTIONS_TABLE_NAME} WHERE LineID IN (SELECT ID FROM {LINES_TABLE_NAME} WHERE ZoneID=?)", p_nZoneID);
                     }
                 }
             });
@@ -255,7 +255,7 @@ namespace BralaDex.Services
                 {
                     using (SQLiteConnection l_cConnection = OpenConnexion())
                     {
-                        return (l_cConnection.ExecuteScalar<int>($"SELECT COUNT(*) FROM {INSPECTIONS_TABLE_NAME} WHERE InspectorID=?", p_nInspectorID));
+                        return l_cConnection.ExecuteScalar<int>($"SELECT COUNT(*) FROM {INSPECTIONS_TABLE_NAME} WHERE InspectorID=?", p_nInspectorID);
                     }
                 }
             });
@@ -279,7 +279,7 @@ namespace BralaDex.Services
                             l_lItem.IsLoaded = true;
                         }
 
-                        return (l_lstResult);
+                        return l_lstResult;
                     }
                 }
             });
@@ -320,7 +320,7 @@ namespace BralaDex.Services
                             l_iItem.IsLoaded = true;
                         }
 
-                        return (l_lstResult);
+                        return l_lstResult;
                     }
                 }
             });
@@ -344,7 +344,7 @@ namespace BralaDex.Services
                             l_iItem.IsSaved = true;
                         }
 
-                        return (l_lstResult);
+                        return l_lstResult;
                     }
                 }
             });
@@ -472,14 +472,14 @@ namespace BralaDex.Services
                                                  string.Format(CultureInfo.InvariantCulture, "{0:dd}", DateTime.Today));
             if (!Directory.Exists(l_strBackupFolderPath))
             {
-                await Task.Run(() => (Directory.CreateDirectory(l_strBackupFolderPath)));
+                await Task.Run(() => Directory.CreateDirectory(l_strBackupFolderPath));
             }
 
             string l_strFileName = string.Format(CultureInfo.InvariantCulture, "{0:HHmmss}.db3", DateTime.Now);
             string l_strBackupFilePath = Path.Combine(l_strBackupFolderPath, l_strFileName);
             await Task.Run(() => System.IO.File.Copy(DatabaseFilePath, l_strBackupFilePath));
 
-            return (l_strBackupFilePath);
+            return l_strBackupFilePath;
         }
 
         /// <summary>
@@ -518,18 +518,18 @@ namespace BralaDex.Services
             string l_strResult = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ToSend", l_strFolderName);
             if (!Directory.Exists(l_strResult))
             {
-                await Task.Run(() => (Directory.CreateDirectory(l_strResult)));
+                await Task.Run(() => Directory.CreateDirectory(l_strResult));
             }
 
             RaisePrepareDataProgressChanged(++l_nCurrentOperation, l_nOperationsCount);
 
             string l_strChartsFolderPath = Path.Combine(l_strResult, "Charts");
 
-            await Task.Run(() => (Directory.CreateDirectory(l_strChartsFolderPath)));
+            await Task.Run(() => Directory.CreateDirectory(l_strChartsFolderPath));
 
             string l_strMosaicsFolderPath = Path.Combine(l_strResult, "Mosaics");
 
-            await Task.Run(() => (Directory.CreateDirectory(l_strMosaicsFolderPath)));
+            await Task.Run(() => Directory.CreateDirectory(l_strMosaicsFolderPath));
 
             // Chart drawing reuses one static surface and static paints created here, so this must
             // run before any CreateMeasurementChartAsync call.
@@ -720,7 +720,7 @@ namespace BralaDex.Services
 
             RaisePrepareDataProgressChanged(++l_nCurrentOperation, l_nOperationsCount);
 
-            return (l_strResult);
+            return l_strResult;
         }
 
         #endregion // interface IDataProvider 
@@ -998,7 +998,7 @@ namespace BralaDex.Services
                 }
             }
 
-            return (l_strFilePath);
+            return l_strFilePath;
         }
 
         /// <summary>
@@ -1089,7 +1089,7 @@ namespace BralaDex.Services
                 l_fCurrentPos += l_fWidthStep;
             }
 
-            return (l_nMaxHeight);
+            return l_nMaxHeight;
         }
 
         private void SetCellValue(XlsFile p_xfData, int p_nRow, ExcelColumns p_ecColumn, object p_objValue, bool p_bIsDamage = false)
@@ -1271,7 +1271,7 @@ namespace BralaDex.Services
                 l_cResult.CreateTable<Inspector>();
             }
 
-            return (l_cResult);
+            return l_cResult;
         }
 
         /// <summary>
@@ -1282,12 +1282,12 @@ namespace BralaDex.Services
         {
             if (p_arstrFilePaths == null)
             {
-                return (null);
+                return null;
             }
 
             if (p_arstrFilePaths.Count == 0)
             {
-                return (null);
+                return null;
             }
 
             StringBuilder l_sbChain = new StringBuilder();
@@ -1307,7 +1307,7 @@ namespace BralaDex.Services
                 _ = l_sbChain.Append(Path.GetFileName(l_strCurrent));
             }
 
-            return (l_sbChain.ToString());
+            return l_sbChain.ToString();
         }
 
         /// <summary>
@@ -1319,7 +1319,7 @@ namespace BralaDex.Services
             string l_strChartFolderPath = Path.Combine(p_strRootFolderPath, "Charts");
             if (!Directory.Exists(l_strChartFolderPath))
             {
-                return (null);
+                return null;
             }
 
             DirectoryInfo l_diChart = new DirectoryInfo(l_strChartFolderPath);
@@ -1341,7 +1341,7 @@ namespace BralaDex.Services
                 _ = l_sbResult.Append(l_fiCurrentFile.Name);
             }
 
-            return (l_sbResult.ToString());
+            return l_sbResult.ToString();
         }
 
         /// <summary>
