@@ -175,9 +175,7 @@ namespace BralaDex.Services
         {
             get
             {
-                string l_strResult = Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
-
-                return l_strResult;
+                return Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
             }
         }
 
@@ -538,9 +536,6 @@ namespace BralaDex.Services
             string l_strDestDataFilePath = Path.Combine(l_strResult, DATABASE_FILE_NAME);
             await Task.Run(() => System.IO.File.Copy(DatabaseFilePath, l_strDestDataFilePath));
 
-            TypeInfo l_tiApplicationInfo = typeof(DataProvider).GetTypeInfo();
-            Assembly l_asmApplication = l_tiApplicationInfo.Assembly;
-
             XlsFile l_xfData = new XlsFile();
 
             using (MemoryStream l_sData = new MemoryStream(Resources.DataTemplate))
@@ -783,7 +778,7 @@ namespace BralaDex.Services
                 l_liColsToRemove.Add(ExcelColumns.ImpregnationType);
                 l_liColsToRemove.Add(ExcelColumns.MechDamage);
             }
-            if ((CalcParameterIDs)Customer.Current.CalcParametersID != CalcParameterIDs.AdditionalDamageWithProbe)
+            if (Customer.Current.CalcParametersID != CalcParameterIDs.AdditionalDamageWithProbe)
             {
                 l_liColsToRemove.Add(ExcelColumns.CrossBeam);
             }
@@ -1059,7 +1054,7 @@ namespace BralaDex.Services
             float l_fCurrentPos = CHART_LEFT;
             // Five steps of 10 over the 0 to 50 range give 43 px between ticks, and six tick marks
             // are drawn.
-            float l_fWidthStep = CHART_WIDTH / (float)(50 / WIDTH_STEP);
+            float l_fWidthStep = CHART_WIDTH / (50 / WIDTH_STEP);
 
             for (int l_nIndex = 0; l_nIndex <= 50; l_nIndex += WIDTH_STEP)
             {
