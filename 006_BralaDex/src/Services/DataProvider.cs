@@ -650,8 +650,8 @@ namespace BralaDex.Services
                         SetCellValue(l_xfData, l_nCurrRow, ExcelColumns.ResultFinal, l_iCurrent.FinalResult);
                         SetCellValue(l_xfData, l_nCurrRow, ExcelColumns.Remarks, l_iCurrent.Remarks);
 
-                        var l_liPicturesFilesNames = await App.Locator.PicturesManager.GetPicturesFilesPathsAsync(l_iCurrent.ID);
-                        SetCellValue(l_xfData, l_nCurrRow, ExcelColumns.Pictures, ConcatFileNames(l_liPicturesFilesNames));
+                        var l_liPicturesFilesPaths = await App.Locator.PicturesManager.GetPicturesFilesPathsAsync(l_iCurrent.ID);
+                        SetCellValue(l_xfData, l_nCurrRow, ExcelColumns.Pictures, ConcatFileNames(l_liPicturesFilesPaths));
                         // Lists the chart files by their inspection ID prefix, so the charts drawn
                         // just above for this inspection are included.
                         SetCellValue(l_xfData, l_nCurrRow, ExcelColumns.Charts, GetChartFileNames(l_strResult, l_iCurrent.ID));
@@ -723,19 +723,19 @@ namespace BralaDex.Services
 
         #region Private
 
-        private void TranslateExcelColsTitle(XlsFile l_xfData)
+        private void TranslateExcelColsTitle(XlsFile p_xfData)
         {
-            SetCellValue(l_xfData, 1, ExcelColumns.ID, Resources.DataTemplateIdentification);
-            SetCellValue(l_xfData, 1, ExcelColumns.PoleNumber, Resources.DataTemplatePole);
-            SetCellValue(l_xfData, 1, ExcelColumns.Date, Resources.DataTemplateInspection);
-            SetCellValue(l_xfData, 1, ExcelColumns.ImpregnationType, Resources.DataTemplateImpregnation);
-            SetCellValue(l_xfData, 1, ExcelColumns.Latitude, Resources.DataTemplateLocation);
-            SetCellValue(l_xfData, 1, ExcelColumns.WetGround, Resources.DataTemplateVisualInspection);
-            SetCellValue(l_xfData, 1, ExcelColumns.PoluxDevice, Resources.DataTemplatePoluxMeasurement);
-            SetCellValue(l_xfData, 1, ExcelColumns.Nominal, Resources.DataTemplateResult);
-            SetCellValue(l_xfData, 1, ExcelColumns.Remarks, Resources.DataTemplateRemarks);
-            SetCellValue(l_xfData, 1, ExcelColumns.Pictures, Resources.DataTemplatePictures);
-            SetCellValue(l_xfData, 1, ExcelColumns.Charts, Resources.DataTemplateCharts);
+            SetCellValue(p_xfData, 1, ExcelColumns.ID, Resources.DataTemplateIdentification);
+            SetCellValue(p_xfData, 1, ExcelColumns.PoleNumber, Resources.DataTemplatePole);
+            SetCellValue(p_xfData, 1, ExcelColumns.Date, Resources.DataTemplateInspection);
+            SetCellValue(p_xfData, 1, ExcelColumns.ImpregnationType, Resources.DataTemplateImpregnation);
+            SetCellValue(p_xfData, 1, ExcelColumns.Latitude, Resources.DataTemplateLocation);
+            SetCellValue(p_xfData, 1, ExcelColumns.WetGround, Resources.DataTemplateVisualInspection);
+            SetCellValue(p_xfData, 1, ExcelColumns.PoluxDevice, Resources.DataTemplatePoluxMeasurement);
+            SetCellValue(p_xfData, 1, ExcelColumns.Nominal, Resources.DataTemplateResult);
+            SetCellValue(p_xfData, 1, ExcelColumns.Remarks, Resources.DataTemplateRemarks);
+            SetCellValue(p_xfData, 1, ExcelColumns.Pictures, Resources.DataTemplatePictures);
+            SetCellValue(p_xfData, 1, ExcelColumns.Charts, Resources.DataTemplateCharts);
 
             // Each column title comes from the resource key "DataTemplate" + the enum name. A key
             // with no entry gives null, which leaves that cell empty.
@@ -743,21 +743,21 @@ namespace BralaDex.Services
             {
                 string l_strValue = Resources.ResourceManager.GetString($"DataTemplate{l_ecColumn}");
 
-                SetCellValue(l_xfData, 2, l_ecColumn, l_strValue);
+                SetCellValue(p_xfData, 2, l_ecColumn, l_strValue);
             }
 
             // Row 3 shows the units the current converter uses for the measured columns.
-            SetCellValue(l_xfData, 3, ExcelColumns.PoleLength, UnitsConverter.Current.LengthMediumUnits);
-            SetCellValue(l_xfData, 3, ExcelColumns.Circumference, UnitsConverter.Current.LengthSmallUnits);
-            SetCellValue(l_xfData, 3, ExcelColumns.Temperature, UnitsConverter.Current.TemperatureUnits);
-            SetCellValue(l_xfData, 3, ExcelColumns.MechDamageNumeric, UnitsConverter.Current.LengthSmallUnits);
-            SetCellValue(l_xfData, 3, ExcelColumns.SurfaceDecay, UnitsConverter.Current.LengthSmallUnits);
-            SetCellValue(l_xfData, 3, ExcelColumns.Sigma1, UnitsConverter.Current.StrengthUnits);
-            SetCellValue(l_xfData, 3, ExcelColumns.Sigma2, UnitsConverter.Current.StrengthUnits);
-            SetCellValue(l_xfData, 3, ExcelColumns.Sigma3, UnitsConverter.Current.StrengthUnits);
-            SetCellValue(l_xfData, 3, ExcelColumns.Sigma4, UnitsConverter.Current.StrengthUnits);
-            SetCellValue(l_xfData, 3, ExcelColumns.Nominal, UnitsConverter.Current.StrengthUnits);
-            SetCellValue(l_xfData, 3, ExcelColumns.SigmaAvg, UnitsConverter.Current.StrengthUnits);
+            SetCellValue(p_xfData, 3, ExcelColumns.PoleLength, UnitsConverter.Current.LengthMediumUnits);
+            SetCellValue(p_xfData, 3, ExcelColumns.Circumference, UnitsConverter.Current.LengthSmallUnits);
+            SetCellValue(p_xfData, 3, ExcelColumns.Temperature, UnitsConverter.Current.TemperatureUnits);
+            SetCellValue(p_xfData, 3, ExcelColumns.MechDamageNumeric, UnitsConverter.Current.LengthSmallUnits);
+            SetCellValue(p_xfData, 3, ExcelColumns.SurfaceDecay, UnitsConverter.Current.LengthSmallUnits);
+            SetCellValue(p_xfData, 3, ExcelColumns.Sigma1, UnitsConverter.Current.StrengthUnits);
+            SetCellValue(p_xfData, 3, ExcelColumns.Sigma2, UnitsConverter.Current.StrengthUnits);
+            SetCellValue(p_xfData, 3, ExcelColumns.Sigma3, UnitsConverter.Current.StrengthUnits);
+            SetCellValue(p_xfData, 3, ExcelColumns.Sigma4, UnitsConverter.Current.StrengthUnits);
+            SetCellValue(p_xfData, 3, ExcelColumns.Nominal, UnitsConverter.Current.StrengthUnits);
+            SetCellValue(p_xfData, 3, ExcelColumns.SigmaAvg, UnitsConverter.Current.StrengthUnits);
         }
 
         private void RemoveUnusedCols(XlsFile p_xfData)
@@ -1029,18 +1029,18 @@ namespace BralaDex.Services
                                             l_fStart,
                                             m_spAxis);
 
-                using (SKPath l_spLyAxisVal = new SKPath())
+                using (SKPath l_spYAxisValue = new SKPath())
                 {
-                    l_spLyAxisVal.MoveTo(5,
+                    l_spYAxisValue.MoveTo(5,
                                          l_fStart);
 
-                    l_spLyAxisVal.LineTo(20,
+                    l_spYAxisValue.LineTo(20,
                                          l_fStart);
 
                     // The vertical offset of 4 moves each right-aligned label down to sit level
                     // with its grid line.
                     p_sfSurface.Canvas.DrawTextOnPath(l_nIndex.ToString(),
-                                                      l_spLyAxisVal,
+                                                      l_spYAxisValue,
                                                       0,
                                                       4,
                                                       m_spYAxisValues);
@@ -1064,18 +1064,18 @@ namespace BralaDex.Services
                                             CHART_BOTTOM + 8,
                                             m_spAxis);
 
-                using (SKPath l_spLyAxisVal = new SKPath())
+                using (SKPath l_spXAxisValue = new SKPath())
                 {
                     // The label path is 20 px wide and centred on the tick, and the paint is
                     // centre-aligned.
-                    l_spLyAxisVal.MoveTo(l_fCurrentPos - (WIDTH_STEP),
+                    l_spXAxisValue.MoveTo(l_fCurrentPos - (WIDTH_STEP),
                                          CHART_BOTTOM + 20);
 
-                    l_spLyAxisVal.LineTo(l_fCurrentPos + (WIDTH_STEP),
+                    l_spXAxisValue.LineTo(l_fCurrentPos + (WIDTH_STEP),
                                          CHART_BOTTOM + 20);
 
                     p_sfSurface.Canvas.DrawTextOnPath(l_nIndex.ToString(),
-                                                      l_spLyAxisVal,
+                                                      l_spXAxisValue,
                                                       0,
                                                       0,
                                                       m_spXAxisValues);
