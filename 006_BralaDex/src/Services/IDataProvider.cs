@@ -47,9 +47,6 @@ namespace BralaDex.Services
 
         Task<int> GetZoneInspectionsCountAsync( int p_nZoneID );
 
-        /// <summary>
-        /// Called with an inspector ID, even though the parameter is named for a zone.
-        /// </summary>
-        Task<int> GetInspectorInspectionsCountAsync( int p_nZoneID );
+        Task<int> GetInspectorInspectionsCountAsync( int p_nInspectorID );
     }
 }
