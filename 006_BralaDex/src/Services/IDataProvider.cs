@@ -26,7 +26,7 @@ namespace BralaDex.Services
         Task AddAsync( ObservableDataObject p_odoNew );
 
         /// <summary>
-        /// Returns the count given by the storage call.
+        /// Returns the item's ID, read after the write.
         /// </summary>
         Task<int> SaveAsync( ObservableDataObject p_odoItem );
 
