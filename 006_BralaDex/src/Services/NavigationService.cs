@@ -240,10 +240,10 @@ namespace BralaDex.Services
                 if (null == ciConstructor)
                     throw new InvalidOperationException("Unable to find approved constructor for " + pageKey);
 
-                Page viewModel = ciConstructor.Invoke(arParameters) as Page;
-                this.m_arPages[pageKey] = viewModel;
+                Page inPage = ciConstructor.Invoke(arParameters) as Page;
+                this.m_arPages[pageKey] = inPage;
 
-                return viewModel;
+                return inPage;
             }
         }
         #endregion
