@@ -54,14 +54,14 @@ namespace BralaDex.ViewModels
         static void InitializeNavigation(NavigationService p_nsNavigationService)
         {
             // Configure pages
-            p_nsNavigationService.Configure("Main", typeof(Views.MainPage));
-            p_nsNavigationService.Configure("CustomerSettingsDownload", typeof(Views.CustomerSettingsDownloadPage));
-            p_nsNavigationService.Configure("EditInspection", typeof(Views.EditInspectionPage));
-            p_nsNavigationService.Configure("Settings", typeof(Views.SettingsPage));
-            p_nsNavigationService.Configure("SendData", typeof(Views.SendDataPage));
-            p_nsNavigationService.Configure("BackupRestore", typeof(Views.BackupRestorePage));
-            p_nsNavigationService.Configure("SoftwareActivation", typeof(WELRINEX.SoftwareLock.EditActivationCodePage));
-            p_nsNavigationService.Configure("PoluxSettings", typeof(Views.PoluxSettingsPage));
+            p_nsNavigationService.Configure(PageNames.Main, typeof(Views.MainPage));
+            p_nsNavigationService.Configure(PageNames.CustomerSettingsDownload, typeof(Views.CustomerSettingsDownloadPage));
+            p_nsNavigationService.Configure(PageNames.EditInspection, typeof(Views.EditInspectionPage));
+            p_nsNavigationService.Configure(PageNames.Settings, typeof(Views.SettingsPage));
+            p_nsNavigationService.Configure(PageNames.SendData, typeof(Views.SendDataPage));
+            p_nsNavigationService.Configure(PageNames.BackupRestore, typeof(Views.BackupRestorePage));
+            p_nsNavigationService.Configure(PageNames.SoftwareActivation, typeof(WELRINEX.SoftwareLock.EditActivationCodePage));
+            p_nsNavigationService.Configure(PageNames.PoluxSettings, typeof(Views.PoluxSettingsPage));
 
             // Initialize view model
             SimpleIoc.Default.Register<MainPageViewModel>();
