@@ -403,13 +403,13 @@ namespace BralaDex.ViewModels
                 await App.Locator.DataProvider.DeleteDatabaseAsync();
 
                 // Tell the view models that we've dropped the data
-                MessengerInstance.Send(new NotificationMessage(this, "CleanDataTerminated"));
+                MessengerInstance.Send(new NotificationMessage(this, NotificationMessages.CleanDataTerminated));
 
                 // Download the database file to restore
                 await m_sftpConnection.GetFileAsync("DataToRestore.db3", App.Locator.DataProvider.DatabaseFilePath);
 
                 // Tell every ViewModel they have to reload their data
-                MessengerInstance.Send(new NotificationMessage(this, "ReloadDataRequired"));
+                MessengerInstance.Send(new NotificationMessage(this, NotificationMessages.ReloadDataRequired));
             }
             catch (Exception l_eException)
             {
@@ -421,7 +421,7 @@ namespace BralaDex.ViewModels
                 if (l_strLocalBackupFilePath != null)
                 {
                     System.IO.File.Copy(l_strLocalBackupFilePath, App.Locator.DataProvider.DatabaseFilePath, true);
-                    MessengerInstance.Send(new NotificationMessage(this, "ReloadDataRequired"));
+                    MessengerInstance.Send(new NotificationMessage(this, NotificationMessages.ReloadDataRequired));
                 }
 
                 // Disconnect

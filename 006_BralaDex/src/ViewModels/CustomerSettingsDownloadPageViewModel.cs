@@ -203,7 +203,7 @@ namespace BralaDex.ViewModels
                 await App.Locator.NavigationServiceWithModal.ModalDismiss();
 
                 // Send the news to the page behind us
-                MessengerInstance.Send(new NotificationMessage(this, "CustomerSelectionTerminated"));
+                MessengerInstance.Send(new NotificationMessage(this, NotificationMessages.DownloadCustomerSettingsTerminated));
             }
         }
 

@@ -54,19 +54,19 @@ namespace BralaDex.ViewModels
             MessengerInstance.Register<NotificationMessage>(this,
                                                             delegate (NotificationMessage p_nmMessage)
                                                             {
-                                                                if (p_nmMessage.Notification == "InspectionEditionTerminated")
+                                                                if (p_nmMessage.Notification == NotificationMessages.InspectionEditionTerminated)
                                                                 {
                                                                     Inspection = null;
                                                                 }
-                                                                else if (p_nmMessage.Notification == "InspectionDeleted")
+                                                                else if (p_nmMessage.Notification == NotificationMessages.InspectionDeleted)
                                                                 {
                                                                     Inspection = null;
                                                                 }
-                                                                else if (p_nmMessage.Notification == "CleanDataTerminated")
+                                                                else if (p_nmMessage.Notification == NotificationMessages.CleanDataTerminated)
                                                                 {
                                                                     Inspection = null;
                                                                 }
-                                                                else if (p_nmMessage.Notification == "GetPositionStarted")
+                                                                else if (p_nmMessage.Notification == NotificationMessages.GetPositionStarted)
                                                                 {
                                                                     // ClosePage is assigned below, after this
                                                                     // registration; the cast relies on no busy
@@ -75,27 +75,27 @@ namespace BralaDex.ViewModels
                                                                     m_bIsGetLocationRunning = true;
                                                                     ((RelayCommand)ClosePage).RaiseCanExecuteChanged();
                                                                 }
-                                                                else if (p_nmMessage.Notification == "GetPositionTerminated")
+                                                                else if (p_nmMessage.Notification == NotificationMessages.GetPositionTerminated)
                                                                 {
                                                                     m_bIsGetLocationRunning = false;
                                                                     ((RelayCommand)ClosePage).RaiseCanExecuteChanged();
                                                                 }
-                                                                else if (p_nmMessage.Notification == "PoluxMeasurementStarted")
+                                                                else if (p_nmMessage.Notification == NotificationMessages.PoluxMeasurementStarted)
                                                                 {
                                                                     m_bIsPoluxMeasurementRunning = true;
                                                                     ((RelayCommand)ClosePage).RaiseCanExecuteChanged();
                                                                 }
-                                                                else if (p_nmMessage.Notification == "PoluxMeasurementTerminated")
+                                                                else if (p_nmMessage.Notification == NotificationMessages.PoluxMeasurementTerminated)
                                                                 {
                                                                     m_bIsPoluxMeasurementRunning = false;
                                                                     ((RelayCommand)ClosePage).RaiseCanExecuteChanged();
                                                                 }
-                                                                else if (p_nmMessage.Notification == "TakePictureStarted")
+                                                                else if (p_nmMessage.Notification == NotificationMessages.TakePictureStarted)
                                                                 {
                                                                     m_bIsTakePictureRunning = true;
                                                                     ((RelayCommand)ClosePage).RaiseCanExecuteChanged();
                                                                 }
-                                                                else if (p_nmMessage.Notification == "TakePictureTerminated")
+                                                                else if (p_nmMessage.Notification == NotificationMessages.TakePictureTerminated)
                                                                 {
                                                                     m_bIsTakePictureRunning = false;
                                                                     ((RelayCommand)ClosePage).RaiseCanExecuteChanged();
@@ -109,7 +109,7 @@ namespace BralaDex.ViewModels
                                              Trace.WriteLine("ClosePage 1");
                                              App.Locator.NavigationServiceWithModal.ModalDismiss();
                                              Trace.WriteLine("ClosePage 2");
-                                             MessengerInstance.Send(new NotificationMessage(this, "InspectionEditionTerminated"));
+                                             MessengerInstance.Send(new NotificationMessage(this, NotificationMessages.InspectionEditionTerminated));
                                              Trace.WriteLine("ClosePage 3");
                                          },
                                          delegate

@@ -125,7 +125,7 @@ namespace BralaDex.ViewModels
                                                                       // Keyboard and allowed characters follow the tag
                                                                       // type setting, so bindings are refreshed when it
                                                                       // changes.
-                                                                      if (p_nmMessage.Notification == "TagTypeChanged")
+                                                                      if (p_nmMessage.Notification == NotificationMessages.TagTypeChanged)
                                                                       {
                                                                           RaisePropertyChanged(nameof(TagKeyboardType));
                                                                           RaisePropertyChanged(nameof(TagAllowedChars));

@@ -30,7 +30,7 @@ namespace BralaDex.ViewModels
             {
                 // Busy state is broadcast so the editor blocks closing during the fix.
                 if (Set(ref m_bIsGetPositionRunning, value))
-                    MessengerInstance.Send(new NotificationMessage(this, value ? "GetPositionStarted" : "GetPositionTerminated"));
+                    MessengerInstance.Send(new NotificationMessage(this, value ? NotificationMessages.GetPositionStarted : NotificationMessages.GetPositionTerminated));
             }
         }
 

@@ -92,7 +92,7 @@ namespace BralaDex.ViewModels
                 if (Set(ref m_bIsTakingPicture, value))
                 {
                     ((RelayCommand)TakePictureCommand).RaiseCanExecuteChanged();
-                    MessengerInstance.Send(new GalaSoft.MvvmLight.Messaging.NotificationMessage(this, value ? "TakePictureStarted" : "TakePictureTerminated"));
+                    MessengerInstance.Send(new GalaSoft.MvvmLight.Messaging.NotificationMessage(this, value ? NotificationMessages.TakePictureStarted : NotificationMessages.TakePictureTerminated));
                 }
             }
         }
@@ -110,7 +110,7 @@ namespace BralaDex.ViewModels
                 if (Set(ref m_bIsDeletingPicture, value))
                 {
                     ((RelayCommand)DeletePictureCommand).RaiseCanExecuteChanged();
-                    MessengerInstance.Send(new GalaSoft.MvvmLight.Messaging.NotificationMessage(this, value ? "TakePictureStarted" : "TakePictureTerminated"));
+                    MessengerInstance.Send(new GalaSoft.MvvmLight.Messaging.NotificationMessage(this, value ? NotificationMessages.TakePictureStarted : NotificationMessages.TakePictureTerminated));
                 }
             }
         }

@@ -78,7 +78,7 @@ namespace BralaDex.ViewModels
                 // Busy state is broadcast so the editor blocks closing during the reading.
                 if (Set(ref m_bIsPoluxMeasurementRunning, value))
                 {
-                    MessengerInstance.Send(new NotificationMessage(this, value ? "PoluxMeasurementStarted" : "PoluxMeasurementTerminated"));
+                    MessengerInstance.Send(new NotificationMessage(this, value ? NotificationMessages.PoluxMeasurementStarted : NotificationMessages.PoluxMeasurementTerminated));
                     ((RelayCommand)MeasureCommand).RaiseCanExecuteChanged();
                 }
             }
@@ -99,7 +99,7 @@ namespace BralaDex.ViewModels
 
             MessengerInstance.Register<NotificationMessage>(this, delegate (NotificationMessage p_nmMessage)
                                                                   {
-                                                                      if (p_nmMessage.Notification == "PoluxCodeChanged")
+                                                                      if (p_nmMessage.Notification == NotificationMessages.PoluxCodeChanged)
                                                                       {
                                                                           RaisePropertyChanged(nameof(IsPoluxCodeInvalid));
                                                                           ((RelayCommand)MeasureCommand).RaiseCanExecuteChanged();

@@ -251,7 +251,7 @@ namespace BralaDex.ViewModels
                 Inspection l_iToDelete = SelectedInspection;
                 SelectedInspection = null;
                 await SelectedLine.DeleteInspectionAsync(l_iToDelete);
-                MessengerInstance.Send(new NotificationMessage(this, "InspectionDeleted"));
+                MessengerInstance.Send(new NotificationMessage(this, NotificationMessages.InspectionDeleted));
             }, () => SelectedInspection != null);
 
             // Each item opens its page modally (page keys as GlobalLocator configures them); its image
@@ -427,7 +427,7 @@ namespace BralaDex.ViewModels
             {
                 // The transfer pages are kept between openings: each opening starts from a
                 // reset page.
-                MessengerInstance.Send(new NotificationMessage(this, "ResetSFTPPages"));
+                MessengerInstance.Send(new NotificationMessage(this, NotificationMessages.ResetSFTPPages));
             }
 
             await App.Locator.NavigationServiceWithModal.ModalNavigateTo(p_strPageKey);
@@ -472,7 +472,7 @@ namespace BralaDex.ViewModels
         {
             switch (p_nmMessage.Notification)
             {
-                case "CustomerSelectionTerminated":
+                case NotificationMessages.DownloadCustomerSettingsTerminated:
                     // First start: the customers file is there now, the start goes on. Reload
                     // from the menu: the customer is chosen again if it is no longer in the file;
                     // without one the lists are hidden.
@@ -485,20 +485,20 @@ namespace BralaDex.ViewModels
                         IsLoaded = false;
                     }
                     break;
-                case "InspectionEditionTerminated":
+                case NotificationMessages.InspectionEditionTerminated:
                     SelectedInspection = m_iEditedInspection ?? SelectedInspection;
                     m_iEditedInspection = null;
                     break;
-                case "CleanDataTerminated":
+                case NotificationMessages.CleanDataTerminated:
                     // The database is gone: nothing in memory may refer to it any more.
                     SelectedZone = null;
                     Zone.ClearItems();
                     Inspector.Items.Clear();
                     break;
-                case "ReloadDataRequired":
+                case NotificationMessages.ReloadDataRequired:
                     await LoadDataAsync();
                     break;
-                case "SettingsPageClosed":
+                case NotificationMessages.SettingsPageClosed:
                     RaisePropertyChanged(() => CustomerName);
                     RaisePropertyChanged(() => ParameterDesignation);
                     break;

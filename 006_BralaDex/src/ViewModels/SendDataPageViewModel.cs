@@ -132,7 +132,7 @@ namespace BralaDex.ViewModels
                 {
                     App.Locator.NavigationServiceWithModal.ModalDismiss();
 
-                    MessengerInstance.Send(new NotificationMessage(this, "SendDataPageClosed"));
+                    MessengerInstance.Send(new NotificationMessage(this, NotificationMessages.SendDataPageClosed));
                 },
                 () =>
                 {
@@ -564,7 +564,7 @@ namespace BralaDex.ViewModels
 
             IsCleanTerminated = true;
 
-            MessengerInstance.Send(new NotificationMessage(this, "CleanDataTerminated"));
+            MessengerInstance.Send(new NotificationMessage(this, NotificationMessages.CleanDataTerminated));
         }
 
         #endregion Methods

@@ -69,7 +69,7 @@ namespace BralaDex.ViewModels
                 {
                     App.Locator.NavigationServiceWithModal.ModalDismiss();
 
-                    MessengerInstance.Send(new NotificationMessage(this, "SendDataPageClosed"));
+                    MessengerInstance.Send(new NotificationMessage(this, NotificationMessages.SendDataPageClosed));
                 },
                 () =>
                 {
@@ -82,7 +82,7 @@ namespace BralaDex.ViewModels
                 this,
                 async (p_nmMessage) =>
                 {
-                    if (p_nmMessage.Notification == "ResetSFTPPages")
+                    if (p_nmMessage.Notification == NotificationMessages.ResetSFTPPages)
                     {
                         await ResetMessageReceivedAsync();
                     }

@@ -96,7 +96,7 @@ namespace BralaDex.ViewModels
 					ApplicationSettings.TagTypeID = value.Abbreviation;
 					// Other view models listen for this message text. Renaming the string silently
 					// breaks them.
-					MessengerInstance.Send<NotificationMessage>(new NotificationMessage(this, "TagTypeChanged"));
+					MessengerInstance.Send<NotificationMessage>(new NotificationMessage(this, NotificationMessages.TagTypeChanged));
 				}
 			}
 		}
@@ -113,7 +113,7 @@ namespace BralaDex.ViewModels
 					// as the default code.
 					ApplicationSettings.PoluxCode = value?.ToUpper();
 					// Subscribers match on this exact message text.
-					MessengerInstance.Send<NotificationMessage>(new NotificationMessage(this, "PoluxCodeChanged"));
+					MessengerInstance.Send<NotificationMessage>(new NotificationMessage(this, NotificationMessages.PoluxCodeChanged));
 				}
 			}
 		}
@@ -367,7 +367,7 @@ namespace BralaDex.ViewModels
 					// the master page already visible.
 					App.Locator.NavigationServiceWithModal.ModalDismiss();
 
-					MessengerInstance.Send<NotificationMessage>(new NotificationMessage(this, "SettingsPageClosed"));
+					MessengerInstance.Send<NotificationMessage>(new NotificationMessage(this, NotificationMessages.SettingsPageClosed));
 				}
 			);
 		}
