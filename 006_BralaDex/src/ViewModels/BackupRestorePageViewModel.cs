@@ -40,7 +40,7 @@ namespace BralaDex.ViewModels
         /// <summary>
         /// Encapsulation of the SendDatabaseStateSvg property
         /// </summary>
-        private string m_strSendDatabaseStateSvg = "Working";
+        private string m_strSendDatabaseStateSvg = SVG_WORKING;
 
         /// <summary>
         /// Encapsulation of the HasBackupStarted property
@@ -65,7 +65,7 @@ namespace BralaDex.ViewModels
         /// <summary>
         /// Encapsulation of the ReceiveDatabaseStateSvg property
         /// </summary>
-        private string m_strReceiveDatabaseStateSvg = "Working";
+        private string m_strReceiveDatabaseStateSvg = SVG_WORKING;
 
         /// <summary>
         /// Encapsulation of the HasRestoreStarted property

@@ -21,21 +21,21 @@ namespace BralaDex.ViewModels
     {
         #region Members
 
-        private string m_strPrepareDataStateSvg = "Working";
+        private string m_strPrepareDataStateSvg = SVG_WORKING;
         private bool m_bIsPrepareDataVisible = false;
         private double m_dPrepareDataProgress = 0.0;
 
-        private string m_strSendDataFilesStateSvg = "Working";
+        private string m_strSendDataFilesStateSvg = SVG_WORKING;
         private bool m_bIsSendDataFilesVisible = false;
         private double m_dSendDataFilesProgress = 0.0;
 
-        private string m_strSendPicturesStateSvg = "Working";
+        private string m_strSendPicturesStateSvg = SVG_WORKING;
         private bool m_bIsSendPicturesVisible = false;
         private double m_dSendPicturesProgress = 0.0;
 
         private bool m_bIsStartCleanVisible = false;
         private bool m_bIsCleanVisible = false;
-        private string m_strCleanStateSvg = "Working";
+        private string m_strCleanStateSvg = SVG_WORKING;
 
         private bool m_bHasSendStarted = false;
         private bool m_bIsSendTerminated = false;

@@ -33,9 +33,9 @@ namespace BralaDex.ViewModels
 
         #region Members
 
-        private string m_strConnectStateSvg = "Working";
-        private string m_strLoginStateSvg = "Working";
-        private string m_strDisconnectStateSvg = "Working";
+        private string m_strConnectStateSvg = SVG_WORKING;
+        private string m_strLoginStateSvg = SVG_WORKING;
+        private string m_strDisconnectStateSvg = SVG_WORKING;
 
         private bool m_bIsGlobalProgressVisible = false;
         private bool m_bIsConnectVisible = false;
