@@ -18,7 +18,7 @@ namespace BralaDex.ViewModels
         List<int> m_arnYears = new List<int>();
         ObservableCollection<int> m_arnTemperatures = new ObservableCollection<int>();
         ObservableCollection<double> m_ardPoleLengths = new ObservableCollection<double>();
-        ObservableCollection<string> m_arnCircumferences = new ObservableCollection<string>();
+        ObservableCollection<string> m_arstrCircumferences = new ObservableCollection<string>();
         ObservableCollection<Impregnation> m_ariImpregnations = new ObservableCollection<Impregnation>();
         bool m_bIsAddInspectorRunning = false;
         bool m_bIsScanPoleTagRunning = false;
@@ -85,7 +85,7 @@ namespace BralaDex.ViewModels
         public List<int> YearsList => m_arnYears;
         public ObservableCollection<int> TemperaturesList => m_arnTemperatures;
         public ObservableCollection<double> PoleLengthsList => m_ardPoleLengths;
-        public ObservableCollection<string> CircumferencesList => m_arnCircumferences;
+        public ObservableCollection<string> CircumferencesList => m_arstrCircumferences;
         public ObservableCollection<Impregnation> Impregnations => m_ariImpregnations;
         /// <summary>
         /// The structural type field is shown only for the Weidmann calculation parameters.
@@ -165,22 +165,22 @@ namespace BralaDex.ViewModels
             }
             else
             {
-                double l_dPoleLengthleStep = UnitsConverter.PoleLengthDisplayStep;
+                double l_dPoleLengthStep = UnitsConverter.PoleLengthDisplayStep;
             
-                double l_dStart = GetStartListItem(UnitsConverter.Current.GetDisplayLengthMedium(5, l_dPoleLengthleStep).Value, l_dPoleLengthleStep);
-                double l_dStop = GetStopListItem(UnitsConverter.Current.GetDisplayLengthMedium(50, l_dPoleLengthleStep).Value, l_dPoleLengthleStep);
+                double l_dStart = GetStartListItem(UnitsConverter.Current.GetDisplayLengthMedium(5, l_dPoleLengthStep).Value, l_dPoleLengthStep);
+                double l_dStop = GetStopListItem(UnitsConverter.Current.GetDisplayLengthMedium(50, l_dPoleLengthStep).Value, l_dPoleLengthStep);
 
                 
                 // Repeated subtraction of a double step can accumulate rounding, so listed values
                 // may drift slightly from exact multiples.
-                for (double l_dPoleLength = l_dStop; l_dPoleLength >= l_dStart; l_dPoleLength -= l_dPoleLengthleStep)
+                for (double l_dPoleLength = l_dStop; l_dPoleLength >= l_dStart; l_dPoleLength -= l_dPoleLengthStep)
                     m_ardPoleLengths.Add(l_dPoleLength);
             }
         }
 
         void UpdateCircumferencesList()
         {
-            m_arnCircumferences.Clear();
+            m_arstrCircumferences.Clear();
 
             int l_nCircumferenceStep = UnitsConverter.CircumferenceDisplayStep;
 
@@ -190,7 +190,7 @@ namespace BralaDex.ViewModels
             int l_nStop = Models.Customer.Current.IsUTE ? 100 : GetStopListItem(UnitsConverter.Current.GetDisplayLengthSmall(450, l_nCircumferenceStep).Value, l_nCircumferenceStep);
 
             for (int l_nCircumference = l_nStop; l_nCircumference >= l_nStart; l_nCircumference -= l_nCircumferenceStep)
-                m_arnCircumferences.Add(UnitsConverter.GetIntToCircumferenceString(l_nCircumference));
+                m_arstrCircumferences.Add(UnitsConverter.GetIntToCircumferenceString(l_nCircumference));
         }
 
         void UpdateImpregnationsList()

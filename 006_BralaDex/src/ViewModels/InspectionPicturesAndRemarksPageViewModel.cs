@@ -158,23 +158,23 @@ namespace BralaDex.ViewModels
         {
             IsTakingPicture = true;
 
-            var status = await Permissions.CheckStatusAsync<Permissions.StorageRead>();
+            var storageReadStatus = await Permissions.CheckStatusAsync<Permissions.StorageRead>();
 
-            if (status != PermissionStatus.Granted)
+            if (storageReadStatus != PermissionStatus.Granted)
             {
                 await Permissions.RequestAsync<Permissions.StorageRead>();
             }
             
-            var status2 = await Permissions.CheckStatusAsync<Permissions.StorageWrite>();
+            var storageWriteStatus = await Permissions.CheckStatusAsync<Permissions.StorageWrite>();
 
-            if (status2 != PermissionStatus.Granted)
+            if (storageWriteStatus != PermissionStatus.Granted)
             {
                 await Permissions.RequestAsync<Permissions.StorageWrite>();
             }
 
-            var status3 = await Permissions.CheckStatusAsync<Permissions.Camera>();
+            var cameraStatus = await Permissions.CheckStatusAsync<Permissions.Camera>();
 
-            if (status3 != PermissionStatus.Granted)
+            if (cameraStatus != PermissionStatus.Granted)
             {
                 await Permissions.RequestAsync<Permissions.Camera>();
             }

@@ -25,7 +25,7 @@ namespace BralaDex.ViewModels
         private bool m_bIsCommunicatingWithPolux;
         private bool m_bAreSettingsLoaded;
 
-        private int? m_nSelectedSwitchOffdelay;
+        private int? m_nSelectedSwitchOffDelay;
         private string m_strSelectedScreenOrientation;
         private string m_strSelectedPusherType;
 
@@ -65,11 +65,11 @@ namespace BralaDex.ViewModels
 
         public int? SelectedSwitchOffDelay
         {
-            get { return m_nSelectedSwitchOffdelay; }
+            get { return m_nSelectedSwitchOffDelay; }
             set
             {
                 // Re-evaluates the update command, which requires a non-null selection.
-                if (Set(ref m_nSelectedSwitchOffdelay, value, false, "SelectedSwitchOffDelay"))
+                if (Set(ref m_nSelectedSwitchOffDelay, value, false, "SelectedSwitchOffDelay"))
                 {
                     ((RelayCommand)UpdateSwitchOffDelayCommand).RaiseCanExecuteChanged();
                 }
@@ -128,13 +128,13 @@ namespace BralaDex.ViewModels
                 // constructor throw, so the getter can throw rather than return false.
                 DateTime dtFirmwareVersionDate = new DateTime(nYear, nMonth, nDay, nHour, nMinute, 0);
                 // Firmware built before this date is treated as unable to handle a fixed pusher.
-                if (dtFirmwareVersionDate < this.FixedPusherFormwareVersion)
+                if (dtFirmwareVersionDate < this.FixedPusherFirmwareVersion)
                     return false;
                 return true;
             }
         }
 
-        private readonly DateTime FixedPusherFormwareVersion = new DateTime(2020, 04, 28, 10, 29, 00);
+        private readonly DateTime FixedPusherFirmwareVersion = new DateTime(2020, 04, 28, 10, 29, 00);
 
         public string SelectedPusherType
         {
@@ -319,11 +319,11 @@ namespace BralaDex.ViewModels
             int nSwitchOffDelay = response.GetIntContent(PoluxCommands.GetAutoSwitchOffTime);
             // The device value is rounded up to the next listed delay, for example 45 becomes 60.
             // A value above 9999 matches nothing and keeps the previous selection.
-            foreach (int nSwitchOffDelayTmp in SwitchOffDelays)
+            foreach (int nListedSwitchOffDelay in SwitchOffDelays)
             {
-                if (nSwitchOffDelay <= nSwitchOffDelayTmp)
+                if (nSwitchOffDelay <= nListedSwitchOffDelay)
                 {
-                    SelectedSwitchOffDelay = nSwitchOffDelayTmp;
+                    SelectedSwitchOffDelay = nListedSwitchOffDelay;
                     break;
                 }
             }

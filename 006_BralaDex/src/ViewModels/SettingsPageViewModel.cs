@@ -20,7 +20,7 @@ namespace BralaDex.ViewModels
 		/// with the stored ones.
 		/// </summary>
 		int m_nGPSTimeout = 30;
-		int m_nGPSDesiredAccuray = 50;
+		int m_nGPSDesiredAccuracy = 50;
 		int m_nExcelCommentPictureHeight = 680;
 
 		/// <summary>
@@ -262,10 +262,10 @@ namespace BralaDex.ViewModels
 
 		public int SelectedGPSDesiredAccuracy
 		{
-			get => m_nGPSDesiredAccuray;
+			get => m_nGPSDesiredAccuracy;
 			set
 			{
-				if (Set(ref m_nGPSDesiredAccuray, value))
+				if (Set(ref m_nGPSDesiredAccuracy, value))
 				{
 					ApplicationSettings.GPSDesiredAccuracy = value;
 				}
@@ -351,7 +351,7 @@ namespace BralaDex.ViewModels
 			m_strSMBSubfolderName = ApplicationSettings.SMBSubFolderName;
 
 			m_nGPSTimeout = ApplicationSettings.GPSTimeout;
-			m_nGPSDesiredAccuray = ApplicationSettings.GPSDesiredAccuracy;
+			m_nGPSDesiredAccuracy = ApplicationSettings.GPSDesiredAccuracy;
 			m_bExtendedVisual = ApplicationSettings.ExtendedVisual;
 			m_nExcelCommentPictureHeight = ApplicationSettings.ExcelCommentPictureHeight;
 			
