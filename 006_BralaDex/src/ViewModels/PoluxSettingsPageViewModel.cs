@@ -39,10 +39,9 @@ namespace BralaDex.ViewModels
         {
             get
             {
-                DateTime? dtPoluxTime = m_dtPoluxTime;
                 // The device clock is never re-read after load; it is extrapolated by adding the
                 // seconds counted by the one-second timer since the last load or update.
-                return (dtPoluxTime == null) ? (DateTime?)null : dtPoluxTime.GetValueOrDefault().AddSeconds(m_lSecondsSinceLoadedPoluxTime);
+                return m_dtPoluxTime?.AddSeconds(m_lSecondsSinceLoadedPoluxTime);
             }
         }
         private long m_lSecondsSinceLoadedPoluxTime;
@@ -214,7 +213,7 @@ namespace BralaDex.ViewModels
                 {
                     // The device takes "G" for left-handed; any other selection, including
                     // right-handed, is sent as "D".
-                    string strScreenOrientation = ((SelectedScreenOrientation == Resources.LeftHanded) ? "G" : "D");
+                    string strScreenOrientation = (SelectedScreenOrientation == Resources.LeftHanded) ? "G" : "D";
                     await SendCommandsToPoluxAsync(new CommandToSend(Resources.UpdatingPoluxScreenOrientation, new PoluxCommand(PoluxCommands.SetScreenOrientation, strScreenOrientation)));
                 },
                 () => !IsCommunicatingWithPolux && AreSettingsLoaded && !String.IsNullOrEmpty(SelectedScreenOrientation));
