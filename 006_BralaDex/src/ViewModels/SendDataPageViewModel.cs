@@ -15,7 +15,7 @@ using SharpCifs.Util.Sharpen;
 namespace BralaDex.ViewModels
 {
     /// <summary>
-    /// View-Model of the <see cref="Views.SendViewPage"/>.
+    /// View-Model of the <see cref="Views.SendDataPage"/>.
     /// </summary>
     public class SendDataPageViewModel : SendDataPageViewModelBase
     {
@@ -105,7 +105,7 @@ namespace BralaDex.ViewModels
                 },
                 () =>
                 {
-                    return (!HasSendStarted);
+                    return !HasSendStarted;
                 });
 
             StartCleanData = new RelayCommand(
@@ -122,7 +122,7 @@ namespace BralaDex.ViewModels
                 },
                 () =>
                 {
-                    return (!HasCleanStarted);
+                    return !HasCleanStarted;
                 });
 
             // This replaces the close command built by the base constructor, so the base
