@@ -8,7 +8,7 @@ namespace BralaDex.Views
 		/// Builds the row template for the pole list; the factory runs once per created cell, so
 		/// every row gets its own label and layout instances.
 		/// </summary>
-		DataTemplate LoadDataTemplate ()
+		DataTemplate CreateInspectionItemTemplate ()
 			=> new DataTemplate(() =>
 				{
 					var poleNumberLabel = new Label

@@ -218,7 +218,7 @@ namespace BralaDex.Views
 		{
 			// This calls the Localization markup extension directly with no service provider to
 			// get the translated text for a key.
-			return (string)((IMarkupExtension)new Localization { Text = key }).ProvideValue(null);
+			return (string)new Localization { Text = key }.ProvideValue(null);
 		}
 
 		private static void AddToGrid(Grid grid, View view, int row, int column)

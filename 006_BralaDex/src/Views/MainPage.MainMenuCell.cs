@@ -9,7 +9,7 @@ namespace BralaDex.Views
 {
 	public partial class MainPage : ContentPage
 	{
-		private DataTemplate CreateItemTemplate()
+		private DataTemplate CreateMainMenuItemTemplate()
 		{
 			return new DataTemplate(() =>
 			{
@@ -27,17 +27,17 @@ namespace BralaDex.Views
 				tapGesture.SetBinding(TapGestureRecognizer.CommandProperty, "Command");
 				itemLayout.GestureRecognizers.Add(tapGesture);
 
-				var deleteButton = new ImageButton
+				var iconButton = new ImageButton
 				{
 					HeightRequest = 40,
 					VerticalOptions = LayoutOptions.CenterAndExpand
 				};
 				// The parameter "40" matches HeightRequest so the vector icon is rendered at
 				// button size.
-				deleteButton.SetBinding(ImageButton.SourceProperty,
+				iconButton.SetBinding(ImageButton.SourceProperty,
 					new Binding("Svg", converter: FindConverter("SVGToImageSourceConverter"), converterParameter: "40"));
-				deleteButton.SetBinding(ImageButton.CommandProperty, "DeleteInspectionCommand");
-				itemLayout.Children.Add(deleteButton);
+				iconButton.SetBinding(ImageButton.CommandProperty, "DeleteInspectionCommand");
+				itemLayout.Children.Add(iconButton);
 
 				var textLabel = new Label
 				{

@@ -32,7 +32,7 @@ namespace BralaDex.Views
 
         /// <summary>
         /// Loader of the inspections list's rows: each call makes a cell of the template built by
-        /// LoadDataTemplate. parentValues holds the elements the list sits in.
+        /// CreateInspectionItemTemplate. parentValues holds the elements the list sits in.
         /// </summary>
         private sealed class InspectionItemTemplate
         {
@@ -41,13 +41,13 @@ namespace BralaDex.Views
 
             internal object LoadDataTemplate()
             {
-                return root.LoadDataTemplate().CreateContent();
+                return root.CreateInspectionItemTemplate().CreateContent();
             }
         }
 
         /// <summary>
         /// Loader of the main menu's rows: each call makes a cell of the template built by
-        /// CreateItemTemplate. parentValues holds the elements the menu sits in.
+        /// CreateMainMenuItemTemplate. parentValues holds the elements the menu sits in.
         /// </summary>
         private sealed class MainMenuItemTemplate
         {
@@ -56,7 +56,7 @@ namespace BralaDex.Views
 
             internal object LoadDataTemplate()
             {
-                return root.CreateItemTemplate().CreateContent();
+                return root.CreateMainMenuItemTemplate().CreateContent();
             }
         }
     }
