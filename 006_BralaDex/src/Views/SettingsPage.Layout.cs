@@ -143,7 +143,7 @@ namespace BralaDex.Views
         {
             // Runs the Localization markup extension outside XAML; the null service provider only
             // works if ProvideValue reads nothing from it.
-            return (string)((IMarkupExtension)new Localization { Text = key }).ProvideValue(null);
+            return (string)new Localization { Text = key }.ProvideValue(null);
         }
 
         static Label CreateSectionHeader(string key)
