@@ -108,10 +108,10 @@ namespace BralaDex.Views.Converters
 				}
 			}
 
-			// Width and height are read from the swapped cull-rect axes, and the bitmap
-			// constructor below swaps them back, so the bitmap ends up cull width by cull height.
-			float l_fWidth = l_svgSkSvg.Picture.CullRect.Height;
-			float l_fHeight = l_svgSkSvg.Picture.CullRect.Width;
+			// The bitmap below is as wide and as high as the picture's cull rect, both scaled
+			// alike.
+			float l_fHeight = l_svgSkSvg.Picture.CullRect.Height;
+			float l_fWidth = l_svgSkSvg.Picture.CullRect.Width;
 
 			// Scale is based only on the picture height, so aspect ratio is kept. Example: Height
 			// 50 at density 2 with a 100-unit-high picture gives 1.0.
@@ -119,8 +119,8 @@ namespace BralaDex.Views.Converters
 			SKMatrix l_MatrixZoom = SKMatrix.CreateScale(l_fScaleFactor, l_fScaleFactor);
 
 			// stream size must be adapted local
-			l_fWidth *= l_fScaleFactor;
 			l_fHeight *= l_fScaleFactor;
+			l_fWidth *= l_fScaleFactor;
 
 			// color filter
 			SKColorFilter l_colFilInverted = null;
@@ -130,7 +130,7 @@ namespace BralaDex.Views.Converters
 			}
 
 			// The float sizes are truncated to ints, so fractional pixels are dropped.
-			SKBitmap l_bitBitmap = new SKBitmap((int)l_fHeight, (int)l_fWidth, false);
+			SKBitmap l_bitBitmap = new SKBitmap((int)l_fWidth, (int)l_fHeight, false);
 			using (l_colFilInverted)
 			using (SKCanvas l_skCanvas = new SKCanvas(l_bitBitmap))
 			using (SKPaint l_skPaint = new SKPaint())
