@@ -15,7 +15,7 @@ namespace BralaDex.Droid
         /// </summary>
         public SQLiteConnection GetSQLiteConnection(string p_strDatabaseFileName)
         {
-            return (new SQLiteConnection(p_strDatabaseFileName));
+            return new SQLiteConnection(p_strDatabaseFileName);
         }
 
         public void CopyToClipboard(string p_strText)

@@ -26,7 +26,7 @@ namespace BralaDex.Views
 
             // Returning true consumes the hardware back press, so the page closes only through
             // ClosePage, and only when it can execute.
-            return (true);
+            return true;
         }
     }
 }
