@@ -112,8 +112,8 @@ namespace WELRINEX.SoftwareLock.Forms.Converters
 		public object Convert(object p_objValue, Type p_tTargetType, object p_objParameter, CultureInfo p_ciCulture)
 		{
 			if (p_objValue == null) return null;
-			Assembly larrAssembly = typeof(SVGResourceNameToImageSourceConverter).Assembly;
-			string lstrProject = larrAssembly.GetName().Name;
+			Assembly lassAssembly = typeof(SVGResourceNameToImageSourceConverter).Assembly;
+			string lstrProject = lassAssembly.GetName().Name;
 			string lstrIcon = System.Convert.ToString(p_objValue, System.Globalization.CultureInfo.InvariantCulture);
 			// "[Invert]" anywhere in the name turns inversion on and is removed before the
 			// resource lookup.
@@ -123,21 +123,21 @@ namespace WELRINEX.SoftwareLock.Forms.Converters
 			string lstrResourceName = $"{lstrProject}.Forms.Views.{lstrIcon}.svg";
 			Options lcoOptions = new Options(p_objParameter);
 			SKSvg lcoDrawing = new SKSvg();
-			using (Stream lStream = larrAssembly.GetManifestResourceStream(lstrResourceName))
+			using (Stream lStream = lassAssembly.GetManifestResourceStream(lstrResourceName))
 			{
 				if (lcoOptions.ColorMapping.Count > 0)
 				{
 					using (StreamReader lsrSVG = new System.IO.StreamReader(lStream))
 					{
-						StringBuilder larrSvgReplace = new StringBuilder(lsrSVG.ReadToEnd());
+						StringBuilder lsbSvgReplace = new StringBuilder(lsrSVG.ReadToEnd());
 
 						foreach (KeyValuePair<string, string> lkvpColorMapping in lcoOptions.ColorMapping)
 						{
 							// Replacements run in dictionary order on the raw SVG text, so a later
 							// key can match text produced by an earlier one.
-							larrSvgReplace.Replace(lkvpColorMapping.Key, lkvpColorMapping.Value);
+							lsbSvgReplace.Replace(lkvpColorMapping.Key, lkvpColorMapping.Value);
 						}
-						using (MemoryStream lmsSVGStream = new MemoryStream(Encoding.Default.GetBytes(larrSvgReplace.ToString())))
+						using (MemoryStream lmsSVGStream = new MemoryStream(Encoding.Default.GetBytes(lsbSvgReplace.ToString())))
 						{
 							lcoDrawing.Load(lmsSVGStream);
 						}
@@ -149,34 +149,34 @@ namespace WELRINEX.SoftwareLock.Forms.Converters
 			float lfHeight = lcoDrawing.Picture.CullRect.Height;
 			float lfWidth = lcoDrawing.Picture.CullRect.Width;
 
-			SKMatrix lmatScalingMatrix = SKMatrix.CreateScale((float)1, (float)1);
+			SKMatrix lmatScalingMatrix = SKMatrix.CreateScale(1, 1);
 			// Scale converts the requested height to pixels; with a height of 50, density 2 and a
 			// 100 unit picture, the scale is 1, giving 100 pixels.
 			float lfScale = (float)(lcoOptions.Height * DeviceDisplay.MainDisplayInfo.Density / lcoDrawing.Picture.CullRect.Height);
 			lmatScalingMatrix = SKMatrix.CreateScale(lfScale, lfScale);
 			lfHeight *= lfScale;
 			float lfNewWidth = lfWidth * lfScale;
-			SKColorFilter lsckcfInvert = null;
+			SKColorFilter lskcfInvert = null;
 			if (lbInvert || lcoOptions.Invert)
 			{
 				// Inverts brightness only, so hues survive while dark icons turn light.
-				lsckcfInvert = SKColorFilter.CreateHighContrast(false, SKHighContrastConfigInvertStyle.InvertBrightness, 0);
+				lskcfInvert = SKColorFilter.CreateHighContrast(false, SKHighContrastConfigInvertStyle.InvertBrightness, 0);
 			}
 			// Sizes are truncated to whole pixels, so a 99.7 pixel width becomes 99.
-			SKBitmap larrSKBitmap = new SKBitmap((int)lfNewWidth, (int)lfHeight);
+			SKBitmap lbitSKBitmap = new SKBitmap((int)lfNewWidth, (int)lfHeight);
 			// Only the bitmap is handed out; the other Skia objects are released once drawn.
-			using (SKCanvas lckcvs = new SKCanvas(larrSKBitmap))
+			using (SKCanvas lSKCanvas = new SKCanvas(lbitSKBitmap))
 			using (var lSKPaint = new SKPaint
 			{
-				ColorFilter = lsckcfInvert
+				ColorFilter = lskcfInvert
 			})
 			{
-				lckcvs.Clear(SKColors.Transparent);
-				lckcvs.DrawPicture(lcoDrawing.Picture, ref lmatScalingMatrix, lSKPaint);
+				lSKCanvas.Clear(SKColors.Transparent);
+				lSKCanvas.DrawPicture(lcoDrawing.Picture, ref lmatScalingMatrix, lSKPaint);
 			}
-			lsckcfInvert?.Dispose();
+			lskcfInvert?.Dispose();
 			lcoDrawing.Picture.Dispose();
-			return (SKBitmapImageSource)larrSKBitmap;
+			return (SKBitmapImageSource)lbitSKBitmap;
 		}
 
 
