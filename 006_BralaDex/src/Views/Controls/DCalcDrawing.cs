@@ -84,7 +84,7 @@ namespace BralaDex.Views.Controls
 		{
 			if (!this.Circumference.HasValue)
 			{
-				m_ibDrawing.Source = (ImageSource)SVGResourceNameToImageSourceConverter.GetImageSource("None");
+				m_ibDrawing.Source = SVGResourceNameToImageSourceConverter.GetImageSource("None");
 			}
 			else if (this.MechanicalDamage.HasValue || this.SurfaceDecay.HasValue)
 			{
@@ -97,16 +97,16 @@ namespace BralaDex.Views.Controls
 				// into drawing units. Example: circumference 100 gives radius about 31.8 and about
 				// 5.65 units per measured unit.
 				double l_dRadius = this.Circumference.Value / Math.PI;
-				double l_dARadius = 180 / l_dRadius;
+				double l_dScale = 180 / l_dRadius;
 
 				if (this.MechanicalDamage != null && this.MechanicalDamage != 0)
 				{
 					// The damage band starts at x = 10 + depth in drawing units and narrows as the
 					// depth grows. Capping at 180 keeps its width from going negative.
-					double l_dDegreeNew = Math.Min(l_dARadius * this.MechanicalDamage.Value, 180);
+					double l_dDamageDepth = Math.Min(l_dScale * this.MechanicalDamage.Value, 180);
 
-					double l_dX = 10 + l_dDegreeNew;
-					double l_dWidth = 180 - l_dDegreeNew;
+					double l_dX = 10 + l_dDamageDepth;
+					double l_dWidth = 180 - l_dDamageDepth;
 
 					// First() throws if the template has no rect with this id. Every rect must
 					// carry an id attribute or the lookup throws a null reference.
@@ -119,13 +119,13 @@ namespace BralaDex.Views.Controls
 				{
 					// Decay is drawn as a ring stroke along the outer edge. Half the scaled depth
 					// is capped at 90 so the ring never passes the centre.
-					double l_dDegree = Math.Min(l_dARadius * this.SurfaceDecay.Value / 2, 90);
+					double l_dDecayWidth = Math.Min(l_dScale * this.SurfaceDecay.Value / 2, 90);
 
 					// The ring radius is set inward by half the stroke so its outer edge stays at
-					// 90. Example: degree 20 gives r 80 and stroke 20, covering radii 70 to 90.
-					double l_dDecayRadius = 90 - l_dDegree / 2;
+					// 90. Example: width 20 gives r 80 and stroke 20, covering radii 70 to 90.
+					double l_dDecayRadius = 90 - l_dDecayWidth / 2;
 
-					double l_dStrokeWidth = l_dDegree;
+					double l_dStrokeWidth = l_dDecayWidth;
 
 					XElement l_xeSurfaceDecay = l_xdSVG.Descendants(l_xnDefaultNamespace + "circle").Where(l_xeCurrent => l_xeCurrent.Attribute("id")?.Value == "ID_SURF_DECAY").First();
 					l_xeSurfaceDecay.Attribute("r").Value = Convert.ToString(l_dDecayRadius, CultureInfo.InvariantCulture);
@@ -168,20 +168,17 @@ namespace BralaDex.Views.Controls
 		/// </summary>
 		private static void OnMechanicalDamageChanged(BindableObject p_objBindable, object p_objOldValue, object p_objNewValue)
 		{
-			DCalcDrawing l_dDrawing = ((DCalcDrawing)p_objBindable);
-			l_dDrawing.UpdateDrawing();
+			((DCalcDrawing)p_objBindable).UpdateDrawing();
 		}
 
 		private static void OnSurfaceDecayChanged(BindableObject p_objBindable, object p_objOldValue, object p_objNewValue)
 		{
-			DCalcDrawing l_dDrawing = ((DCalcDrawing)p_objBindable);
-			l_dDrawing.UpdateDrawing();
+			((DCalcDrawing)p_objBindable).UpdateDrawing();
 		}
 
 		private static void OnCircumferenceChanged(BindableObject p_objBindable, object p_objOldValue, object p_objNewValue)
 		{
-			DCalcDrawing l_dDrawing = ((DCalcDrawing)p_objBindable);
-			l_dDrawing.UpdateDrawing();
+			((DCalcDrawing)p_objBindable).UpdateDrawing();
 		}
 	}
 }
