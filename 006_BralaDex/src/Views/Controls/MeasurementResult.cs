@@ -31,17 +31,17 @@ namespace BralaDex.Views.Controls
 
                 m_lblTitle.SetBinding(Label.TextProperty, String.Format(System.Globalization.CultureInfo.InvariantCulture, "Measurement{0}ID", iMeasurement));
 
-                string strMethodForceBindingName = String.Format(System.Globalization.CultureInfo.InvariantCulture, "Force{0}", iMeasurement);
-                string strMethodMoistureBindingName = String.Format(System.Globalization.CultureInfo.InvariantCulture, "Moisture{0}", iMeasurement);
-                string strMethodDisplaySigmaBindingName = String.Format(System.Globalization.CultureInfo.InvariantCulture, "DisplaySigma{0}", iMeasurement);
-                string strMethodAnalysisBindingName = String.Format(System.Globalization.CultureInfo.InvariantCulture, "Analysis{0}", iMeasurement);
+                string strForceBindingName = String.Format(System.Globalization.CultureInfo.InvariantCulture, "Force{0}", iMeasurement);
+                string strMoistureBindingName = String.Format(System.Globalization.CultureInfo.InvariantCulture, "Moisture{0}", iMeasurement);
+                string strDisplaySigmaBindingName = String.Format(System.Globalization.CultureInfo.InvariantCulture, "DisplaySigma{0}", iMeasurement);
+                string strAnalysisBindingName = String.Format(System.Globalization.CultureInfo.InvariantCulture, "Analysis{0}", iMeasurement);
 
                 // "{0:D}" formats integers only, so the Force and Moisture properties are expected
                 // to be integral values.
-                m_lblForceValue.SetBinding(Label.TextProperty, new Binding() { Path = strMethodForceBindingName, StringFormat = "{0:D}" });
-                m_lblMoistureValue.SetBinding(Label.TextProperty, new Binding() { Path = strMethodMoistureBindingName, StringFormat = "{0:D}" });
-                m_lblSigmaValue.SetBinding(Label.TextProperty, strMethodDisplaySigmaBindingName);
-                m_lblAnalysisValue.SetBinding(Label.TextProperty, strMethodAnalysisBindingName);
+                m_lblForceValue.SetBinding(Label.TextProperty, new Binding() { Path = strForceBindingName, StringFormat = "{0:D}" });
+                m_lblMoistureValue.SetBinding(Label.TextProperty, new Binding() { Path = strMoistureBindingName, StringFormat = "{0:D}" });
+                m_lblSigmaValue.SetBinding(Label.TextProperty, strDisplaySigmaBindingName);
+                m_lblAnalysisValue.SetBinding(Label.TextProperty, strAnalysisBindingName);
 
                 // The colour thresholds come from shared properties and are the same for every
                 // measurement index.
@@ -49,8 +49,8 @@ namespace BralaDex.Views.Controls
                 m_ctrlSigmaGauge.SetBinding(ctrlSigmaGauge.LightGreenSigmaProperty, "LightGreenSigma");
                 m_ctrlSigmaGauge.SetBinding(ctrlSigmaGauge.GreenSigmaProperty, "GreenSigma");
 
-                string strMethodSigmaBindingName = String.Format(System.Globalization.CultureInfo.InvariantCulture, "Sigma{0}", iMeasurement);
-                m_ctrlSigmaGauge.SetBinding(ctrlSigmaGauge.ValueProperty, strMethodSigmaBindingName);
+                string strSigmaBindingName = String.Format(System.Globalization.CultureInfo.InvariantCulture, "Sigma{0}", iMeasurement);
+                m_ctrlSigmaGauge.SetBinding(ctrlSigmaGauge.ValueProperty, strSigmaBindingName);
 
             }
 

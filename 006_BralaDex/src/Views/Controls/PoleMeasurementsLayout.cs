@@ -27,7 +27,7 @@ namespace BralaDex.Views.Controls
         private const double H_POSITION = 0.52;
         #endregion
 
-        #region Color settings
+        #region Properties
 
         /// <summary>
         /// The default is true. Xamarin.Forms does not call propertyChanged for a default value, so
@@ -265,12 +265,12 @@ namespace BralaDex.Views.Controls
         private static void OnIsShowOnlyGenericPropertyChanged(BindableObject p_objBindable, object p_objOldValue, object p_objNewValue)
         {
             PoleMeasurementsLayout pMeasLayout = (PoleMeasurementsLayout)p_objBindable;
-            bool bIsShowOnlyNumber = (bool)p_objNewValue;
+            bool bIsShowOnlyGeneric = (bool)p_objNewValue;
 
-            pMeasLayout.m_lblGeneric12.IsVisible = bIsShowOnlyNumber;
-            pMeasLayout.m_lblGeneric34.IsVisible = bIsShowOnlyNumber;
-            pMeasLayout.m_slResult12.IsVisible = !bIsShowOnlyNumber;
-            pMeasLayout.m_slResult34.IsVisible = !bIsShowOnlyNumber;
+            pMeasLayout.m_lblGeneric12.IsVisible = bIsShowOnlyGeneric;
+            pMeasLayout.m_lblGeneric34.IsVisible = bIsShowOnlyGeneric;
+            pMeasLayout.m_slResult12.IsVisible = !bIsShowOnlyGeneric;
+            pMeasLayout.m_slResult34.IsVisible = !bIsShowOnlyGeneric;
         }
 
         private static void OnMeas1IDPropertyChanged(BindableObject p_objBindable, object p_objOldValue, object p_objNewValue)

@@ -49,7 +49,7 @@ namespace BralaDex.Views.Controls {
             var source = m_bIsSelected ? "ResultChecked" : "ResultUnchecked";
             // Dark tints get the inverted icon so the check mark stays visible.
             if (BackgroundColor.Luminosity < 0.25) {
-                source += "[Invert]";
+                source += SVGResourceNameToImageSourceConverter.InvertString;
             }
             Source = SVGResourceNameToImageSourceConverter.GetImageSource(source, HeightRequest);
         }
@@ -93,10 +93,10 @@ namespace BralaDex.Views.Controls {
 
         private static void ResultValueChanged(BindableObject p_boBindable, object p_objOldValue, object p_objNewValue) {
             var image = p_boBindable as SelectResult;
-            var pressult = p_objNewValue as PoluxResults?;
+            var newResult = p_objNewValue as PoluxResults?;
             // The image counts as selected only when the value equals its own type, so setting the
             // value to any other result unchecks it.
-            var selected = image.ResultType == pressult;
+            var selected = image.ResultType == newResult;
             // The icon is reloaded only when the checked state actually flips.
             if (image.m_bIsSelected == selected) {
                 return;
