@@ -113,14 +113,14 @@ namespace WELRINEX.SoftwareLock.Forms.Converters
 		{
 			if (p_objValue == null) return null;
 			Assembly lassAssembly = typeof(SVGResourceNameToImageSourceConverter).Assembly;
-			string lstrProject = lassAssembly.GetName().Name;
+			string lstrAssemblyName = lassAssembly.GetName().Name;
 			string lstrIcon = System.Convert.ToString(p_objValue, System.Globalization.CultureInfo.InvariantCulture);
 			// "[Invert]" anywhere in the name turns inversion on and is removed before the
 			// resource lookup.
 			bool lbInvert = lstrIcon.Contains(InvertString);
 			if (lbInvert) lstrIcon = lstrIcon.Replace(InvertString, string.Empty);
 			// For example, "Lock" becomes "<assembly name>.Forms.Views.Lock.svg".
-			string lstrResourceName = $"{lstrProject}.Forms.Views.{lstrIcon}.svg";
+			string lstrResourceName = $"{lstrAssemblyName}.Forms.Views.{lstrIcon}.svg";
 			Options lcoOptions = new Options(p_objParameter);
 			SKSvg lcoDrawing = new SKSvg();
 			using (Stream lStream = lassAssembly.GetManifestResourceStream(lstrResourceName))
