@@ -505,7 +505,7 @@ namespace WELRINEX.Polux.Measurement
 
 			// Layout: serial, '\v', first record line, '\v', second record line. The result is
 			// both records or neither.
-			string[] arstrSplit = p_strXMLString.Split('\v');
+			string[] arstrSplit = p_strXMLString.Split(Constants.MeasurementSeparator);
 			if (arstrSplit.Length < 3)
 				return arpmMeasurements;
 
@@ -523,7 +523,7 @@ namespace WELRINEX.Polux.Measurement
 
 		public static string ConcatMeasurements(string p_strPoluxSerial, PoluxMeasurement p_pmMeasurement01, PoluxMeasurement p_pmMeasurement02)
 		{
-			return p_strPoluxSerial + '\v' + p_pmMeasurement01.XMLString + '\v' + p_pmMeasurement02.XMLString;
+			return p_strPoluxSerial + Constants.MeasurementSeparator + p_pmMeasurement01.XMLString + Constants.MeasurementSeparator + p_pmMeasurement02.XMLString;
 		}
 
 		/// <summary>
