@@ -387,6 +387,7 @@ namespace BralaDex.Tests.Polux
             });
         }
 
+        [Theory]
         [InlineData(true)]
         [InlineData(false)]
         public void BluetoothNameIsSetBeforeListeningThenTheSessionGoesOn(bool p_bThenSerialNumber)
