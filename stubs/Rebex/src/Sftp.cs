@@ -110,6 +110,7 @@ namespace Rebex.Net
                 using (FileStream l_fsLocal = File.OpenRead(localPath))
                 {
                     Client.UploadFile(l_fsLocal, remotePath, true, l_nBytes => l_tpProgress.Report(0, (long)l_nBytes));
+                    l_tpProgress.Report(0, l_fsLocal.Length);
                 }
             });
         }
@@ -123,11 +124,13 @@ namespace Rebex.Net
 
             return Task.Run(() =>
             {
-                TransferProgress l_tpProgress = new TransferProgress(this, l_scCaller, new long[] { Client.GetAttributes(remotePath).Size });
+                long l_nRemoteBytes = Client.GetAttributes(remotePath).Size;
+                TransferProgress l_tpProgress = new TransferProgress(this, l_scCaller, new long[] { l_nRemoteBytes });
 
                 using (FileStream l_fsLocal = File.Create(localPath))
                 {
                     Client.DownloadFile(remotePath, l_fsLocal, l_nBytes => l_tpProgress.Report(0, (long)l_nBytes));
+                    l_tpProgress.Report(0, l_nRemoteBytes);
                 }
             });
         }
@@ -191,6 +194,7 @@ namespace Rebex.Net
                     using (FileStream l_fsLocal = l_kvFile.Key.OpenRead())
                     {
                         Client.UploadFile(l_fsLocal, l_kvFile.Value, false, l_nBytes => l_tpProgress.Report(l_nCurrentFile, (long)l_nBytes));
+                        l_tpProgress.Report(l_nCurrentFile, l_kvFile.Key.Length);
                     }
 
                     if (transferMethod == TransferMethod.Move)
@@ -263,7 +267,9 @@ namespace Rebex.Net
 
         /// <summary>
         /// The bytes sent or received of each file against all the bytes. SSH.NET reports a
-        /// file's bytes so far from its own threads, possibly after the next file has started.
+        /// file's bytes so far from its own threads, possibly after the next file has started or
+        /// the transfer has ended, so each file is reported whole once its transfer returns and
+        /// the events are raised in order under the lock.
         /// </summary>
         private class TransferProgress
         {
@@ -296,9 +302,8 @@ namespace Rebex.Net
                         l_nDoneBytes += l_nFileBytes;
                     }
                     l_dPercentage = m_nTotalBytes == 0 ? 100 : 100.0 * l_nDoneBytes / m_nTotalBytes;
+                    m_sftpOwner.RaiseTransferProgressChanged(m_scCaller, l_dPercentage);
                 }
-
-                m_sftpOwner.RaiseTransferProgressChanged(m_scCaller, l_dPercentage);
             }
         }
     }
