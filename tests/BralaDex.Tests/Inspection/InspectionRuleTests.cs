@@ -92,6 +92,8 @@ namespace BralaDex.Tests.InspectionTabs
             }
             Environment.SetEnvironmentVariable("BRALADEX_CAMERA_PICTURE", l_strPicture);
             EditRun l_erRun = EditRun.Start("GENERIC");
+            // With the pictures folder made, the tab's list loads at once, before the tap.
+            Ui.Run(() => BralaDex.App.Locator.PicturesManager.GetPicturesFolderPathAsync());
             InspectionPicturesAndRemarksPage l_pgePictures = l_erRun.Tab<InspectionPicturesAndRemarksPage>();
             var l_arbCanClose = new List<bool>();
             Messenger.Default.Register<NotificationMessage>(l_arbCanClose, X => { if (X.Notification.StartsWith("TakePicture")) l_arbCanClose.Add(l_erRun.Edit.ClosePage.CanExecute(null)); });
