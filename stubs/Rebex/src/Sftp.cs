@@ -291,7 +291,6 @@ namespace Rebex.Net
 
             public void Report(int p_nFile, long p_nFileBytes)
             {
-                double l_dPercentage;
                 lock (m_arnDoneBytes)
                 {
                     m_arnDoneBytes[p_nFile] = Math.Max(m_arnDoneBytes[p_nFile], p_nFileBytes);
@@ -301,8 +300,7 @@ namespace Rebex.Net
                     {
                         l_nDoneBytes += l_nFileBytes;
                     }
-                    l_dPercentage = m_nTotalBytes == 0 ? 100 : 100.0 * l_nDoneBytes / m_nTotalBytes;
-                    m_sftpOwner.RaiseTransferProgressChanged(m_scCaller, l_dPercentage);
+                    m_sftpOwner.RaiseTransferProgressChanged(m_scCaller, m_nTotalBytes == 0 ? 100 : 100.0 * l_nDoneBytes / m_nTotalBytes);
                 }
             }
         }
